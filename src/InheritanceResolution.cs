@@ -248,9 +248,9 @@ namespace Zenvera.Service
         InheritanceResolution.ReadEmailDefaultTemplates(ref sourceReadingCategory, ref sourceReadingCategoryColumnStates);
 
         // FOR EVERY REMINDER CATEGORY
-        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.INIT_EMAIL_IS_RICH_TEXT] = "False";
-        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.REMI_EMAIL_IS_RICH_TEXT] = "False";
-        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.OVER_EMAIL_IS_RICH_TEXT] = "False";
+        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementBodyIsRichText] = "False";
+        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementReminderBodyIsRichText] = "False";
+        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementOverdueBodyIsRichText] = "False";
       }
       else if (sourceItem != null)
       {

@@ -1,7 +1,5 @@
-using Zenvera.Common.Helpers;
 using Zenvera.Service.Administration;
 using Zenvera.Service.Helpers;
-using Zenvera.Service.Helpers.DocLib;
 using Zenvera.Service.TimerJobs;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -14,7 +12,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Xml;
-using serviceConsts = Zenvera.Service.Administration.Constants;
 
 namespace Zenvera.Service
 {

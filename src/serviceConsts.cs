@@ -97,6 +97,21 @@ namespace Zenvera.Service
             Unexpected = 800
         }
 
+        /// <summary>
+        /// The state of one reading category column: inherited adds 1, locked 2 and own data 4 to
+        /// Unlocked. Own data that is also inherited (5) is not a valid state.
+        /// </summary>
+        public enum ColumnState
+        {
+            Unlocked = 0,
+            InheritedValue = 1,
+            IsLocked = 2,
+            IsLockedInheritedValue = 3,
+            IsOwnData = 4,
+            IsOwnDataIsInherited = 5,
+            IsLockedOwnData = 6
+        }
+
         public enum EmailTemplateCategory
         {
             /// <summary>
@@ -131,6 +146,14 @@ namespace Zenvera.Service
             NullArgument = 801,
             Unexpected = 800
 
+        }
+
+        /// <summary>
+        /// Event ids of operations log entries; above 500 in the thousand marks them critical.
+        /// </summary>
+        public enum LoggingID
+        {
+            ItemUpdated = 5800
         }
 
         public enum NotificationStatus

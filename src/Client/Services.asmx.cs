@@ -20,6 +20,7 @@ using Zenvera.Service.TimerJobs;
 using System.Data.SqlClient;
 using System.Data;
 using Zenvera.SharePoint.Common.Data;
+using Zenvera.SharePoint.Common.PID;
 using System.Web.Script.Serialization;
 using System.Xml.Serialization;
 using Zenvera.Service.Administration;

@@ -217,7 +217,7 @@ namespace Zenvera.Service.EventReceivers
                 try
                 {
                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
-                    client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.ZenveraEvent.ItemAdded, new Helpers.Document(properties));
+                    client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.RAUEvents.ItemAdded, new Helpers.Document(properties));
                 }
                 catch (Exception)
                 {
@@ -284,7 +284,7 @@ namespace Zenvera.Service.EventReceivers
 
                                 Int32 QuestionnaireId = 0;
 
-                                string v = thisReadingCategory[(int)serviceConsts.ReadingCategoryIndex.QuestionairiID];
+                                string v = thisReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyDueDays];
 
                                 // An empty or non-numeric id does not assign
                                 // requiresSurveyForQuestionnaire.
@@ -338,7 +338,7 @@ namespace Zenvera.Service.EventReceivers
                 try
                 {
                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
-                    client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.ZenveraEvent.ItemCheckedIn, new Helpers.Document(properties, client));
+                    client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.RAUEvents.ItemCheckedIn, new Helpers.Document(properties, client));
                 }
                 catch (Exception)
                 {
@@ -375,7 +375,7 @@ namespace Zenvera.Service.EventReceivers
                 try
                 {
                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
-                    client.db_QueueEvent(new Service.Helpers.Location(properties.ListItem), (int)serviceConsts.ZenveraEvent.ItemUncheckedOut, new Helpers.Document(properties));
+                    client.db_QueueEvent(new Service.Helpers.Location(properties.ListItem), (int)serviceConsts.RAUEvents.ItemUnCheckedOut, new Helpers.Document(properties));
                 }
                 catch (Exception)
                 {
@@ -405,7 +405,7 @@ namespace Zenvera.Service.EventReceivers
                 try
                 {
                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
-                    client.db_QueueEvent(new Helpers.Location(properties.ListItem), (int)serviceConsts.ZenveraEvent.ItemDeleted, new Helpers.Document(properties));
+                    client.db_QueueEvent(new Helpers.Location(properties.ListItem), (int)serviceConsts.RAUEvents.ItemDeleted, new Helpers.Document(properties));
                 }
                 catch (Exception)
                 {
@@ -442,7 +442,7 @@ namespace Zenvera.Service.EventReceivers
                     try
                     {
                         ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
-                        client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.ZenveraEvent.ItemUpdated, new Helpers.Document(properties, client));
+                        client.db_QueueEvent(new Zenvera.Service.Helpers.Location(properties.ListItem), (int)serviceConsts.RAUEvents.ItemUpdated, new Helpers.Document(properties, client));
                     }
                     catch (Exception ex)
                     {

@@ -107,6 +107,29 @@ namespace Zenvera.Service.Helpers
         }
 
         /// <summary>
+        /// False, with the reason in message, when the name is empty or another application T of
+        /// service K already has it (names compare without regard to case).
+        /// </summary>
+        internal static bool IsServiceApplicationNameValid<T, K>(string name, out string message) where T : SPIisWebServiceApplication where K : SPIisWebService
+        {
+            message = null;
+            if (string.IsNullOrEmpty(name) || name.Trim().Length == 0)
+            {
+                message = "A service application name must be given.";
+                return false;
+            }
+            foreach (T app in GetApplications<T, K>())
+            {
+                if (string.Equals(app.Name, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    message = string.Format("A service application named \"{0}\" already exists.", name);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Reads a location's four ids and four titles through output parameters. Any failure,
         /// including not found, is logged under event 6800 and null is returned, so callers must
         /// check for null.

@@ -17,7 +17,6 @@ namespace Zenvera.Service.Survey
     using System.Web.UI.WebControls;
     using TK.SPTools.CAMLBuilder;
     using System.Web.UI;
-    using Microsoft.SpSearch.Extensions;
 
     /// <summary>
     /// Enables a list for read tracking: registers it with the service, stamps its root folder with

@@ -826,7 +826,7 @@ namespace Zenvera.Service.TimerJobs
                                 childCmd.Parameters.AddWithValue("@OverdueCC", string.Empty);
                                 childCmd.Parameters.AddWithValue("@DueOn", due);
                                 childCmd.Parameters.AddWithValue("@DueInDays", dif);
-                                childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckReminder : serviceConsts.EmailTemplateCategory.AckReminderPersonal);
+                                childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckReminder : serviceConsts.EmailTemplateCategory.SurveyReminder);
                                 childCmd.Parameters.AddWithValue("@Final", 0);
                                 SqlParameter idParam2 = new SqlParameter("@Id", SqlDbType.Int);
                                 idParam2.Direction = ParameterDirection.Output;
@@ -868,7 +868,7 @@ namespace Zenvera.Service.TimerJobs
                             childCmd.Parameters.AddWithValue("@OverdueCC", notificatonDefintions[17 + fieldOffset]);
                             childCmd.Parameters.AddWithValue("@DueOn", due);
                             childCmd.Parameters.AddWithValue("@DueInDays", 0);
-                            childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckOverDue : serviceConsts.EmailTemplateCategory.AckOverDuePersonal);
+                            childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckOverDue : serviceConsts.EmailTemplateCategory.SurveyOverDue);
                             // In this branch queueNotification is always false here. It needs
                             // overdueNotifyAwarders to be false, and offset 18, the only place
                             // that forces it true, never reaches this block.
@@ -910,7 +910,7 @@ namespace Zenvera.Service.TimerJobs
                             childCmd.Parameters.AddWithValue("@OverdueCC", string.Empty);
                             childCmd.Parameters.AddWithValue("@DueOn", due);
                             childCmd.Parameters.AddWithValue("@DueInDays", 0);
-                            childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckOwnerSummary : serviceConsts.EmailTemplateCategory.AckOwnerSummaryPersonal);
+                            childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckOwnerSummary : serviceConsts.EmailTemplateCategory.SurveyOwnerSummary);
                             childCmd.Parameters.AddWithValue("@Final", 1); // first message should always be queued
                             SqlParameter idParam2 = new SqlParameter("@Id", SqlDbType.Int);
                             idParam2.Direction = ParameterDirection.Output;

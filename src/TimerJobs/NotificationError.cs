@@ -43,7 +43,7 @@ namespace Zenvera.Service.TimerJobs
             set { _EmailTemplateId = value; }
         }
 
-        public NotificationError(int emailTemplateId, string errorMessage, string exceptionMessage, string exceptionStacktrace)
+        public NotificationError(int emailTemplateId, string errorMessage, string exceptionMessage = null, string exceptionStacktrace = null)
         {
             _EmailTemplateId = emailTemplateId;
             _ErrorMessage = errorMessage;

@@ -767,7 +767,7 @@ namespace Zenvera.Service.TimerJobs
                                                                     SPUser spUser = web.EnsureUser(oAccount);
                                                                     msg.CC.Add(spUser.Email);
                                                                     break;
-                                                                case serviceConsts.RecipientType.Group:
+                                                                case serviceConsts.RecipientType.SecGroup:
                                                                 default:
                                                                     throw new NotSupportedException(string.Format("Recipient type {0} not yet supported for Owner CC", Enum.GetName(typeof(serviceConsts.RecipientType), rtype)));
                                                             }

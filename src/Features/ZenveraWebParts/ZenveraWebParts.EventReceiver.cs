@@ -16,7 +16,7 @@ using System.IO;
 using Zenvera;
 using Zenvera.SharePoint.Common;
 using Microsoft.SharePoint.PowerShell;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Zenvera.Service.Administration;
 using System;
 using System.Resources;
