@@ -18,10 +18,10 @@ namespace Zenvera.Host
         private static readonly Dictionary<string, Func<HttpRequest, string>> Actions = new Dictionary<string, Func<HttpRequest, string>>(StringComparer.OrdinalIgnoreCase)
         {
             { "farm", r => HostActions.ListFarm() },
-            { "installfeature", r => HostActions.InstallFeature(r["name"]) },
-            { "uninstallfeature", r => HostActions.UninstallFeature(r["name"]) },
-            { "activatefeature", r => HostActions.ActivateFeature(r["name"], r["url"]) },
-            { "deactivatefeature", r => HostActions.DeactivateFeature(r["name"], r["url"]) }
+            { "installfeature", r => HostActions.InstallFeature(r.QueryString["name"]) },
+            { "uninstallfeature", r => HostActions.UninstallFeature(r.QueryString["name"]) },
+            { "activatefeature", r => HostActions.ActivateFeature(r.QueryString["name"], r.QueryString["url"]) },
+            { "deactivatefeature", r => HostActions.DeactivateFeature(r.QueryString["name"], r.QueryString["url"]) }
         };
 
         public bool IsReusable

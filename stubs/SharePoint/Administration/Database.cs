@@ -97,6 +97,9 @@ namespace Microsoft.SharePoint.Administration
             builder.UserID = username ?? StandIn.Setting(StandIn.SqlUserSetting) ?? "sa";
             builder.Password = password ?? StandIn.Setting(StandIn.SqlPasswordSetting) ?? string.Empty;
             builder.Encrypt = false;
+            // Mono's SqlClient cannot finish a TransactionScope it enlisted in (the scope's end throws
+            // TransactionAbortedException), so connections do not enlist; see the README.
+            builder.Enlist = false;
             return builder.ConnectionString;
         }
 
