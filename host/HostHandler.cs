@@ -4,9 +4,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Reflection;
+using System.Security.Principal;
 using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebControls;
+using Zenvera.Service;
+using Zenvera.Service.Administration;
 
 namespace Zenvera.Host
 {
@@ -21,7 +28,13 @@ namespace Zenvera.Host
             { "installfeature", r => HostActions.InstallFeature(r.QueryString["name"]) },
             { "uninstallfeature", r => HostActions.UninstallFeature(r.QueryString["name"]) },
             { "activatefeature", r => HostActions.ActivateFeature(r.QueryString["name"], r.QueryString["url"]) },
-            { "deactivatefeature", r => HostActions.DeactivateFeature(r.QueryString["name"], r.QueryString["url"]) }
+            { "deactivatefeature", r => HostActions.DeactivateFeature(r.QueryString["name"], r.QueryString["url"]) },
+            { "createapp", r => HostActions.CreateApplication(r.QueryString["name"], r.QueryString["database"]) },
+            { "createappadmin", r => HostActions.CreateApplicationThroughServiceAdministration(r.QueryString["name"]) },
+            { "provisionapp", r => HostActions.ProvisionApplication(r.QueryString["name"]) },
+            { "unprovisionapp", r => HostActions.UnprovisionApplication(r.QueryString["name"], r.QueryString["deletedata"] == "true") },
+            { "deleteapp", r => HostActions.DeleteApplication(r.QueryString["name"]) },
+            { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) }
         };
 
         public bool IsReusable
@@ -48,7 +61,10 @@ namespace Zenvera.Host
             }
             try
             {
-                context.Response.Write(run(context.Request));
+                string result = run(context.Request);
+                // A page's long operation may have ended the response with its own script.
+                context.Response.SuppressContent = false;
+                context.Response.Write(result);
             }
             catch (Exception e)
             {
@@ -120,6 +136,95 @@ namespace Zenvera.Host
             return string.Format("Deactivated feature {0} at {1}.\n", definition.DisplayName, url ?? "the farm");
         }
 
+        private static ZenveraServiceApplication Application(string name)
+        {
+            ZenveraService service = SPFarm.Local.Services.GetValue<ZenveraService>();
+            ZenveraServiceApplication application = service == null ? null : service.Applications.GetValue<ZenveraServiceApplication>(name);
+            if (application == null)
+            {
+                throw new SPException("There is no Zenvera service application named " + name + ".");
+            }
+            return application;
+        }
+
+        private static void SetControl(Page page, string field, Control control)
+        {
+            page.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, control);
+        }
+
+        /// <summary>
+        /// Creates a service application as Central Administration's Create page does when its OK
+        /// button is pressed: the page's own code, with its form filled in (name, database name,
+        /// a new application pool, in the default proxy group).
+        /// </summary>
+        public static string CreateApplication(string name, string database)
+        {
+            CreateApplicationPage page = new CreateApplicationPage();
+            SetControl(page, "textBoxServiceName", new TextBox { Text = name });
+            SetControl(page, "DatabaseName", new InputFormTextBox { Text = string.IsNullOrEmpty(database) ? name : database });
+            SetControl(page, "checkBoxIncludeInDefaultProxy", new CheckBox { Checked = true });
+            SetControl(page, "applicationPoolSection", new IisWebServiceApplicationPoolSection());
+            typeof(CreateApplicationPage).GetMethod("CreateApplication", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, null);
+            ZenveraServiceApplication application = Application(name.Trim());
+            return string.Format("\nCreated service application {0} ({1}) with database {2}.\n", application.Name, application.Id, application.Database.Name);
+        }
+
+        /// <summary>
+        /// Creates a service application and its proxy through the service's
+        /// IServiceAdministration, as SharePoint's farm configuration does.
+        /// </summary>
+        public static string CreateApplicationThroughServiceAdministration(string name)
+        {
+            ZenveraService service = ZenveraService.GetOrCreateService();
+            SPIisWebServiceApplicationPool pool = new IisWebServiceApplicationPoolSection().GetOrCreateApplicationPool();
+            SPServiceProvisioningContext context = new SPServiceProvisioningContext(pool);
+            IServiceAdministration administration = service;
+            Type type = administration.GetApplicationTypes()[0];
+            SPServiceApplication application = administration.CreateApplication(name, type, context);
+            application.Provision();
+            SPServiceApplicationProxy proxy = administration.CreateProxy(name, application, context);
+            proxy.Update(true);
+            proxy.Provision();
+            SPServiceApplicationProxyGroup.Default.Add(proxy);
+            SPServiceApplicationProxyGroup.Default.Update();
+            SPPersistedTypeDescription description = administration.GetApplicationTypeDescription(type);
+            IServiceProxyAdministration proxyAdministration = SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
+            SPPersistedTypeDescription proxyDescription = proxyAdministration.GetProxyTypeDescription(proxyAdministration.GetProxyTypes()[0]);
+            return string.Format("Created {0} {1} ({2}) and {3} {4}.\n", description.Name, application.Name, description.Description, proxyDescription.Name, proxy.Name);
+        }
+
+        public static string ProvisionApplication(string name)
+        {
+            ZenveraServiceApplication application = Application(name);
+            application.Provision();
+            return string.Format("Provisioned {0}: {1}.\n", name, application.Status);
+        }
+
+        public static string UnprovisionApplication(string name, bool deleteData)
+        {
+            ZenveraServiceApplication application = Application(name);
+            application.Unprovision(deleteData);
+            return string.Format("Unprovisioned {0}{1}: {2}.\n", name, deleteData ? " and dropped its database" : string.Empty, application.Status);
+        }
+
+        public static string DeleteApplication(string name)
+        {
+            Application(name).Delete();
+            return string.Format("Deleted {0}.\n", name);
+        }
+
+        /// <summary>
+        /// Runs the application's pool under another account, as changing the pool's identity in
+        /// Central Administration does; the application is told and grants the account access.
+        /// </summary>
+        public static string ChangeApplicationPoolAccount(string name, string account)
+        {
+            ZenveraServiceApplication application = Application(name);
+            SPUser user = SPWebService.AdministrationService.WebApplications.First().SiteCollections[0].RootWeb.EnsureUser(account);
+            application.ApplicationPool.ChangeProcessAccount(new SecurityIdentifier(user.Sid));
+            return string.Format("The pool of {0} runs as {1} ({2}).\n", name, user.LoginName, user.Sid);
+        }
+
         /// <summary>
         /// The farm's servers and service instances, services with their jobs and applications,
         /// service proxies with their application proxies, and features.
@@ -149,6 +254,17 @@ namespace Zenvera.Host
                 foreach (SPServiceApplication application in service.Applications)
                 {
                     text.AppendFormat("    application {0} [{1}] {2} {3}\n", application.Name, application.GetType().FullName, application.Status, application.Id);
+                    ZenveraServiceApplication zenvera = application as ZenveraServiceApplication;
+                    if (zenvera != null)
+                    {
+                        text.AppendFormat("      database {0} {1}, endpoint {2}\n      manage {3}\n      properties {4}\n", zenvera.Database == null ? "(none)" : zenvera.Database.Name,
+                            zenvera.Database == null ? string.Empty : zenvera.Database.Status.ToString(), zenvera.Uri, zenvera.ManageLink.Url, zenvera.PropertiesLink.Url);
+                    }
+                }
+                ServiceApplicationInstanceNames names = service.GetChild<ServiceApplicationInstanceNames>(ServiceApplicationInstanceNames.Name);
+                if (names != null)
+                {
+                    text.AppendFormat("    instance names (the timer jobs' applications): {0}\n", string.Join(", ", names.InstanceNames));
                 }
             }
             text.Append("Service proxies:\n");
@@ -157,7 +273,8 @@ namespace Zenvera.Host
                 text.AppendFormat("  {0} [{1}] {2}\n", proxy.TypeName, proxy.GetType().FullName, proxy.Status);
                 foreach (SPServiceApplicationProxy applicationProxy in proxy.ApplicationProxies)
                 {
-                    text.AppendFormat("    application proxy {0} [{1}] {2}\n", applicationProxy.Name, applicationProxy.GetType().FullName, applicationProxy.Status);
+                    text.AppendFormat("    application proxy {0} [{1}] {2}{3}\n", applicationProxy.Name, applicationProxy.GetType().FullName, applicationProxy.Status,
+                        SPServiceApplicationProxyGroup.Default.Proxies.Contains(applicationProxy) ? " (default proxy group)" : string.Empty);
                 }
             }
             text.Append("Features installed:\n");

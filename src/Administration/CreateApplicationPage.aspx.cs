@@ -72,7 +72,7 @@ namespace Zenvera.Service.Administration
                 throw new System.ArgumentNullException("e");
             }
 
-            string serviceApplicationName = e.Value;
+            string serviceApplicationName = e.Value.Trim();
             // GetOrCreateService guarantees a service Id to scope the lookup, even on a farm where
             // the service was not installed yet.
             ZenveraService service = ZenveraService.GetOrCreateService();
@@ -172,7 +172,7 @@ namespace Zenvera.Service.Administration
                     // applications append to it.
                     if(instanceNames == null) instanceNames = new ServiceApplicationInstanceNames(service);
                     
-                    instanceNames.InstanceNames.Add(textBoxServiceName.Text);
+                    instanceNames.InstanceNames.Add(textBoxServiceName.Text.Trim());
                     
                     instanceNames.Update();
 

@@ -27,6 +27,10 @@ namespace Zenvera.Service.Helpers
         /// </summary>
         public static TraceDetails traceDetails = null;
         private static object _lock = new object();
+        /// <summary>
+        /// Made once so that traceDetails is set before a static method logs with it.
+        /// </summary>
+        private static readonly DatabaseHelpers diagnostics = new DatabaseHelpers();
         
         public DatabaseHelpers()
         {

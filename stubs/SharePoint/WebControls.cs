@@ -87,19 +87,31 @@ namespace Microsoft.SharePoint.WebControls
         {
         }
 
+        /// <summary>Ends the operation with a redirect; the page renders nothing more.</summary>
         public void End(string strRedirectPage)
         {
             this.page.Response.Redirect(strRedirectPage, false);
-            this.page.Response.End();
+            this.Finish();
         }
 
+        /// <summary>Ends the operation with a page that runs the script; the page renders nothing more.</summary>
         public void EndScript(string strScript)
         {
             HttpResponse response = this.page.Response;
             response.Clear();
             response.ContentType = "text/html";
             response.Write("<html><body>" + (this.TrailingHTML ?? string.Empty) + "<script type=\"text/javascript\">" + strScript + "</script></body></html>");
-            response.End();
+            response.Flush();
+            this.Finish();
+        }
+
+        private void Finish()
+        {
+            this.page.Response.SuppressContent = true;
+            if (HttpContext.Current != null && HttpContext.Current.ApplicationInstance != null)
+            {
+                HttpContext.Current.ApplicationInstance.CompleteRequest();
+            }
         }
 
         public void Dispose()

@@ -61,7 +61,7 @@ namespace Zenvera.Service.Administration.Features
                           ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
 			{ "Zenvera.Service.CustomFields.rauReadingCategoryFieldControl", 
                            new TraceCategoryDetails(TraceCategory.Field_Controls.ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
-			{ "Zenvera.Service.DatabaseHelpers", new TraceCategoryDetails(TraceCategory.Installation.
+			{ "Zenvera.Service.Helpers.DatabaseHelpers", new TraceCategoryDetails(TraceCategory.Installation.
                           ToString().Replace('_', ' '), EventSeverity.Information, traceSeverity) }, 
 			{ "Zenvera.Service.EventReceivers.Documents", new TraceCategoryDetails(TraceCategory.EventReceivers.
                           ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
