@@ -14,6 +14,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Zenvera.Service;
 using Zenvera.Service.Administration;
+using Zenvera.Service.Helpers;
 
 namespace Zenvera.Host
 {
@@ -34,7 +35,8 @@ namespace Zenvera.Host
             { "provisionapp", r => HostActions.ProvisionApplication(r.QueryString["name"]) },
             { "unprovisionapp", r => HostActions.UnprovisionApplication(r.QueryString["name"], r.QueryString["deletedata"] == "true") },
             { "deleteapp", r => HostActions.DeleteApplication(r.QueryString["name"]) },
-            { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) }
+            { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
+            { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) }
         };
 
         public bool IsReusable
@@ -224,6 +226,23 @@ namespace Zenvera.Host
             application.ApplicationPool.ChangeProcessAccount(new SecurityIdentifier(user.Sid));
             return string.Format("The pool of {0} runs as {1} ({2}).\n", name, user.LoginName, user.Sid);
         }
+
+        /// <summary>
+        /// Stores the location of the list at the URL in the application's database and reads it
+        /// back by its id, as the jobs do.
+        /// </summary>
+        public static string StoreAndReadLocation(string name, string url)
+        {
+            ZenveraForSharePointWCFService service = new ZenveraForSharePointWCFService(Application(name));
+            SPSite site = new SPSite(url);
+            Location location = new Location(site.WebForPath(new Uri(url).AbsolutePath).GetList(url));
+            string id = service.GetLocationId(location);
+            Location read = DatabaseHelpers.GetLocation(new Guid(id), service, ref HostActions.logger);
+            return string.Format("Location {0}: farm {1} {2}, site {3} {4}, web {5} {6}, list {7} {8}\n", id, read.FarmId, read.FarmTitle, read.SiteId, read.SiteTitle,
+                read.WebId, read.WebTitle, read.ListId, read.ListTitle);
+        }
+
+        private static RAULogger logger;
 
         /// <summary>
         /// The farm's servers and service instances, services with their jobs and applications,

@@ -90,14 +90,14 @@ namespace Microsoft.SharePoint.WebControls
         /// <summary>Ends the operation with a redirect; the page renders nothing more.</summary>
         public void End(string strRedirectPage)
         {
-            this.page.Response.Redirect(strRedirectPage, false);
+            HttpContext.Current.Response.Redirect(strRedirectPage, false);
             this.Finish();
         }
 
         /// <summary>Ends the operation with a page that runs the script; the page renders nothing more.</summary>
         public void EndScript(string strScript)
         {
-            HttpResponse response = this.page.Response;
+            HttpResponse response = HttpContext.Current.Response;
             response.Clear();
             response.ContentType = "text/html";
             response.Write("<html><body>" + (this.TrailingHTML ?? string.Empty) + "<script type=\"text/javascript\">" + strScript + "</script></body></html>");
@@ -107,7 +107,7 @@ namespace Microsoft.SharePoint.WebControls
 
         private void Finish()
         {
-            this.page.Response.SuppressContent = true;
+            HttpContext.Current.Response.SuppressContent = true;
             if (HttpContext.Current != null && HttpContext.Current.ApplicationInstance != null)
             {
                 HttpContext.Current.ApplicationInstance.CompleteRequest();

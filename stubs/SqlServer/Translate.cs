@@ -501,6 +501,8 @@ namespace SqlServerStandIn
 		}
 
 		static bool Strish(TType t) { return t != null && (t.IsStr || t.N == "uniqueidentifier"); }
+		static bool IsGuid(TType t) { return t != null && t.N == "uniqueidentifier"; }
+		static string GuidOf(string sql, TType t) { return "tsql('cast', 'uniqueidentifier', " + sql + ", NULL, " + QS(t.ToString()) + ")"; }
 
 		bool Concat(Binary b, SrcScope sc)
 		{
@@ -544,7 +546,10 @@ namespace SqlServerStandIn
 					case "=": case "<>": case "!=": case "<": case ">": case "<=": case ">=": case "!<": case "!>":
 						{
 							string op = b.Op == "!=" ? "<>" : b.Op == "!<" ? ">=" : b.Op == "!>" ? "<=" : b.Op;
-							bool str = Strish(this.TypeOf(b.L, sc)) || Strish(this.TypeOf(b.R, sc));
+							TType tl = this.TypeOf(b.L, sc), tr = this.TypeOf(b.R, sc);
+							// a string compared with a uniqueidentifier is converted first, as SQL Server does (error 8169 when it is no GUID)
+							if (IsGuid(tl) && tr != null && tr.IsStr) r = GuidOf(r, tr); else if (IsGuid(tr) && tl != null && tl.IsStr) l = GuidOf(l, tl);
+							bool str = Strish(tl) || Strish(tr);
 							return "(" + l + " " + op + " " + r + (str ? " COLLATE NOCASE" : "") + ")";
 						}
 					default: return "(" + l + " " + b.Op + " " + r + ")";

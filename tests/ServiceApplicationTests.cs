@@ -1,0 +1,177 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+using Zenvera.Host;
+using Zenvera.Service.Administration;
+using Zenvera.Service.Helpers;
+
+namespace Zenvera.Service.Tests
+{
+    /// <summary>
+    /// Service applications and their databases on the SQL Server stand-in.
+    /// </summary>
+    public class ServiceApplicationTests
+    {
+        public ServiceApplicationTests()
+        {
+            TestFarm.Load();
+            HostActions.InstallFeature("ZenveraServiceAdministration");
+            HostActions.ActivateFeature("ZenveraServiceAdministration", null);
+        }
+
+        private static ZenveraServiceApplication Application(string name)
+        {
+            return SPFarm.Local.Services.GetValue<ZenveraService>().Applications.GetValue<ZenveraServiceApplication>(name);
+        }
+
+        private static object Scalar(string connectionString, string sql, params object[] values)
+        {
+            using (SqlConnection connection = new SqlConnection(connectionString))
+            using (SqlCommand command = new SqlCommand(sql, connection))
+            {
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
+        private static bool DatabaseExists(string name)
+        {
+            string master = new SqlConnectionStringBuilder(SPDatabase.ConnectionString(Environment.GetEnvironmentVariable("ZENVERA_SQL_SERVER"), name, null, null)) { InitialCatalog = "master" }.ConnectionString;
+            return Convert.ToInt32(Scalar(master, "SELECT COUNT(*) FROM sys.databases WHERE name = @p0", name)) == 1;
+        }
+
+        [Fact]
+        public void TheCreatePageCreatesTheApplicationWithItsDatabaseProxyAndInstanceName()
+        {
+            HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd?action=installfeature&name=ZenveraServiceAdministration");
+            string created = HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd?action=createapp&name=Policies&database=ZenveraPolicies");
+            Assert.Contains("window.frameElement.commitPopup();", created);
+            string database = Regex.Match(created, "with database (ZenveraPolicies_[0-9a-f]{32})").Groups[1].Value;
+
+            string farm = HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd");
+            Assert.Contains("application Policies [Zenvera.Service.ZenveraServiceApplication] Online", farm);
+            Assert.Contains("application proxy Policies Proxy [Zenvera.Service.ZenveraServiceApplicationProxy] Online (default proxy group)", farm);
+            Assert.Contains("instance names (the timer jobs' applications): Policies", farm);
+
+            string connectionString = SPDatabase.ConnectionString(Environment.GetEnvironmentVariable("ZENVERA_SQL_SERVER"), database, null, null);
+            foreach (string procedure in Directory.GetFiles(Path.Combine(TestFarm.Root, "src"), "*.cs", SearchOption.AllDirectories)
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"""\[dbo\]\.\[(proc\w+)\]""").Cast<Match>().Select(m => m.Groups[1].Value)).Distinct())
+            {
+                Assert.True(Scalar(connectionString, "SELECT OBJECT_ID(@p0)", "dbo." + procedure) != DBNull.Value, procedure + " is missing");
+            }
+            foreach (string view in new[] { "ActiveDocumentNotifications", "CompletedNotifications", "CompletedNoficationsDetails", "DocumentNotificationSummary", "GroupsAndAudiences" })
+            {
+                Assert.True(Scalar(connectionString, "SELECT OBJECT_ID(@p0)", "dbo." + view) != DBNull.Value, view + " is missing");
+            }
+        }
+
+        [Fact]
+        public void ServiceAdministrationCreatesTheApplicationOnADatabaseOfItsNameAndItsProxy()
+        {
+            string result = HostActions.CreateApplicationThroughServiceAdministration("Quality");
+            Assert.Equal("Created Zenvera Service Application Quality (The read and understood service application of Lēgeris for SharePoint.) and Zenvera Service Application Proxy Quality.\n", result);
+            ZenveraServiceApplication application = Application("Quality");
+            Assert.Equal("Quality", application.Database.Name);
+            Assert.True(application.Database.Exists);
+            Assert.Equal(SPObjectStatus.Online, application.Status);
+
+            IServiceAdministration administration = SPFarm.Local.Services.GetValue<ZenveraService>();
+            Assert.Same(application, administration.CreateApplication("Quality", typeof(ZenveraServiceApplication), null));
+            Assert.Throws<NotSupportedException>(() => administration.CreateApplication("Other", typeof(string), null));
+            SPException duplicate = Assert.Throws<SPException>(() => ZenveraServiceApplication.Create("quality", SPFarm.Local.Services.GetValue<ZenveraService>(),
+                SPDatabaseParameters.CreateParameters("QualityCopy", SPDatabaseParameterOptions.None), application.ApplicationPool));
+            Assert.Contains("already exists", duplicate.Message);
+        }
+
+        [Fact]
+        public void UnprovisionKeepsOrDropsTheDatabaseAndDeleteRemovesTheApplication()
+        {
+            HostActions.CreateApplicationThroughServiceAdministration("Keep");
+            HostActions.CreateApplicationThroughServiceAdministration("Drop");
+            ServiceApplicationInstanceNames names = new ServiceApplicationInstanceNames(SPFarm.Local.Services.GetValue<ZenveraService>());
+            names.InstanceNames.AddRange(new[] { "Keep", "Drop" });
+            names.Update();
+
+            HostActions.UnprovisionApplication("Keep", false);
+            HostActions.UnprovisionApplication("Drop", true);
+            Assert.True(DatabaseExists("Keep"));
+            Assert.False(DatabaseExists("Drop"));
+            Assert.Empty(SPFarm.Local.Services.GetValue<ZenveraService>().GetChild<ServiceApplicationInstanceNames>(ServiceApplicationInstanceNames.Name).InstanceNames);
+
+            ZenveraDatabase database = Application("Keep").Database;
+            HostActions.DeleteApplication("Keep");
+            Assert.Null(Application("Keep"));
+            Assert.Null(SPFarm.Local.GetObject(database.Id));
+            Assert.True(DatabaseExists("Keep"));
+        }
+
+        [Fact]
+        public void ProvisionDatabaseReusesADatabaseThatExists()
+        {
+            HostActions.CreateApplicationThroughServiceAdministration("Reused");
+            ZenveraDatabase first = Application("Reused").Database;
+            Scalar(first.DatabaseConnectionString, "INSERT INTO dbo.DefaultEmailTemplates (LanguageCode, MailType, Subject, Body, IsRichText) VALUES ('1031', 'INIT', @p0, '', 0)", "kept");
+
+            ZenveraDatabase again;
+            DatabaseHelpers.ProvisionDatabase(SPDatabaseParameters.CreateParameters("Reused", SPDatabaseParameterOptions.None), null, out again);
+            Assert.Equal(first.Id, again.Id);
+            Assert.Equal("kept", Scalar(again.DatabaseConnectionString, "SELECT Subject FROM dbo.DefaultEmailTemplates WHERE LanguageCode = '1031'"));
+        }
+
+        [Fact]
+        public void LocationsKeepTheirIdAndAreReadBackWithTheirTitles()
+        {
+            HostActions.CreateApplicationThroughServiceAdministration("Locations");
+            ZenveraServiceApplication application = Application("Locations");
+            ZenveraForSharePointWCFService service = new ZenveraForSharePointWCFService(application);
+            Location library = new Location(Guid.NewGuid(), "Farm", Guid.NewGuid(), "Intranet", Guid.NewGuid(), "Policies", Guid.NewGuid(), "Policy Documents");
+            Location other = new Location(library.FarmId, "Farm", library.SiteId, "Intranet", library.WebId, "Policies", Guid.NewGuid(), "Forms");
+
+            string id = service.GetLocationId(library);
+            Assert.Equal(id, service.GetLocationId(library));
+            Assert.NotEqual(id, service.GetLocationId(other));
+
+            Location read = service.GetLocation(new Guid(id));
+            Assert.Equal(new object[] { library.FarmId, "Farm", library.SiteId, "Intranet", library.WebId, "Policies", library.ListId, "Policy Documents" },
+                new object[] { read.FarmId, read.FarmTitle, read.SiteId, read.SiteTitle, read.WebId, read.WebTitle, read.ListId, read.ListTitle });
+            Assert.Null(service.GetLocation(Guid.NewGuid()));
+        }
+
+        [Fact]
+        public void QueuedEventsAreDequeuedOnce()
+        {
+            HostActions.CreateApplicationThroughServiceAdministration("Events");
+            string connectionString = Application("Events").Database.DatabaseConnectionString;
+            string locationId = new ZenveraForSharePointWCFService(Application("Events")).GetLocationId(new Location(Guid.NewGuid(), "F", Guid.NewGuid(), "S", Guid.NewGuid(), "W", Guid.NewGuid(), "L"));
+            for (int i = 1; i <= 3; i++)
+            {
+                Scalar(connectionString, "INSERT INTO [dbo].[Events]([LocationId],[EventType],[DocumentId],[DocumentObj])VALUES (@p0, 1011, @p1, '<Document/>')", locationId, i);
+            }
+
+            Func<int> dequeue = () =>
+            {
+                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlCommand command = new SqlCommand("[dbo].[procDequeueEvents]", connection))
+                {
+                    command.CommandType = CommandType.StoredProcedure;
+                    connection.Open();
+                    DataTable events = new DataTable();
+                    events.Load(command.ExecuteReader());
+                    return events.Rows.Count;
+                }
+            };
+            Assert.Equal(3, dequeue());
+            Assert.Equal(0, dequeue());
+        }
+    }
+}
