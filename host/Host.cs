@@ -2,6 +2,7 @@
 // stand-in farm from the farm file; for every request it sets the user and SPContext from the URL
 // and maps the virtual folders SharePoint serves under every web. See the README.
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -51,6 +52,7 @@ namespace Zenvera.Host
         public void Init(HttpApplication application)
         {
             application.BeginRequest += (sender, e) => this.BeginRequest(((HttpApplication)sender).Context);
+            application.EndRequest += (sender, e) => EndRequest(((HttpApplication)sender).Context);
         }
 
         private void BeginRequest(HttpContext context)
@@ -59,6 +61,10 @@ namespace Zenvera.Host
             context.Items[StandIn.UserItem] = user != null && user.Value.Length > 0 ? HttpUtility.UrlDecode(user.Value) : FarmFile.DefaultUser;
 
             Uri url = context.Request.Url;
+            if (RewriteServiceEndpoint(context))
+            {
+                return;
+            }
             SPWebApplication app = SPFarm.Local.All<SPWebApplication>().FirstOrDefault(a => a.Url != null && a.Url.Port == url.Port);
             string path = context.Request.Path;
             if (app != null)
@@ -78,15 +84,124 @@ namespace Zenvera.Host
                     int itemId;
                     int.TryParse(context.Request.QueryString["ID"], out itemId);
                     context.Items[SPContext.ContextItem] = new SPContext(web, list, itemId);
+                    if (ServeGhostedFile(context, web, path))
+                    {
+                        return;
+                    }
                 }
             }
+            string filePath = path;
             foreach (string folder in VirtualFolders)
             {
                 int at = path.IndexOf(folder, StringComparison.OrdinalIgnoreCase);
                 if (at > 0)
                 {
-                    context.RewritePath(path.Substring(at), null, context.Request.QueryString.ToString(), false);
+                    filePath = path.Substring(at);
                     break;
+                }
+            }
+            int svc = filePath.IndexOf(".svc", StringComparison.OrdinalIgnoreCase);
+            if (svc > 0)
+            {
+                string query = context.Request.QueryString.ToString();
+                // The path after .svc stays the request's path info (Mono repeats it when it is given again).
+                context.RewritePath(filePath.Substring(0, svc + 4), string.Empty, (query.Length > 0 ? query + "&" : string.Empty) + RegisterForService(context), false);
+            }
+            else if (filePath != path)
+            {
+                context.RewritePath(filePath, null, context.Request.QueryString.ToString(), false);
+            }
+        }
+
+        /// <summary>
+        /// A page a feature's module put in a web (and that is not a file of the host) is served
+        /// from the feature's own copy, under /_features/, as SharePoint serves ghosted pages.
+        /// </summary>
+        private static bool ServeGhostedFile(HttpContext context, SPWeb web, string path)
+        {
+            if (HostingEnvironment.VirtualPathProvider.FileExists(path))
+            {
+                return false;
+            }
+            SPFileData file = SPFile.FindData(web, path);
+            string features = StandIn.HivePath("TEMPLATE/FEATURES");
+            if (file == null || file.SetupPath == null || !file.SetupPath.StartsWith(features, StringComparison.Ordinal))
+            {
+                return false;
+            }
+            context.RewritePath("/_features" + file.SetupPath.Substring(features.Length), null, context.Request.QueryString.ToString(), false);
+            return true;
+        }
+
+        /// <summary>
+        /// Mono runs WCF operations without the request's HttpContext: the request's items go to
+        /// the service under a token in the query, where SPContext.Current finds them.
+        /// </summary>
+        private static string RegisterForService(HttpContext context)
+        {
+            string token = Guid.NewGuid().ToString("N");
+            StandIn.PendingRequests[token] = context.Items;
+            context.Items[ServiceTokenItem] = token;
+            return StandIn.RequestToken + "=" + token;
+        }
+
+        private const string ServiceTokenItem = "StandIn.ServiceToken";
+
+        /// <summary>
+        /// Mono's WCF answers one request of a service host at a time, and an operation of the
+        /// service application's endpoint may call the endpoint again (its trace mail asks the
+        /// application's settings), so each request goes to a service host that is not busy: the
+        /// same files under one of several folders, WebServices/0 to WebServices/7.
+        /// </summary>
+        private static readonly bool[] busyServiceHosts = new bool[8];
+
+        private const string ServiceHostItem = "StandIn.ServiceHost";
+
+        /// <summary>
+        /// Serves a service application's endpoint, /{application id}/{file}.svc, from the
+        /// application's install folder under WebServices; the application's id goes along in
+        /// the query, where the service finds it.
+        /// </summary>
+        private static bool RewriteServiceEndpoint(HttpContext context)
+        {
+            string[] segments = context.Request.Path.Trim('/').Split('/');
+            Guid id;
+            if (segments.Length < 2 || segments[0].Length != 32 || !Guid.TryParseExact(segments[0], "N", out id))
+            {
+                return false;
+            }
+            SPIisWebServiceApplication application = SPFarm.Local.GetObject(id) as SPIisWebServiceApplication;
+            if (application == null)
+            {
+                return false;
+            }
+            int slot;
+            lock (busyServiceHosts)
+            {
+                slot = Math.Max(0, Array.IndexOf(busyServiceHosts, false));
+                busyServiceHosts[slot] = true;
+            }
+            context.Items[ServiceHostItem] = slot;
+            string folder = Path.GetFileName(application.EndpointFolder.TrimEnd('/', '\\'));
+            context.RewritePath("/WebServices/" + slot + "/" + folder + "/" + string.Join("/", segments, 1, segments.Length - 1), null,
+                "ServiceApplication=" + segments[0] + "&" + RegisterForService(context), false);
+            return true;
+        }
+
+        private static void EndRequest(HttpContext context)
+        {
+            string token = context.Items[ServiceTokenItem] as string;
+            if (token != null)
+            {
+                IDictionary items;
+                StandIn.PendingRequests.TryRemove(token, out items);
+            }
+            object slot = context.Items[ServiceHostItem];
+            if (slot != null)
+            {
+                lock (busyServiceHosts)
+                {
+                    busyServiceHosts[(int)slot] = false;
                 }
             }
         }

@@ -36,7 +36,8 @@ namespace Zenvera.Host
             { "unprovisionapp", r => HostActions.UnprovisionApplication(r.QueryString["name"], r.QueryString["deletedata"] == "true") },
             { "deleteapp", r => HostActions.DeleteApplication(r.QueryString["name"]) },
             { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
-            { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) }
+            { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) },
+            { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) }
         };
 
         public bool IsReusable
@@ -243,6 +244,57 @@ namespace Zenvera.Host
         }
 
         private static RAULogger logger;
+
+        /// <summary>
+        /// Calls an operation of the service application's endpoint through its client, as the
+        /// product's pages and receivers do; each arg is converted to the parameter's type, a
+        /// Location from the URL of a list (or of an item, with ?ID=).
+        /// </summary>
+        public static string CallClient(string operation, string[] args)
+        {
+            MethodInfo method = typeof(ZenveraForSharePointServiceClient).GetMethod(operation);
+            ParameterInfo[] parameters = method.GetParameters();
+            object[] values = new object[parameters.Length];
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                Type type = parameters[i].ParameterType;
+                string arg = i < args.Length ? args[i] : null;
+                if (arg == null)
+                {
+                    values[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : null;
+                }
+                else if (type == typeof(Location))
+                {
+                    Uri uri = new Uri(arg);
+                    SPList list = SPSite.FindByUrl(arg).WebForPath(uri.AbsolutePath).GetList(uri.AbsolutePath);
+                    string id = HttpUtility.ParseQueryString(uri.Query)["ID"];
+                    values[i] = id == null ? new Location(list) : new Location(list.GetItemById(int.Parse(id)));
+                }
+                else
+                {
+                    values[i] = type == typeof(Guid) ? new Guid(arg) : Convert.ChangeType(arg, type, System.Globalization.CultureInfo.InvariantCulture);
+                }
+            }
+            object result;
+            try
+            {
+                result = method.Invoke(new ZenveraForSharePointServiceClient(), values);
+            }
+            catch (TargetInvocationException e)
+            {
+                System.ServiceModel.FaultException<ServiceFault> fault = e.InnerException as System.ServiceModel.FaultException<ServiceFault>;
+                if (fault != null)
+                {
+                    return string.Format("{0} failed: {1}: {2}\n", operation, fault.Detail.ExceptionType, fault.Detail.ExceptionMessage);
+                }
+                throw e.InnerException;
+            }
+            string[] many = result as string[];
+            Location location = result as Location;
+            return operation + " returned " + (many != null ? "[" + string.Join(", ", many) + "]"
+                : location != null ? string.Format("location {0} {1} / {2} / {3} / {4}", location.ListId, location.FarmTitle, location.SiteTitle, location.WebTitle, location.ListTitle)
+                : result == null ? "nothing" : result.ToString()) + "\n";
+        }
 
         /// <summary>
         /// The farm's servers and service instances, services with their jobs and applications,

@@ -24,8 +24,9 @@ namespace Zenvera.Service
         public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
         {
             // The standard WCF host is built first, then configured for claims authentication
-            // before it is returned to the runtime.
-            ServiceHostBase host = base.CreateServiceHost(constructorString, baseAddresses);
+            // before it is returned to the runtime. The host is made from the service type the
+            // string names; Mono does not implement the base method that takes the string.
+            ServiceHostBase host = this.CreateServiceHost(Type.GetType(constructorString, true), baseAddresses);
             SPServiceHostOperations.Configure(host, SPServiceAuthenticationMode.Claims);
             return host;
         }

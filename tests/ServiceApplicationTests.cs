@@ -53,15 +53,15 @@ namespace Zenvera.Service.Tests
         [Fact]
         public void TheCreatePageCreatesTheApplicationWithItsDatabaseProxyAndInstanceName()
         {
-            HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd?action=installfeature&name=ZenveraServiceAdministration");
-            string created = HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd?action=createapp&name=Policies&database=ZenveraPolicies");
+            HostedFarm.InstallService();
+            string created = HostedFarm.Action("action=createapp&name=Policies&database=ZenveraPolicies");
             Assert.Contains("window.frameElement.commitPopup();", created);
             string database = Regex.Match(created, "with database (ZenveraPolicies_[0-9a-f]{32})").Groups[1].Value;
 
-            string farm = HostedFarm.Get(HostedFarm.CentralAdministration + "/_host.axd");
+            string farm = HostedFarm.Action("action=farm");
             Assert.Contains("application Policies [Zenvera.Service.ZenveraServiceApplication] Online", farm);
             Assert.Contains("application proxy Policies Proxy [Zenvera.Service.ZenveraServiceApplicationProxy] Online (default proxy group)", farm);
-            Assert.Contains("instance names (the timer jobs' applications): Policies", farm);
+            Assert.Matches(@"instance names \(the timer jobs' applications\): .*\bPolicies\b", farm);
 
             string connectionString = SPDatabase.ConnectionString(Environment.GetEnvironmentVariable("ZENVERA_SQL_SERVER"), database, null, null);
             foreach (string procedure in Directory.GetFiles(Path.Combine(TestFarm.Root, "src"), "*.cs", SearchOption.AllDirectories)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.SharePoint;
 using Xunit;
 using Zenvera.Host;
@@ -9,11 +11,14 @@ using Zenvera.Host;
 namespace Zenvera.Service.Tests
 {
     /// <summary>
-    /// Builds the example farm (host/farm.xml) on the stand-ins, with the hive at src/.
+    /// Builds the example farm (host/farm.xml) on the stand-ins, with the hive at src/, the SQL
+    /// Server stand-in in process and free loopback ports for the web applications.
     /// </summary>
     internal static class TestFarm
     {
         internal static readonly string Root = FindRoot();
+
+        private static SqlServerStandIn.Server sqlServer;
 
         private static string FindRoot()
         {
@@ -25,22 +30,34 @@ namespace Zenvera.Service.Tests
             return folder;
         }
 
-        private static SqlServerStandIn.Server sqlServer;
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         /// <summary>
-        /// The SQL Server stand-in, started once in process on a free port, with its data in a new
-        /// folder; the farm's databases go to it.
+        /// The settings every test and the in-process host share, set once for the process.
         /// </summary>
-        internal static void StartSqlServer()
+        internal static void Settings()
         {
-            if (sqlServer == null)
+            if (sqlServer != null)
             {
-                string data = Path.Combine(Path.GetTempPath(), "zenvera-tests-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(data);
-                sqlServer = new SqlServerStandIn.Server(data);
-                int port = sqlServer.Start(0);
-                Environment.SetEnvironmentVariable("ZENVERA_SQL_SERVER", "127.0.0.1," + port);
+                return;
             }
+            string data = Path.Combine(Path.GetTempPath(), "zenvera-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            sqlServer = new SqlServerStandIn.Server(data);
+            Environment.SetEnvironmentVariable("ZENVERA_SQL_SERVER", "127.0.0.1," + sqlServer.Start(0));
+            Environment.SetEnvironmentVariable("ZENVERA_HIVE", Path.Combine(Root, "src"));
+            Environment.SetEnvironmentVariable("ZENVERA_LOG_FILE", Path.Combine(data, "diagnostics.log"));
+            Environment.SetEnvironmentVariable("ZENVERA_HTTP_PORT", FreePort().ToString());
+            string ca = FreePort().ToString();
+            Environment.SetEnvironmentVariable("ZENVERA_CA_PORT", ca);
+            Environment.SetEnvironmentVariable("ZENVERA_SERVICES_URL", "http://localhost:" + ca + "/");
         }
 
         /// <summary>
@@ -48,10 +65,7 @@ namespace Zenvera.Service.Tests
         /// </summary>
         internal static void Load()
         {
-            StartSqlServer();
-            Environment.SetEnvironmentVariable("ZENVERA_HIVE", Path.Combine(Root, "src"));
-            Environment.SetEnvironmentVariable("ZENVERA_HTTP_PORT", "18080");
-            Environment.SetEnvironmentVariable("ZENVERA_CA_PORT", "18081");
+            Settings();
             FarmFile.Load(Path.Combine(Root, "host", "farm.xml"));
             StandIn.SetThreadUser(FarmFile.DefaultUser);
         }

@@ -7,8 +7,8 @@ namespace Zenvera.Service.Client
 {
     /// <summary>
     /// The REST service for client script, served as /_vti_bin/rau/rauClientAccess.svc. Reads are
-    /// GETs with their parameters in the query string; SetPIDServiceData is a POST of a JSON
-    /// object holding PIDGuid and PID. Every answer is JSON.
+    /// GETs and SetPIDServiceData is a POST, all with their parameters in the query string. Every
+    /// answer is JSON.
     /// </summary>
     [ServiceContract]
     public interface IrauClientAccess
@@ -73,7 +73,7 @@ namespace Zenvera.Service.Client
         PIDServiceDataResult GetPIDServiceData();
 
         [OperationContract]
-        [WebInvoke(Method = "POST", UriTemplate = "SetPIDServiceData", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
+        [WebInvoke(Method = "POST", UriTemplate = "SetPIDServiceData?PIDGuid={PIDGuid}&PID={PID}", ResponseFormat = WebMessageFormat.Json)]
         PIDServiceDataResult SetPIDServiceData(string PIDGuid, string PID);
     }
 }

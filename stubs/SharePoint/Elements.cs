@@ -118,7 +118,8 @@ namespace Microsoft.SharePoint
             {
                 string source = Path.Combine(definition.RootDirectory, path, (string)file.Attribute("Path") ?? (string)file.Attribute("Url"));
                 string url = (folder.Length > 0 ? folder.TrimEnd('/') + "/" : string.Empty) + (string)file.Attribute("Url");
-                web.Files.Add(url, File.ReadAllBytes(source.Replace('\\', '/')), true);
+                source = source.Replace('\\', '/');
+                web.Files.Add(url, File.ReadAllBytes(source), true).Data.SetupPath = source;
             }
         }
 

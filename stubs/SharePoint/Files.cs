@@ -31,6 +31,8 @@ namespace Microsoft.SharePoint
         internal DateTime TimeLastModified = DateTime.Now;
         internal SPList List;
         internal SPItemData Item;
+        /// <summary>For a file a feature's module provisioned (ghosted), the file in the feature it stands for.</summary>
+        internal string SetupPath;
         internal readonly List<SPPlacedWebPart> WebParts = new List<SPPlacedWebPart>();
 
         internal string ServerRelativeUrl

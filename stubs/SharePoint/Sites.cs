@@ -645,8 +645,8 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                System.Web.HttpContext http = System.Web.HttpContext.Current;
-                return http == null ? null : http.Items[ContextItem] as SPContext;
+                IDictionary request = StandIn.RequestItems;
+                return request == null ? null : request[ContextItem] as SPContext;
             }
         }
 

@@ -2,7 +2,10 @@
 // this machine, and the ambient request state (current user, elevation) that SharePoint keeps per
 // request. Not SharePoint's own code; see the README.
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Configuration;
+using System.ServiceModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Web;
@@ -84,16 +87,45 @@ namespace Microsoft.SharePoint
                 {
                     return SystemAccount;
                 }
-                HttpContext http = HttpContext.Current;
-                if (http != null && http.Items.Contains(UserItem))
+                IDictionary request = RequestItems;
+                if (request != null && request.Contains(UserItem))
                 {
-                    return (string)http.Items[UserItem];
+                    return (string)request[UserItem];
                 }
                 return threadUser ?? SystemAccount;
             }
         }
 
         internal const string UserItem = "StandIn.User";
+
+        /// <summary>The query parameter that carries a request's token to the WCF service it reaches.</summary>
+        internal const string RequestToken = "StandInRequest";
+
+        /// <summary>The items of requests that reach a WCF service, by token, while they run.</summary>
+        internal static readonly ConcurrentDictionary<string, IDictionary> PendingRequests = new ConcurrentDictionary<string, IDictionary>();
+
+        /// <summary>
+        /// The items of the current request: its HttpContext's, or, in a WCF operation (which
+        /// Mono runs without an HttpContext), those of the request whose token its address carries.
+        /// </summary>
+        internal static IDictionary RequestItems
+        {
+            get
+            {
+                if (HttpContext.Current != null)
+                {
+                    return HttpContext.Current.Items;
+                }
+                OperationContext operation = OperationContext.Current;
+                if (operation == null || operation.IncomingMessageHeaders.To == null)
+                {
+                    return null;
+                }
+                string token = HttpUtility.ParseQueryString(operation.IncomingMessageHeaders.To.Query)[RequestToken];
+                IDictionary items;
+                return token != null && PendingRequests.TryGetValue(token, out items) ? items : null;
+            }
+        }
 
         /// <summary>Sets the user the calling thread runs as (the host and the tests use it).</summary>
         internal static void SetThreadUser(string login)

@@ -258,25 +258,25 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>The application whose endpoint the current request reached, found by the id in its path.</summary>
+        /// <summary>The application whose endpoint the current request reached, found by the id in its address.</summary>
         public static SPIisWebServiceApplication Current
         {
             get
             {
                 string path = null;
-                if (OperationContext.Current != null && OperationContext.Current.IncomingMessageHeaders.To != null)
+                if (HttpContext.Current != null)
                 {
-                    path = OperationContext.Current.IncomingMessageHeaders.To.AbsolutePath;
+                    path = HttpContext.Current.Request.RawUrl;
                 }
-                else if (HttpContext.Current != null)
+                else if (OperationContext.Current != null && OperationContext.Current.IncomingMessageHeaders.To != null)
                 {
-                    path = HttpContext.Current.Request.Path;
+                    path = OperationContext.Current.IncomingMessageHeaders.To.PathAndQuery;
                 }
                 if (path == null)
                 {
                     return null;
                 }
-                foreach (string segment in path.Split('/'))
+                foreach (string segment in path.Split('/', '?', '&', '='))
                 {
                     Guid id;
                     if (segment.Length == 32 && Guid.TryParseExact(segment, "N", out id))
