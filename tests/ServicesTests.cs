@@ -141,6 +141,17 @@ namespace Zenvera.Service.Tests
         }
 
         [Fact]
+        public void TheDeveloperSdkNeedsItsOptionLicence()
+        {
+            HostActions.InstallFeature(Feature);
+            HostActions.ActivateFeature(Feature, null);
+            SPWeb web = new SPSite(HostedFarm.Intranet + "/").RootWeb;
+            Assert.Equal("The Zenvera Developer SDK Option is not licenced for use in this SharePoint farm",
+                Assert.Throws<NotSupportedException>(() => Services.LFSAddShadowList(web)).Message);
+            Assert.Throws<NotSupportedException>(() => Services.LFSRegisterLibraryToShadowList(web.Lists["Documents"], web.Lists["Documents"]));
+        }
+
+        [Fact]
         public void TheZenveraFeatureIsRefusedWithoutALicenceOrADeployedSolution()
         {
             HostActions.InstallFeature(Feature);
