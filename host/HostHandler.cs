@@ -37,7 +37,18 @@ namespace Zenvera.Host
             { "deleteapp", r => HostActions.DeleteApplication(r.QueryString["name"]) },
             { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
             { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) },
-            { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) }
+            { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) },
+            { "newlist", r => ListActions.NewList(r.QueryString["url"], r.QueryString["title"], r.QueryString["listurl"], r.QueryString["featureid"], int.Parse(r.QueryString["template"])) },
+            { "additem", r => ListActions.AddItem(r.QueryString["list"], r.QueryString["contenttype"], r.QueryString) },
+            { "updateitem", r => ListActions.UpdateItem(r.QueryString["list"], r.QueryString["id"], r.QueryString) },
+            { "deleteitem", r => ListActions.DeleteItem(r.QueryString["list"], r.QueryString["id"]) },
+            { "upload", r => ListActions.Upload(r.QueryString["list"], r.QueryString["name"], r.QueryString["content"]) },
+            { "checkout", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "checkout", null) },
+            { "checkin", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "checkin", r.QueryString["type"]) },
+            { "undocheckout", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "undocheckout", null) },
+            { "publish", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "publish", null) },
+            { "approve", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "approve", null) },
+            { "items", r => ListActions.ShowItems(r.QueryString["list"]) }
         };
 
         public bool IsReusable
