@@ -84,7 +84,7 @@ namespace Zenvera.Host
                     int itemId;
                     int.TryParse(context.Request.QueryString["ID"], out itemId);
                     context.Items[SPContext.ContextItem] = new SPContext(web, list, itemId);
-                    if (ServeGhostedFile(context, web, path))
+                    if (ServeGhostedFile(context, web, path) || ServeListForm(context, list, path))
                     {
                         return;
                     }
@@ -111,6 +111,22 @@ namespace Zenvera.Host
             {
                 context.RewritePath(filePath, null, context.Request.QueryString.ToString(), false);
             }
+        }
+
+        /// <summary>
+        /// A list's NewForm.aspx, EditForm.aspx and DispForm.aspx are served by the host's ListForm.aspx.
+        /// </summary>
+        private static bool ServeListForm(HttpContext context, SPList list, string path)
+        {
+            string[] forms = { "NewForm.aspx", "EditForm.aspx", "DispForm.aspx" };
+            string form = forms.FirstOrDefault(f => list != null && string.Equals(path, list.RootFolder.ServerRelativeUrl.TrimEnd('/') + "/" + f, StringComparison.OrdinalIgnoreCase));
+            if (form == null)
+            {
+                return false;
+            }
+            string query = context.Request.QueryString.ToString();
+            context.RewritePath("/ListForm.aspx", null, (query.Length > 0 ? query + "&" : string.Empty) + "Mode=" + form.Substring(0, form.Length - 9).Replace("Disp", "Display"), false);
+            return true;
         }
 
         /// <summary>

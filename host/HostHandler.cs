@@ -38,7 +38,8 @@ namespace Zenvera.Host
             { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
             { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) },
             { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) },
-            { "newlist", r => ListActions.NewList(r.QueryString["url"], r.QueryString["title"], r.QueryString["listurl"], r.QueryString["featureid"], int.Parse(r.QueryString["template"])) },
+            { "newlist", r => ListActions.NewList(r.QueryString["url"], r.QueryString["title"], r.QueryString["listurl"], r.QueryString["featureid"], int.Parse(r.QueryString["template"]), r.QueryString["versioning"] == "true") },
+            { "folderproperty", r => ListActions.FolderProperty(r.QueryString["list"], r.QueryString["name"], r.QueryString["value"]) },
             { "additem", r => ListActions.AddItem(r.QueryString["list"], r.QueryString["contenttype"], r.QueryString) },
             { "updateitem", r => ListActions.UpdateItem(r.QueryString["list"], r.QueryString["id"], r.QueryString) },
             { "deleteitem", r => ListActions.DeleteItem(r.QueryString["list"], r.QueryString["id"]) },
@@ -48,7 +49,8 @@ namespace Zenvera.Host
             { "undocheckout", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "undocheckout", null) },
             { "publish", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "publish", null) },
             { "approve", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "approve", null) },
-            { "items", r => ListActions.ShowItems(r.QueryString["list"]) }
+            { "items", r => ListActions.ShowItems(r.QueryString["list"]) },
+            { "enablelibrary", r => ListActions.EnableLibrary(r.QueryString["list"], r.QueryString["defaults"] == "true") }
         };
 
         public bool IsReusable

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
+using Zenvera.Service.Client;
 
 namespace Zenvera.Host
 {
@@ -39,10 +40,12 @@ namespace Zenvera.Host
             }
         }
 
-        public static string NewList(string webUrl, string title, string listUrl, string featureId, int template)
+        public static string NewList(string webUrl, string title, string listUrl, string featureId, int template, bool versioning)
         {
             SPWeb web = SPSite.FindByUrl(webUrl).WebForPath(new Uri(webUrl).AbsolutePath);
             Guid id = web.Lists.Add(title, string.Empty, listUrl, featureId, template, null);
+            web.Lists[id].EnableVersioning = versioning;
+            web.Lists[id].Update();
             return string.Format("Created list {0} ({1}) at {2}.\n", title, id, web.Lists[id].RootFolder.ServerRelativeUrl);
         }
 
@@ -108,6 +111,70 @@ namespace Zenvera.Host
             return string.Format("{0} {1}: version {2}, {3}{4}.\n", action, file.ServerRelativeUrl, file.UIVersionLabel, file.Level,
                 file.CheckOutType == SPFile.SPCheckOutType.None ? string.Empty : ", checked out to " + file.CheckedOutByUser.LoginName);
         }
+
+        /// <summary>
+        /// Sets (or, with no value, removes) a property of the list's root folder, as the Management Shell does.
+        /// </summary>
+        public static string FolderProperty(string listUrl, string name, string value)
+        {
+            SPFolder folder = List(listUrl).RootFolder;
+            folder.Properties.Remove(name);
+            if (!string.IsNullOrEmpty(value))
+            {
+                folder.Properties[name] = value;
+            }
+            folder.Update();
+            return string.Format("{0}: {1} = {2}\n", folder.ServerRelativeUrl, name, value);
+        }
+
+        /// <summary>
+        /// Enables a library for reading notifications through the SDK (LFSAddShadowList,
+        /// LFSRegisterLibraryToShadowList). Both need the options licence; when they refuse, this try
+        /// begins behind that check, with the steps that follow it in those methods. The Zenvera web
+        /// feature keeps its own licence check, so this works only where that feature is active.
+        /// </summary>
+        public static string EnableLibrary(string listUrl, bool addDefaultReadingCategories)
+        {
+            SPList library = List(listUrl);
+            SPWeb web = library.ParentWeb;
+            StringBuilder text = new StringBuilder();
+            SPList shadowList = web.Lists.TryGetList("Lēgeris Reading Categories");
+            if (shadowList == null)
+            {
+                try
+                {
+                    shadowList = Services.LFSAddShadowList(web);
+                }
+                catch (NotSupportedException e)
+                {
+                    text.AppendFormat("LFSAddShadowList refused: {0}\nBeginning behind the licence check.\n", e.Message);
+                    shadowList = Services.AddShadowList(web);
+                }
+            }
+            SPListItem libraryCategory;
+            try
+            {
+                libraryCategory = Services.LFSRegisterLibraryToShadowList(library, shadowList, addDefaultReadingCategories);
+            }
+            catch (NotSupportedException e)
+            {
+                text.AppendFormat("LFSRegisterLibraryToShadowList refused: {0}\nBeginning behind the licence check.\n", e.Message);
+                if (library.RootFolder.Properties.ContainsKey(Zenvera.Service.serviceConsts.RAUProperties.RAU_OwningShadowList.ToString()))
+                {
+                    throw new ArgumentException("List is already Zenvera enabled", "listToZenveraEnabled");
+                }
+                if (web.Features[ZenveraFeature] == null)
+                {
+                    web.Features.Add(ZenveraFeature);
+                }
+                libraryCategory = Services.RegisterLibraryToShadowList(library, shadowList, addDefaultReadingCategories);
+            }
+            text.AppendFormat("{0} is enabled with shadow list {1}{2}.\n", library.Title, shadowList.RootFolder.ServerRelativeUrl,
+                libraryCategory == null ? string.Empty : ", library reading category " + libraryCategory.ID);
+            return text.ToString();
+        }
+
+        private static readonly Guid ZenveraFeature = new Guid("13cd48be-f4e6-46a5-b3ca-a198dafda3dc");
 
         /// <summary>
         /// The list's items, each with every column that has a value.

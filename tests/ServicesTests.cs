@@ -17,25 +17,9 @@ namespace Zenvera.Service.Tests
     /// </summary>
     public class ServicesTests
     {
-        private static string applicationId;
-
-        /// <summary>
-        /// The farm of the in-process host with the service and one service application, made once.
-        /// </summary>
-        private static void Farm()
-        {
-            if (applicationId != null)
-            {
-                return;
-            }
-            HostedFarm.InstallService();
-            applicationId = Regex.Match(HostedFarm.Action("action=createapp&name=Services&database=ZenveraServices"), @"\(([0-9a-f-]{36})\)").Groups[1].Value;
-        }
-
         private static string Client(string operation, params string[] args)
         {
-            Farm();
-            return HostedFarm.Action("action=client&op=" + operation + string.Concat(args.Select(a => "&arg=" + Uri.EscapeDataString(a))));
+            return HostedFarm.Client(operation, args);
         }
 
         [Fact]
@@ -64,7 +48,7 @@ namespace Zenvera.Service.Tests
         [Fact]
         public void TheRestServiceAnswersWithJsonInTheContextOfTheWeb()
         {
-            Farm();
+            HostedFarm.ServiceApplication();
             string service = HostedFarm.Intranet + "/policies/_vti_bin/rau/rauClientAccess.svc/";
             Assert.Contains("\"fileVersion\":\"1.0.0.0\"", HostedFarm.Get(service + "JSConstants"));
             Assert.Equal("{\"UserHasNotifications\":\"False\"}", HostedFarm.Get(service + "UserHasNotifications?data=x", "CONTOSO\\alice"));
@@ -75,7 +59,7 @@ namespace Zenvera.Service.Tests
         [Fact]
         public void AnUploadedLicenceComesBackWithItsReason()
         {
-            Farm();
+            HostedFarm.ServiceApplication();
             HostedFarm.Action("action=activatefeature&name=ZenveraCentralAdministration&url=" + Uri.EscapeDataString(HostedFarm.CentralAdministration + "/"));
             string page = HostedFarm.Get(HostedFarm.CentralAdministration + "/lfsuploadlic.aspx");
             Func<string, string> upload = licence =>

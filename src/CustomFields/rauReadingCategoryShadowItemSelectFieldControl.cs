@@ -1067,10 +1067,10 @@ namespace Zenvera.Service.CustomFields
                         SPList list = web.Lists[new Guid(guids[1])];
                         // Rebuilds the library in the same ";#value;#text;#" form that is stored
                         // in library fields. For example, web G1, list G2 and titles "Team" and
-                        // "Docs" give ";#G1::G2;#Team - Docs;#". GetSelectableDocuments later
+                        // "Docs" give ";#G1::G2;#Docs - Team;#". GetSelectableDocuments later
                         // splits entry 0 on "::".
                         SPFieldMultiColumnValue newItemFieldValue = new SPFieldMultiColumnValue(String.Format("{0}{1}{0}{2}{0}",
-                            ";#", String.Format("{0}::{1}", guids[0], guids[1]), String.Format("{0} - {1}", web.Title, list.Title)
+                            ";#", String.Format("{0}::{1}", guids[0], guids[1]), String.Format("{0} - {1}", list.Title, web.Title)
                             ));
                         selectedLibraries.Add(new rcSelectedLibrary(newItemFieldValue));
                     }

@@ -70,7 +70,10 @@ namespace Microsoft.SharePoint
                         }
                         break;
                     case "Receivers":
-                        AddReceivers(web, xml, feature.DefinitionId);
+                        foreach (SPWeb boundWeb in ReceiverWebs(feature, xml))
+                        {
+                            AddReceivers(boundWeb, xml, feature.DefinitionId);
+                        }
                         break;
                     case "Field":
                         if (!web.siteFields.Any(f => string.Equals(f.InternalName, (string)xml.Attribute("Name"), StringComparison.OrdinalIgnoreCase)))
@@ -101,11 +104,28 @@ namespace Microsoft.SharePoint
         internal static void Unprovision(SPFeature feature)
         {
             DelegateControls.RemoveAll(c => c.FeatureId == feature.DefinitionId);
-            SPWeb web = WebOf(feature.Parent);
-            if (web != null)
+            SPSite site = feature.Parent as SPSite;
+            IEnumerable<SPWeb> webs = site != null ? (IEnumerable<SPWeb>)site.allWebs : new[] { WebOf(feature.Parent) };
+            foreach (SPWeb web in webs.Where(w => w != null))
             {
                 web.templateReceivers.RemoveAll(r => r.Value.FeatureId == feature.DefinitionId);
             }
+        }
+
+        /// <summary>
+        /// The webs a Receivers element binds in: a web feature's own web; for a site collection
+        /// feature, receivers bound to a list template reach the lists of that template in every
+        /// web of the site collection (only the root web's with RootWebOnly="TRUE").
+        /// </summary>
+        private static IEnumerable<SPWeb> ReceiverWebs(SPFeature feature, XElement receivers)
+        {
+            SPSite site = feature.Parent as SPSite;
+            bool byTemplate = receivers.Attribute("ListTemplateId") != null && receivers.Attribute("ListUrl") == null;
+            if (site == null || !byTemplate || string.Equals((string)receivers.Attribute("RootWebOnly"), "TRUE", StringComparison.OrdinalIgnoreCase))
+            {
+                return new[] { WebOf(feature.Parent) };
+            }
+            return site.allWebs.ToList();
         }
 
         /// <summary>Copies a module's files into the web (overwriting), as &lt;File Url= Path= /&gt; names them.</summary>
@@ -168,12 +188,17 @@ namespace Microsoft.SharePoint
                 contentType.fieldLinks.AddRange(parent.fieldLinks);
             }
             XElement fieldRefs = xml.Element(ns + "FieldRefs");
-            foreach (XElement fieldRef in fieldRefs == null ? Enumerable.Empty<XElement>() : fieldRefs.Elements(ns + "FieldRef"))
+            foreach (XElement fieldRef in fieldRefs == null ? Enumerable.Empty<XElement>() : fieldRefs.Elements())
             {
                 string name = (string)fieldRef.Attribute("Name");
                 SPField field = web.Fields.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase)
                     || ((string)fieldRef.Attribute("ID") != null && f.Id == new Guid((string)fieldRef.Attribute("ID"))));
-                if (field != null && !contentType.fieldLinks.Contains(field))
+                if (fieldRef.Name == ns + "RemoveFieldRef")
+                {
+                    // A column of the parent type that this type does not have.
+                    contentType.fieldLinks.RemoveAll(f => f == field || string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase));
+                }
+                else if (fieldRef.Name == ns + "FieldRef" && field != null && !contentType.fieldLinks.Contains(field))
                 {
                     contentType.fieldLinks.Add(field);
                 }

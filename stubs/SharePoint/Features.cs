@@ -335,6 +335,7 @@ namespace Microsoft.SharePoint
             catch
             {
                 this.active.Remove(feature);
+                SPElementProvisioning.Unprovision(feature);
                 throw;
             }
             return feature;

@@ -183,9 +183,10 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>Built-in columns are edited as text on the stand-in's forms.</summary>
         public virtual BaseFieldControl FieldRenderingControl
         {
-            get { return null; }
+            get { return new TextField { FieldName = this.InternalName }; }
         }
 
         /// <summary>The value object for a stored value.</summary>

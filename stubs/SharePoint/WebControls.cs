@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
@@ -496,12 +497,59 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
+        /// <summary>An edit form's controls start from the item's stored values.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (!this.Page.IsPostBack && this.ControlMode == SPControlMode.Edit && this.ItemFieldValue != null)
+            {
+                this.Value = this.ItemFieldValue;
+            }
+        }
+
         protected override void Render(HtmlTextWriter output)
         {
             base.Render(output);
             if (!this.IsValid && !string.IsNullOrEmpty(this.ErrorMessage))
             {
                 output.Write("<span class=\"ms-formvalidation\">" + HttpUtility.HtmlEncode(this.ErrorMessage) + "</span>");
+            }
+        }
+    }
+
+    /// <summary>A column's value as text: a text box on New and Edit forms, plain text on Display forms.</summary>
+    public class TextField : BaseFieldControl
+    {
+        private TextBox textBox;
+
+        protected override void CreateChildControls()
+        {
+            this.Controls.Clear();
+            object value = this.ItemFieldValue;
+            if (this.ControlMode == SPControlMode.Display)
+            {
+                this.Controls.Add(new LiteralControl(HttpUtility.HtmlEncode(Convert.ToString(value, CultureInfo.InvariantCulture))));
+                return;
+            }
+            this.textBox = new TextBox { ID = "TextField" };
+            if (!this.Page.IsPostBack)
+            {
+                this.textBox.Text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+            this.Controls.Add(this.textBox);
+        }
+
+        public override object Value
+        {
+            get
+            {
+                this.EnsureChildControls();
+                return this.textBox == null || this.textBox.Text.Length == 0 ? null : this.textBox.Text;
+            }
+            set
+            {
+                this.EnsureChildControls();
+                this.textBox.Text = Convert.ToString(value, CultureInfo.InvariantCulture);
             }
         }
     }
