@@ -28,7 +28,7 @@ namespace Zenvera.Service.Tests
             string library = HostedFarm.Intranet + "/policies/PolicyDocuments";
             string shadowList = HostedFarm.Intranet + "/Shared Documents";
             Assert.StartsWith("HelloWorld returned " + DateTime.Now.ToString("dddd"), Client("HelloWorld"));
-            Assert.Contains("Initial Catalog=ZenveraServices_", Client("GetServiceApplicationDatabaseConnectionString"));
+            Assert.Matches("Initial Catalog=Zenvera(Services|Policies)_", Client("GetServiceApplicationDatabaseConnectionString"));
 
             string id = Regex.Match(Client("GetLocationId", library), "returned ([0-9A-F-]{36})").Groups[1].Value;
             Assert.EndsWith("Contoso Intranet / Policies / Policy Documents\n", Client("GetLocation", id));
@@ -60,7 +60,7 @@ namespace Zenvera.Service.Tests
         public void AnUploadedLicenceComesBackWithItsReason()
         {
             HostedFarm.ServiceApplication();
-            HostedFarm.Action("action=activatefeature&name=ZenveraCentralAdministration&url=" + Uri.EscapeDataString(HostedFarm.CentralAdministration + "/"));
+            HostedFarm.CentralAdministrationFeatures();
             string page = HostedFarm.Get(HostedFarm.CentralAdministration + "/lfsuploadlic.aspx");
             Func<string, string> upload = licence =>
             {
