@@ -20,6 +20,7 @@ namespace Zenvera.Service.Tests
         private static readonly string Procedures = HostedFarm.CentralAdministration + "/Procedures";
         private static readonly string Manuals = HostedFarm.CentralAdministration + "/Manuals";
         private static string proceduresId;
+        private static string proceduresCategory;
         private static string manualsCategory;
         private static string enabledItems;
 
@@ -38,7 +39,9 @@ namespace Zenvera.Service.Tests
             string web = Uri.EscapeDataString(HostedFarm.CentralAdministration + "/");
             proceduresId = Regex.Match(HostedFarm.Action("action=newlist&url=" + web + "&title=Procedures&listurl=Procedures&template=101&versioning=true"), @"\(([0-9a-f-]{36})\)").Groups[1].Value;
             HostedFarm.Action("action=newlist&url=" + web + "&title=Manuals&listurl=Manuals&template=101&versioning=true");
-            Assert.Contains("LFSRegisterLibraryToShadowList refused", HostedFarm.Action("action=enablelibrary&defaults=true&list=" + Uri.EscapeDataString(Procedures)));
+            string enabled = HostedFarm.Action("action=enablelibrary&defaults=true&list=" + Uri.EscapeDataString(Procedures));
+            Assert.Contains("LFSRegisterLibraryToShadowList refused", enabled);
+            proceduresCategory = Regex.Match(enabled, @"library reading category (\d+)").Groups[1].Value;
             manualsCategory = Regex.Match(HostedFarm.Action("action=enablelibrary&defaults=true&list=" + Uri.EscapeDataString(Manuals)), @"library reading category (\d+)").Groups[1].Value;
             enabledItems = Items();
         }
@@ -46,6 +49,12 @@ namespace Zenvera.Service.Tests
         private static string Items()
         {
             return HostedFarm.Action("action=items&list=" + Uri.EscapeDataString(Categories));
+        }
+
+        /// <summary>The item's block of the shadow list's items.</summary>
+        private static string Category(string id)
+        {
+            return Items().Split(new[] { "\nitem " }, StringSplitOptions.None).First(block => block.StartsWith(id + " [", StringComparison.Ordinal));
         }
 
         private static string Document(string library, string action, string id, string more = "")
@@ -103,6 +112,20 @@ namespace Zenvera.Service.Tests
             Assert.Matches("rau_inheritedBy = 2," + manualsCategory + ",([0-9,]*,)?" + id + "\n", Items());
             Document(Categories, "deleteitem", id);
             Assert.DoesNotMatch("rau_inheritedBy = ([0-9]+,)*" + id + "(,|\n)", Items());
+        }
+
+        [Fact]
+        public void ADocumentCategoryStillInheritsAfterItsDocumentChanges()
+        {
+            Libraries();
+            string web = Regex.Match(enabledItems, "Site = ;#([0-9a-f-]{36})::").Groups[1].Value;
+            Func<string, string> document = name => Uri.EscapeDataString(";#" + Upload(Procedures, name) + "::" + proceduresId + "::" + web + ";#" + name + " - Procedures (Central Administration);#");
+            string added = HostedFarm.Action("action=additem&list=" + Uri.EscapeDataString(Categories) + "&contenttype=" + Uri.EscapeDataString("Document reading category")
+                + "&f.rauInheritsDocument=" + Uri.EscapeDataString(";#" + proceduresCategory + ";#Procedures (Document Library reading category);#") + "&f.Document=" + document("first.txt")
+                + "&f.rau_x0020_Reading_x0020_Category=" + Uri.EscapeDataString(Regex.Match(enabledItems, @"rau_x0020_Reading_x0020_Category = (;#[^\n]*)").Groups[1].Value));
+            string id = Regex.Match(added, @"Added item (\d+)").Groups[1].Value;
+            Document(Categories, "updateitem", id, "&f.Document=" + document("second.txt"));
+            Assert.Matches("rau_inheritedBy = ([0-9]+,)*" + id + @"\b", Category(proceduresCategory));
         }
 
         [Fact]

@@ -428,7 +428,7 @@ namespace Zenvera.Service.EventReceivers
                                 }
                                 else
                                 {
-                                    oldInheritedBy.Add(new rcSelectedDocument(new SPFieldMultiColumnValue(properties.AfterProperties["Document"].ToString())));
+                                    oldInheritedBy.Add(new rcSelectedDocument(new SPFieldMultiColumnValue(properties.AfterProperties["Document"].ToString()), properties.ListItem));
                                 }
                             }
                             else

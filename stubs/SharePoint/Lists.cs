@@ -597,7 +597,8 @@ namespace Microsoft.SharePoint
                 case "_moderationstatus":
                     return (int)this.data.ModerationStatus;
                 case "fileleafref":
-                    return this.data.File != null ? this.data.File.Name : null;
+                    // A list item (not a document) is named after its id, as SharePoint stores it.
+                    return this.data.File != null ? this.data.File.Name : this.data.Id + "_.000";
                 case "fileref":
                     return this.data.File != null ? this.data.File.ServerRelativeUrl : null;
                 case "fsobjtype":

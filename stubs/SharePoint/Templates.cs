@@ -57,7 +57,8 @@ namespace Microsoft.SharePoint
             new[] { "Editor", "Modified By", "User" },
             new[] { "_UIVersionString", "Version", "Text" },
             new[] { "_ModerationStatus", "Approval Status", "ModStat" },
-            new[] { "UniqueId", "Unique Id", "Guid" }
+            new[] { "UniqueId", "Unique Id", "Guid" },
+            new[] { "FileLeafRef", "Name", "File" }
         };
 
         private static readonly string[][] DocumentColumns =
