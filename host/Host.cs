@@ -114,12 +114,13 @@ namespace Zenvera.Host
         }
 
         /// <summary>
-        /// A list's NewForm.aspx, EditForm.aspx and DispForm.aspx are served by the host's ListForm.aspx.
+        /// A list's NewForm.aspx, EditForm.aspx and DispForm.aspx (a library's under Forms/) are served by the host's ListForm.aspx.
         /// </summary>
         private static bool ServeListForm(HttpContext context, SPList list, string path)
         {
             string[] forms = { "NewForm.aspx", "EditForm.aspx", "DispForm.aspx" };
-            string form = forms.FirstOrDefault(f => list != null && string.Equals(path, list.RootFolder.ServerRelativeUrl.TrimEnd('/') + "/" + f, StringComparison.OrdinalIgnoreCase));
+            string form = forms.FirstOrDefault(f => list != null && (string.Equals(path, list.RootFolder.ServerRelativeUrl.TrimEnd('/') + "/" + f, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(path, list.RootFolder.ServerRelativeUrl.TrimEnd('/') + "/Forms/" + f, StringComparison.OrdinalIgnoreCase)));
             if (form == null)
             {
                 return false;

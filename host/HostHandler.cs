@@ -38,7 +38,9 @@ namespace Zenvera.Host
             { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
             { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) },
             { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) },
+            { "runjob", r => HostActions.RunJob(r.QueryString["name"]) },
             { "newlist", r => ListActions.NewList(r.QueryString["url"], r.QueryString["title"], r.QueryString["listurl"], r.QueryString["featureid"], int.Parse(r.QueryString["template"]), r.QueryString["versioning"] == "true") },
+            { "groups", r => ListActions.Groups(r.QueryString["url"]) },
             { "folderproperty", r => ListActions.FolderProperty(r.QueryString["list"], r.QueryString["name"], r.QueryString["value"]) },
             { "additem", r => ListActions.AddItem(r.QueryString["list"], r.QueryString["contenttype"], r.QueryString) },
             { "updateitem", r => ListActions.UpdateItem(r.QueryString["list"], r.QueryString["id"], r.QueryString) },
@@ -313,6 +315,22 @@ namespace Zenvera.Host
         /// The farm's servers and service instances, services with their jobs and applications,
         /// service proxies with their application proxies, and features.
         /// </summary>
+        /// <summary>
+        /// Runs a service's timer job now, as Central Administration's "Run Now" has the timer
+        /// service do (only where an instance of its service is online).
+        /// </summary>
+        public static string RunJob(string name)
+        {
+            SPJobDefinition job = SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).FirstOrDefault(j => j.Name == name || j.Title == name);
+            if (job == null)
+            {
+                throw new SPException("No timer job is named " + name + ".");
+            }
+            return job.RunNow()
+                ? string.Format("Ran {0} at {1}, progress {2}%.\n", job.Name, job.LastRunTime, job.Progress)
+                : string.Format("{0} did not run: no instance of its service is online on this server.\n", job.Name);
+        }
+
         public static string ListFarm()
         {
             SPFarm farm = SPFarm.Local;

@@ -113,6 +113,19 @@ namespace Zenvera.Host
         }
 
         /// <summary>
+        /// The site collection's SharePoint groups with their ids and members.
+        /// </summary>
+        public static string Groups(string siteUrl)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (SPGroup group in new SPSite(siteUrl).RootWeb.SiteGroups)
+            {
+                text.AppendFormat("group {0} {1}: {2}\n", group.ID, group.Name, string.Join(", ", group.Users.Cast<SPUser>().Select(u => u.LoginName)));
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
         /// Sets (or, with no value, removes) a property of the list's root folder, as the Management Shell does.
         /// </summary>
         public static string FolderProperty(string listUrl, string name, string value)

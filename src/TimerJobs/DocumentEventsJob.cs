@@ -543,8 +543,9 @@ namespace Zenvera.Service.TimerJobs
             out int recipientType,
             ref RAULogger rauLogger)
         {
-            // The directory lookups below run as the hosting process identity.
-            using (var identity = HostingEnvironment.Impersonate())
+            // The directory lookups below run as the hosting process identity (the process token,
+            // which HostingEnvironment.Impersonate also gives; Mono does not implement that one).
+            using (var identity = WindowsIdentity.Impersonate(IntPtr.Zero))
             {
                 userOrGroupName = recipient;
                 // recipientType is -1 for unresolved, 0 for a user, 1 for a security group, 2 for
