@@ -38,6 +38,7 @@ namespace Zenvera.Host
             { "apppoolaccount", r => HostActions.ChangeApplicationPoolAccount(r.QueryString["name"], r.QueryString["account"]) },
             { "location", r => HostActions.StoreAndReadLocation(r.QueryString["name"], r.QueryString["url"]) },
             { "client", r => HostActions.CallClient(r.QueryString["op"], r.QueryString.GetValues("arg") ?? new string[0]) },
+            { "appproperty", r => HostActions.SetApplicationProperty(r.QueryString["name"], r.QueryString["key"], r.QueryString["value"]) },
             { "runjob", r => HostActions.RunJob(r.QueryString["name"]) },
             { "newlist", r => ListActions.NewList(r.QueryString["url"], r.QueryString["title"], r.QueryString["listurl"], r.QueryString["featureid"], int.Parse(r.QueryString["template"]), r.QueryString["versioning"] == "true") },
             { "groups", r => ListActions.Groups(r.QueryString["url"]) },
@@ -241,6 +242,22 @@ namespace Zenvera.Host
             SPUser user = SPWebService.AdministrationService.WebApplications.First().SiteCollections[0].RootWeb.EnsureUser(account);
             application.ApplicationPool.ChangeProcessAccount(new SecurityIdentifier(user.Sid));
             return string.Format("The pool of {0} runs as {1} ({2}).\n", name, user.LoginName, user.Sid);
+        }
+
+        /// <summary>
+        /// Sets (or, with no value, removes) a property of the service application, as the
+        /// Management Shell does.
+        /// </summary>
+        public static string SetApplicationProperty(string name, string key, string value)
+        {
+            ZenveraServiceApplication application = Application(name);
+            application.Properties.Remove(key);
+            if (!string.IsNullOrEmpty(value))
+            {
+                application.Properties[key] = value;
+            }
+            application.Update();
+            return string.Format("{0}: {1} = {2}\n", name, key, value);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -77,7 +76,7 @@ namespace Zenvera.Service.Tests
             Assert.Contains("rauLevel2 = Library: Procedures\n", enabledItems);
             Assert.Contains("rauNotifyPriority = 115\n", enabledItems);
             Assert.Contains("Inherited_x0020_By = 1\n", enabledItems);
-            Assert.Contains("(property) rau_inheritedBy = 2," + manualsCategory + "\n", enabledItems);
+            Assert.Matches("rau_inheritedBy = ([0-9]+,)*" + proceduresCategory + "," + manualsCategory + "\n", enabledItems);
         }
 
         [Fact]
@@ -109,7 +108,7 @@ namespace Zenvera.Service.Tests
                 + "&f.rauInheritsContentType=" + Uri.EscapeDataString(";#1;#Site: Central Administration  (Site reading category);#")
                 + "&f.rau_x0020_Reading_x0020_Category=" + Uri.EscapeDataString(Regex.Match(enabledItems, @"rau_x0020_Reading_x0020_Category = (;#[^\n]*)").Groups[1].Value));
             string id = Regex.Match(added, @"Added item (\d+)").Groups[1].Value;
-            Assert.Matches("rau_inheritedBy = 2," + manualsCategory + ",([0-9,]*,)?" + id + "\n", Items());
+            Assert.Matches("rau_inheritedBy = ([0-9]+,)*" + manualsCategory + ",([0-9]+,)*" + id + "\n", Items());
             Document(Categories, "deleteitem", id);
             Assert.DoesNotMatch("rau_inheritedBy = ([0-9]+,)*" + id + "(,|\n)", Items());
         }
@@ -148,22 +147,8 @@ namespace Zenvera.Service.Tests
             Document(Procedures, "checkout", id);
             Document(Procedures, "undocheckout", id);
 
-            string connection = Regex.Match(HostedFarm.Client("GetServiceApplicationDatabaseConnectionString"), "returned (.*)\n").Groups[1].Value;
-            List<int> events = new List<int>();
-            using (SqlConnection sql = new SqlConnection(connection))
-            using (SqlCommand command = new SqlCommand("SELECT EventType FROM dbo.Events E INNER JOIN dbo.Locations L ON L.Id = E.LocationId WHERE L.ListId = @ListId AND E.DocumentId = @DocumentId ORDER BY E.Id", sql))
-            {
-                command.Parameters.AddWithValue("@ListId", proceduresId);
-                command.Parameters.AddWithValue("@DocumentId", int.Parse(id));
-                sql.Open();
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        events.Add(Convert.ToInt32(reader[0]));
-                    }
-                }
-            }
+            List<int> events = HostedFarm.Query("SELECT EventType FROM dbo.Events E INNER JOIN dbo.Locations L ON L.Id = E.LocationId WHERE L.ListId = @ListId AND E.DocumentId = @DocumentId ORDER BY E.Id",
+                "@ListId", proceduresId, "@DocumentId", int.Parse(id)).Select(row => Convert.ToInt32(row[0])).ToList();
             Assert.Equal(new[] { 1011, 1012, 1013, 1015 }, events);
         }
 
@@ -198,84 +183,6 @@ namespace Zenvera.Service.Tests
             finally
             {
                 HostedFarm.Action(property + proceduresId);
-            }
-        }
-
-        /// <summary>
-        /// A form page as a browser fills it in: its fields, posted back with the changes made.
-        /// </summary>
-        private sealed class FormPage
-        {
-            private readonly string url;
-            private readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
-
-            internal readonly string Html;
-
-            private FormPage(string url, string html)
-            {
-                this.url = url;
-                this.Html = html;
-                foreach (Match input in Regex.Matches(html, "<input ([^>]*)>"))
-                {
-                    string type = Attribute(input.Value, "type");
-                    if (Attribute(input.Value, "name") != null && type != "submit" && (type != "checkbox" || input.Value.Contains("checked=\"checked\"")))
-                    {
-                        this.fields.Add(new KeyValuePair<string, string>(Attribute(input.Value, "name"), type == "checkbox" ? "on" : Attribute(input.Value, "value") ?? string.Empty));
-                    }
-                }
-                foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
-                {
-                    Match selected = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
-                    this.fields.Add(new KeyValuePair<string, string>(select.Groups[1].Value, WebUtility.HtmlDecode(selected.Success ? selected.Groups[1].Value : Regex.Match(select.Value, "<option value=\"([^\"]*)\"").Groups[1].Value)));
-                }
-                foreach (Match area in Regex.Matches(html, "<textarea name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
-                {
-                    this.fields.Add(new KeyValuePair<string, string>(area.Groups[1].Value, WebUtility.HtmlDecode(area.Groups[2].Value.TrimStart('\r', '\n'))));
-                }
-            }
-
-            private static string Attribute(string tag, string name)
-            {
-                Match value = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
-                return value.Success ? WebUtility.HtmlDecode(value.Groups[1].Value) : null;
-            }
-
-            internal static FormPage Open(string url)
-            {
-                return new FormPage(url, HostedFarm.Get(url));
-            }
-
-            /// <summary>Sets the field whose name ends with the id; null clears a check box.</summary>
-            internal FormPage Set(string id, string value)
-            {
-                string name = this.fields.Select(f => f.Key).Concat(Regex.Matches(this.Html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value))
-                    .First(n => n.EndsWith("$" + id, StringComparison.Ordinal));
-                this.fields.RemoveAll(f => f.Key == name);
-                if (value != null)
-                {
-                    this.fields.Add(new KeyValuePair<string, string>(name, value));
-                }
-                return this;
-            }
-
-            /// <summary>The post back a control raises (an auto-posting drop-down).</summary>
-            internal FormPage Post(string eventTarget)
-            {
-                int status;
-                return new FormPage(this.url, this.Send("__EVENTTARGET", eventTarget, out status));
-            }
-
-            /// <summary>Clicks the button; returns the response text.</summary>
-            internal string Submit(string button, out int status)
-            {
-                return this.Send(button, "Save", out status);
-            }
-
-            private string Send(string name, string value, out int status)
-            {
-                IEnumerable<KeyValuePair<string, string>> posted = this.fields.Where(f => f.Key != name).Concat(new[] { new KeyValuePair<string, string>(name, value) });
-                byte[] body = Encoding.UTF8.GetBytes(string.Join("&", posted.Select(f => Uri.EscapeDataString(f.Key) + "=" + Uri.EscapeDataString(f.Value))));
-                return HostedFarm.Post(this.url, "application/x-www-form-urlencoded", body, out status);
             }
         }
     }

@@ -53,7 +53,7 @@ namespace Zenvera.Service.Tests
         [Fact]
         public void TheCreatePageCreatesTheApplicationWithItsDatabaseProxyAndInstanceName()
         {
-            HostedFarm.InstallService();
+            HostedFarm.ServiceApplication();
             string created = HostedFarm.Action("action=createapp&name=Policies&database=ZenveraPolicies");
             Assert.Contains("window.frameElement.commitPopup();", created);
             string database = Regex.Match(created, "with database (ZenveraPolicies_[0-9a-f]{32})").Groups[1].Value;

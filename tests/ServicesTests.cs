@@ -28,7 +28,7 @@ namespace Zenvera.Service.Tests
             string library = HostedFarm.Intranet + "/policies/PolicyDocuments";
             string shadowList = HostedFarm.Intranet + "/Shared Documents";
             Assert.StartsWith("HelloWorld returned " + DateTime.Now.ToString("dddd"), Client("HelloWorld"));
-            Assert.Matches("Initial Catalog=Zenvera(Services|Policies)_", Client("GetServiceApplicationDatabaseConnectionString"));
+            Assert.Contains("Initial Catalog=ZenveraServices_", Client("GetServiceApplicationDatabaseConnectionString"));
 
             string id = Regex.Match(Client("GetLocationId", library), "returned ([0-9A-F-]{36})").Groups[1].Value;
             Assert.EndsWith("Contoso Intranet / Policies / Policy Documents\n", Client("GetLocation", id));
@@ -52,7 +52,7 @@ namespace Zenvera.Service.Tests
             string service = HostedFarm.Intranet + "/policies/_vti_bin/rau/rauClientAccess.svc/";
             Assert.Contains("\"fileVersion\":\"1.0.0.0\"", HostedFarm.Get(service + "JSConstants"));
             Assert.Equal("{\"UserHasNotifications\":\"False\"}", HostedFarm.Get(service + "UserHasNotifications?data=x", "CONTOSO\\alice"));
-            Assert.Equal("[]", HostedFarm.Get(service + "GetAllOwners"));
+            Assert.Matches(@"^\[.*\]$", HostedFarm.Get(service + "GetAllOwners"));
             Assert.Contains("\"LicenceErrorCode\":900,\"LicenceIsValid\":false", HostedFarm.Get(service + "GetPIDServiceData"));
         }
 

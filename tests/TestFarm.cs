@@ -58,7 +58,14 @@ namespace Zenvera.Service.Tests
             string ca = FreePort().ToString();
             Environment.SetEnvironmentVariable("ZENVERA_CA_PORT", ca);
             Environment.SetEnvironmentVariable("ZENVERA_SERVICES_URL", "http://localhost:" + ca + "/");
+            MailFolder = Path.Combine(data, "mail");
+            new SmtpStandIn.Server(MailFolder).Start(2525);
         }
+
+        /// <summary>
+        /// Where the SMTP stand-in (on the port host/Web.config names) writes the mails.
+        /// </summary>
+        internal static string MailFolder { get; private set; }
 
         /// <summary>
         /// A new farm from the example farm file, the tests running as its default user.
