@@ -24,7 +24,7 @@ namespace Zenvera.Service.Tests
             foreach (Match input in Regex.Matches(html, "<input ([^>]*)>"))
             {
                 string type = Attribute(input.Value, "type");
-                if (Attribute(input.Value, "name") != null && type != "submit" && (type != "checkbox" || input.Value.Contains("checked=\"checked\"")))
+                if (Attribute(input.Value, "name") != null && type != "submit" && (type != "checkbox" && type != "radio" || input.Value.Contains("checked=\"checked\"")))
                 {
                     this.fields.Add(new KeyValuePair<string, string>(Attribute(input.Value, "name"), type == "checkbox" ? "on" : Attribute(input.Value, "value") ?? string.Empty));
                 }

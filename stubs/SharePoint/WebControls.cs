@@ -88,11 +88,10 @@ namespace Microsoft.SharePoint.WebControls
         {
         }
 
-        /// <summary>Ends the operation with a redirect; the page renders nothing more.</summary>
+        /// <summary>Ends the operation by sending the browser on to the page; the page renders nothing more.</summary>
         public void End(string strRedirectPage)
         {
-            HttpContext.Current.Response.Redirect(strRedirectPage, false);
-            this.Finish();
+            this.EndScript("window.location.replace('" + HttpUtility.JavaScriptStringEncode(strRedirectPage) + "');");
         }
 
         /// <summary>Ends the operation with a page that runs the script; the page renders nothing more.</summary>
@@ -171,10 +170,10 @@ namespace Microsoft.SharePoint.WebControls
         public string RichTextMode { get; set; }
     }
 
-    /// <summary>A section of an input form: a title and description beside its controls.</summary>
+    /// <summary>A section of an input form (SharePoint's InputFormSection.ascx user control): a title and description beside its controls.</summary>
     [ParseChildren(true)]
     [PersistChildren(false)]
-    public class InputFormSection : Control, INamingContainer
+    public class InputFormSection : UserControl
     {
         public string Title { get; set; }
 

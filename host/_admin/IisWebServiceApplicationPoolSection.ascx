@@ -1,0 +1,1 @@
+../../stubs/SharePoint/TEMPLATE/ADMIN/IisWebServiceApplicationPoolSection.ascx
