@@ -83,6 +83,52 @@ namespace Microsoft.SharePoint.WebPartPages
         }
     }
 
+    /// <summary>
+    /// A zone of a web part page: each request gets new instances of the parts placed in it on the
+    /// page's file, which run as the zone's children. A part is rendered without chrome (its
+    /// contents only), as a zone does for ChromeType None; Mono's WebPart cannot render its own
+    /// chrome (WebPart.Direction is not implemented).
+    /// </summary>
+    public class WebPartZone : System.Web.UI.Control, System.Web.UI.INamingContainer
+    {
+        private static readonly System.Reflection.MethodInfo RenderContents = typeof(System.Web.UI.WebControls.WebControl)
+            .GetMethod("RenderContents", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            string path = this.Page.Request.RawUrl.Split('?')[0];
+            SPFileData file = SPContext.Current == null ? null : SPFile.FindData(SPContext.Current.Web, path);
+            foreach (SPPlacedWebPart placed in file == null ? Enumerable.Empty<SPPlacedWebPart>() : file.WebParts.Where(p => p.ZoneId == this.ID).OrderBy(p => p.ZoneIndex))
+            {
+                WebPart part = (WebPart)Activator.CreateInstance(placed.Part.GetType());
+                part.ID = "WebPart" + this.Controls.Count;
+                part.Title = placed.Part.Title;
+                this.Controls.Add(part);
+            }
+        }
+
+        /// <summary>The page posts back to its own address, which the host maps to the feature's copy.</summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (this.Page.Form != null)
+            {
+                this.Page.Form.Action = this.Page.Request.RawUrl;
+            }
+        }
+
+        protected override void Render(System.Web.UI.HtmlTextWriter writer)
+        {
+            foreach (WebPart part in this.Controls.OfType<WebPart>().Where(p => p.Visible))
+            {
+                writer.Write("<div class=\"ms-webpart-zone\">");
+                RenderContents.Invoke(part, new object[] { writer });
+                writer.Write("</div>");
+            }
+        }
+    }
+
     /// <summary>The web part of a list's new, edit and display forms.</summary>
     public class ListFormWebPart : WebPart
     {

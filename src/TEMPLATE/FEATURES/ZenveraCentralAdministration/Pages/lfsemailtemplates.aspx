@@ -1,4 +1,5 @@
 <%@ Page Language="C#" %>
+<%@ Register TagPrefix="WebPartPages" Namespace="Microsoft.SharePoint.WebPartPages" Assembly="Microsoft.SharePoint" %>
 <!DOCTYPE html>
 <html>
 <head runat="server">
@@ -6,8 +7,7 @@
 </head>
 <body>
     <form id="webPartPageForm" runat="server">
-        <asp:WebPartManager ID="webPartManager" runat="server" />
-        <asp:WebPartZone ID="FullPage" runat="server" HeaderText="Default Email Templates" />
+        <WebPartPages:WebPartZone ID="FullPage" runat="server" />
     </form>
 </body>
 </html>
