@@ -154,15 +154,15 @@ namespace Zenvera.Host
             }
 
             /// <summary>
-            /// The path up to the first segment with an extension is the file; the rest is path
-            /// info, as a web server splits "/x.svc/Operation".
+            /// The path up to a service (.svc, .asmx) is the file; the rest is path info, as a web
+            /// server splits "/x.svc/Operation".
             /// </summary>
             public override string GetFilePath()
             {
                 string path = this.uri.AbsolutePath;
-                int dot = path.IndexOf('.', path.LastIndexOf('/', Math.Max(0, path.IndexOf('.'))) + 1);
-                int end = dot < 0 ? -1 : path.IndexOf('/', dot);
-                return end < 0 ? path : path.Substring(0, end);
+                int service = path.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase);
+                service = service < 0 ? path.IndexOf(".asmx/", StringComparison.OrdinalIgnoreCase) : service;
+                return service < 0 ? path : path.Substring(0, path.IndexOf('/', service));
             }
 
             public override string GetPathInfo()

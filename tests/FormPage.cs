@@ -74,7 +74,14 @@ namespace Zenvera.Service.Tests
         /// <summary>Clicks the button; returns the response text.</summary>
         internal string Submit(string button, out int status)
         {
-            return this.Send(button, "Save", out status);
+            Match submit = Regex.Match(this.Html, "<input type=\"submit\" name=\"((?:[^\"]*\\$)?" + Regex.Escape(button) + ")\" value=\"([^\"]*)\"");
+            return submit.Success ? this.Send(submit.Groups[1].Value, WebUtility.HtmlDecode(submit.Groups[2].Value), out status) : this.Send(button, "Save", out status);
+        }
+
+        /// <summary>Whether the page shows the validation message (a validator that failed is not hidden).</summary>
+        internal static bool Shows(string html, string message)
+        {
+            return Regex.IsMatch(html, "<span(?![^>]*display:none)(?![^>]*visibility:hidden)[^>]*>" + Regex.Escape(message));
         }
 
         private string Send(string name, string value, out int status)

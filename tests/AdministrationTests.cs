@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Zenvera.Service.Tests
+{
+    /// <summary>
+    /// Central Administration's pages and web parts, through the host run in process.
+    /// </summary>
+    public class AdministrationTests
+    {
+        private static string ApplicationId()
+        {
+            HostedFarm.ServiceApplication();
+            HostedFarm.CentralAdministrationFeatures();
+            return Regex.Match(HostedFarm.Action("action=farm"), @"application Services \[Zenvera.Service.ZenveraServiceApplication\] Online ([0-9a-f-]{36})").Groups[1].Value;
+        }
+
+        [Fact]
+        public void TheCreatePageRefusesAnEmptyOrTakenNameAndCreatesTheApplication()
+        {
+            ApplicationId();
+            string page = HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/CreateApplication.aspx";
+            int status;
+            Assert.True(FormPage.Shows(FormPage.Open(page).Submit("OkButton", out status), "You must specify a name for the service application."));
+            Assert.True(FormPage.Shows(FormPage.Open(page).Set("textBoxServiceName", "Services").Submit("OkButton", out status), "A service application with this name already exists"));
+
+            string created = FormPage.Open(page).Set("textBoxServiceName", "Archive").Set("DatabaseName", "ZenveraArchive").Submit("OkButton", out status);
+            try
+            {
+                Assert.Contains("window.frameElement.commitPopup();", created);
+                Assert.Contains("application Archive [Zenvera.Service.ZenveraServiceApplication] Online", HostedFarm.Action("action=farm"));
+            }
+            finally
+            {
+                HostedFarm.Action("action=deleteapp&name=Archive");
+            }
+        }
+
+        [Fact]
+        public void TheManagePageShowsTheServiceItsInstancesAndApplications()
+        {
+            ApplicationId();
+            string page = FormPage.Open(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/ManageService.aspx").Html;
+            Assert.Contains("src=\"/_admin/Zenvera.Service/ServiceInstalled.gif\" /> Installed", page);
+            Assert.Matches("<td>SP2013</td><td><img src=\"/_admin/Zenvera.Service/HLTHSUCC.PNG\" /></td><td>Started</td>", Regex.Replace(page, @"\s+<", "<"));
+            Assert.Contains("<td>Services</td><td>Online</td>", Regex.Replace(page, @"\s+<", "<"));
+        }
+
+        [Fact]
+        public void TheAdministrationPageLinksTheApplicationsPagesAndItsProperties()
+        {
+            string id = ApplicationId();
+            string page = HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/lfsAdministration.aspx?AppId=" + id);
+            Assert.Contains("Lēgeris Administration: Services", page);
+            Assert.Contains("href='/lfsemailtemplates.aspx?AppId=" + id + "'", page);
+            Assert.Contains("<td>Services</td>", HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/Properties.aspx?id=" + id));
+        }
+
+        [Fact]
+        public void TheEmailTemplatesWebPartSavesADefaultTemplate()
+        {
+            string id = ApplicationId();
+            int status;
+            string page = HostedFarm.CentralAdministration + "/lfsemailtemplates.aspx?AppId=" + id;
+            const string Subject = "SELECT Subject FROM DefaultEmailTemplates WHERE MailType = 'INIT' AND LanguageCode = '1033'";
+            string subject = (string)HostedFarm.Query(Subject).Single()[0];
+            try
+            {
+                FormPage.Open(page).Set("tbMailSubject", "Please read [Title] today").Submit("BtnSave", out status);
+                Assert.Equal("Please read [Title] today", HostedFarm.Query(Subject).Single()[0]);
+            }
+            finally
+            {
+                FormPage.Open(page).Set("tbMailSubject", subject).Submit("BtnSave", out status);
+            }
+        }
+
+        [Fact]
+        public void TheDiagnosticsWebPartRefusesABadAddressAndSavesTheTraceRecipients()
+        {
+            string id = ApplicationId();
+            string page = HostedFarm.CentralAdministration + "/lfsdiagnostics.aspx?AppId=" + id;
+            int status;
+            Assert.Contains("is not a valid e-mail address; nothing was saved.", FormPage.Open(page).Set("tbEmailLogTo", "not-an-address").Submit("BtnSave", out status));
+            try
+            {
+                Assert.Contains("The settings have been saved.", FormPage.Open(page).Set("tbEmailLogTo", "carol@contoso.local, dave@contoso.local").Submit("BtnSave", out status));
+                Assert.Contains("value=\"carol@contoso.local;dave@contoso.local\"", FormPage.Open(page).Html);
+            }
+            finally
+            {
+                FormPage.Open(page).Set("tbEmailLogTo", string.Empty).Submit("BtnSave", out status);
+            }
+        }
+    }
+}
