@@ -53,6 +53,7 @@ namespace Zenvera.Host
             { "publish", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "publish", null) },
             { "approve", r => ListActions.FileAction(r.QueryString["list"], r.QueryString["id"], "approve", null) },
             { "items", r => ListActions.ShowItems(r.QueryString["list"]) },
+            { "addquestion", r => ListActions.AddQuestion(r.QueryString["list"], r.QueryString["question"], r.QueryString["type"], r.QueryString["required"] == "true") },
             { "enablelibrary", r => ListActions.EnableLibrary(r.QueryString["list"], r.QueryString["defaults"] == "true") }
         };
 
@@ -226,9 +227,15 @@ namespace Zenvera.Host
             return string.Format("Unprovisioned {0}{1}: {2}.\n", name, deleteData ? " and dropped its database" : string.Empty, application.Status);
         }
 
+        /// <summary>
+        /// Deletes the application as Central Administration does: unprovisioned first (its data
+        /// kept), so it leaves the names the timer jobs go through.
+        /// </summary>
         public static string DeleteApplication(string name)
         {
-            Application(name).Delete();
+            ZenveraServiceApplication application = Application(name);
+            application.Unprovision(false);
+            application.Delete();
             return string.Format("Deleted {0}.\n", name);
         }
 

@@ -187,6 +187,18 @@ namespace Zenvera.Host
             return text.ToString();
         }
 
+        /// <summary>
+        /// Adds a question to a survey, as the survey's "Add question" page does: a column of the
+        /// survey and of its content type, whose source is the survey.
+        /// </summary>
+        public static string AddQuestion(string listUrl, string question, string type, bool required)
+        {
+            SPList survey = List(listUrl);
+            string name = survey.Fields.Add(question, string.IsNullOrEmpty(type) ? SPFieldType.Text : (SPFieldType)Enum.Parse(typeof(SPFieldType), type, true), required);
+            survey.Update();
+            return string.Format("Added question {0} ({1}, {2}{3}) to {4}.\n", question, name, survey.Fields.GetFieldByInternalName(name).TypeAsString, required ? ", required" : string.Empty, survey.Title);
+        }
+
         private static readonly Guid ZenveraFeature = new Guid("13cd48be-f4e6-46a5-b3ca-a198dafda3dc");
 
         /// <summary>

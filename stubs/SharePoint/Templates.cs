@@ -122,6 +122,11 @@ namespace Microsoft.SharePoint
                 case SPListTemplateType.Survey:
                     list = new SPList(web, title, description, url, templateType, SPBaseType.Survey, featureId);
                     Standard(list, "Item");
+                    // A response has no title of its own; the survey's views: its responses and the
+                    // graphical summary of its answers.
+                    list.fields.First(f => f.InternalName == "Title").Hidden = true;
+                    list.views[0].Title = "All Responses";
+                    list.views.Add(new SPView("Graphical Summary", list.RootFolder.ServerRelativeUrl + "/summary.aspx"));
                     return list;
             }
             SPListTemplateDefinition template = web.Site.listTemplates.FirstOrDefault(t => t.Type == templateType && (featureId == Guid.Empty || t.FeatureId == featureId));

@@ -551,6 +551,16 @@ namespace Microsoft.SharePoint.WebControls
                 this.textBox.Text = Convert.ToString(value, CultureInfo.InvariantCulture);
             }
         }
+
+        /// <summary>A required column refuses an empty value.</summary>
+        public override void Validate()
+        {
+            if (this.ControlMode != SPControlMode.Display && this.Field != null && this.Field.Required && this.Value == null)
+            {
+                this.IsValid = false;
+                this.ErrorMessage = "You must specify a value for this required field.";
+            }
+        }
     }
 
     public class SPGridView : GridView
