@@ -13,13 +13,15 @@ namespace Zenvera.Service.Tests
     internal sealed class FormPage
     {
         private readonly string url;
+        private readonly string user;
         private readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
 
         internal readonly string Html;
 
-        private FormPage(string url, string html)
+        private FormPage(string url, string html, string user = null)
         {
             this.url = url;
+            this.user = user;
             this.Html = html;
             foreach (Match input in Regex.Matches(html, "<input ([^>]*)>"))
             {
@@ -46,9 +48,10 @@ namespace Zenvera.Service.Tests
             return value.Success ? WebUtility.HtmlDecode(value.Groups[1].Value) : null;
         }
 
-        internal static FormPage Open(string url)
+        /// <summary>The form as the user (the farm's default user when none) opens it.</summary>
+        internal static FormPage Open(string url, string user = null)
         {
-            return new FormPage(url, HostedFarm.Get(url));
+            return new FormPage(url, HostedFarm.Get(url, user), user);
         }
 
         /// <summary>Sets the field whose name ends with the id; null clears a check box.</summary>
@@ -68,7 +71,7 @@ namespace Zenvera.Service.Tests
         internal FormPage Post(string eventTarget)
         {
             int status;
-            return new FormPage(this.url, this.Send("__EVENTTARGET", eventTarget, out status));
+            return new FormPage(this.url, this.Send("__EVENTTARGET", eventTarget, out status), this.user);
         }
 
         /// <summary>Clicks the button; returns the response text.</summary>
@@ -88,7 +91,7 @@ namespace Zenvera.Service.Tests
         {
             IEnumerable<KeyValuePair<string, string>> posted = this.fields.Where(f => f.Key != name).Concat(new[] { new KeyValuePair<string, string>(name, value) });
             byte[] body = Encoding.UTF8.GetBytes(string.Join("&", posted.Select(f => Uri.EscapeDataString(f.Key) + "=" + Uri.EscapeDataString(f.Value))));
-            return HostedFarm.Post(this.url, "application/x-www-form-urlencoded", body, out status);
+            return HostedFarm.Post(this.url, "application/x-www-form-urlencoded", body, out status, this.user);
         }
     }
 }
