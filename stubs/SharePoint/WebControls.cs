@@ -563,6 +563,33 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
+    /// <summary>
+    /// A slot of the page that the features active in the context's scope fill with their
+    /// registered controls (Control elements with this ControlId), lowest sequence first; only
+    /// the first unless AllowMultipleControls.
+    /// </summary>
+    public class DelegateControl : Control
+    {
+        public string ControlId { get; set; }
+
+        public bool AllowMultipleControls { get; set; }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            SPContext context = SPContext.Current;
+            IEnumerable<SPFeatureCollection> scopes = context == null ? new SPFeatureCollection[0]
+                : new[] { context.Web.Features, context.Site.Features, context.Site.WebApplication.Features, SPFarm.Local.FarmFeatures };
+            IEnumerable<SPDelegateControl> registered = SPElementProvisioning.DelegateControls
+                .Where(c => c.Id == this.ControlId && scopes.Any(s => s[c.FeatureId] != null)).OrderBy(c => c.Sequence).ToList();
+            foreach (SPDelegateControl control in registered.Take(this.AllowMultipleControls ? int.MaxValue : 1))
+            {
+                this.Controls.Add(control.ControlSrc != null ? this.Page.LoadControl(control.ControlSrc)
+                    : (Control)Activator.CreateInstance(Type.GetType(control.ControlClass + ", " + control.ControlAssembly, true)));
+            }
+        }
+    }
+
     public class SPGridView : GridView
     {
     }
