@@ -94,5 +94,39 @@ namespace Zenvera.Service.Tests
                 FormPage.Open(page).Set("tbEmailLogTo", string.Empty).Submit("BtnSave", out status);
             }
         }
+        [Fact]
+        public void TheFeaturesProvisionTheReportPagesWithTheirWebPartsAndTheGalleryFiles()
+        {
+            string id = ApplicationId();
+            string site = HostedFarm.CentralAdministration;
+            Assert.Contains("Zenvera.Service.WebControls.lfsLicensingWebPart, Zenvera.Service", HostedFarm.Get(site + "/_catalogs/wp/lfslicensing.webpart"));
+            Assert.Contains("ng-controller=\"licensing_controller\"", HostedFarm.Get(site + "/lfslicensing.aspx?AppId=" + id));
+            Assert.Contains("ng-controller=\"usersAndGroups_controller\"", HostedFarm.Get(site + "/lfsaudituandg.aspx?AppId=" + id));
+            Assert.Contains("<div active-notifications", HostedFarm.Get(site + "/lfsreaders.aspx?AppId=" + id));
+            Assert.Contains("ng-controller=\"documentSummary_controller\"", HostedFarm.Get(site + "/lfsowners.aspx?AppId=" + id));
+        }
+
+        [Fact]
+        public void TheActiveNotificationsReportListsAPublishedDocumentsCycleByOwner()
+        {
+            TimerJobTests.Published();
+            string service = HostedFarm.CentralAdministration + "/_vti_bin/rau/rauClientAccess.svc/";
+            Assert.Contains("\"Owner\":\"SharePoint Administrator;#" + TimerJobTests.Owner + "\"", HostedFarm.Get(service + "GetActiveNotificationsOwnersAndTitles"));
+            string page = service + "GetActiveNotifications?pageNumber=0&pageSize=10&documentUniqueId=0&ownerSid=";
+            Assert.Contains("\"ListTitle\":\"Handbooks\"", HostedFarm.Get(page + TimerJobTests.Owner));
+            Assert.Equal("[]", HostedFarm.Get(page + "S-1-5-21-0-0-0-1"));
+        }
+
+        [Fact]
+        public void TheGroupsReportListsTheGroupsTheUsersJobResolvedWithTheirMembers()
+        {
+            TimerJobTests.Published();
+            TimerJobTests.RunJob("User, Group and Audience Services");
+            string service = HostedFarm.CentralAdministration + "/_vti_bin/rau/rauClientAccess.svc/";
+            string group = Regex.Match(HostedFarm.Get(service + "GetGroupsAndAudiences"), "\"Name\":\"Procedure Readers\",\"SID\":\"([^\"]+)\"").Groups[1].Value;
+            string members = HostedFarm.Get(service + "GetGroupMembers?groupSID=" + Uri.EscapeDataString(group));
+            Assert.Contains("\"Name\":\"Alice Archer\"", members);
+            Assert.Contains("\"Name\":\"Bob Baker\"", members);
+        }
     }
 }

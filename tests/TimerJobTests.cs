@@ -15,7 +15,7 @@ namespace Zenvera.Service.Tests
     public class TimerJobTests
     {
         private const string Alice = "S-1-5-21-3623811015-3361044348-30300820-1101";
-        private const string Owner = "S-1-5-21-3623811015-3361044348-30300820-1100";
+        internal const string Owner = "S-1-5-21-3623811015-3361044348-30300820-1100";
         private static readonly string Handbooks = HostedFarm.CentralAdministration + "/Handbooks";
         private static string category;
 
@@ -48,7 +48,7 @@ namespace Zenvera.Service.Tests
             return mails;
         }
 
-        private static string RunJob(string name)
+        internal static string RunJob(string name)
         {
             return HostedFarm.Action("action=runjob&name=" + Uri.EscapeDataString("Lēgeris for SharePoint " + name));
         }
@@ -58,7 +58,7 @@ namespace Zenvera.Service.Tests
         /// (Alice, Bob), owned by the administrator, with a document published in it and both
         /// jobs run, once.
         /// </summary>
-        private static void Published()
+        internal static void Published()
         {
             if (category != null)
             {
