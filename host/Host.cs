@@ -57,6 +57,8 @@ namespace Zenvera.Host
 
         private void BeginRequest(HttpContext context)
         {
+            // Mono names no charset unless one is set; pages are UTF-8.
+            context.Response.Charset = "utf-8";
             HttpCookie user = context.Request.Cookies["StandInUser"];
             context.Items[StandIn.UserItem] = user != null && user.Value.Length > 0 ? HttpUtility.UrlDecode(user.Value) : FarmFile.DefaultUser;
 
