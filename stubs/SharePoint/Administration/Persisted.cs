@@ -124,6 +124,7 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>
         /// Saves the object. A new object that has the name, parent and type of a saved one throws
         /// SPDuplicateObjectException, or with ensure takes the saved object's id and state.
+        /// Saving another instance of a saved object (a clone) saves into the one the farm holds.
         /// </summary>
         public virtual void Update(bool ensure)
         {
@@ -147,6 +148,14 @@ namespace Microsoft.SharePoint.Administration
                         }
                         CopyFields(existing, this);
                     }
+                }
+                SPPersistedObject stored;
+                if (store.TryGetValue(this.id, out stored) && stored != this && stored.GetType() == this.GetType())
+                {
+                    // A copy (Clone) is saved into the object already held, so every reference
+                    // to it sees the saved state.
+                    CopyFields(this, stored);
+                    return;
                 }
                 store[this.id] = this;
             }
