@@ -35,7 +35,7 @@ namespace Zenvera.Service.Tests
 
             Client("RegisterrauEnabledLibrary", library, shadowList);
             Assert.Matches(@"GetrauEnabledLibraries returned \[[0-9a-f-]{36};[0-9a-f-]{36}\]", Client("GetrauEnabledLibraries", shadowList));
-            Assert.Equal("UserHasNotifications returned False\n", Client("UserHasNotifications", "S-1-5-21-3623811015-3361044348-30300820-1101"));
+            Assert.Equal("UserHasNotifications returned False\n", Client("UserHasNotifications", "S-1-5-21-3623811015-3361044348-30300820-1103"));
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace Zenvera.Service.Tests
             HostedFarm.ServiceApplication();
             string service = HostedFarm.Intranet + "/policies/_vti_bin/rau/rauClientAccess.svc/";
             Assert.Contains("\"fileVersion\":\"1.0.0.0\"", HostedFarm.Get(service + "JSConstants"));
-            Assert.Equal("{\"UserHasNotifications\":\"False\"}", HostedFarm.Get(service + "UserHasNotifications?data=x", "CONTOSO\\alice"));
+            Assert.Equal("{\"UserHasNotifications\":\"False\"}", HostedFarm.Get(service + "UserHasNotifications?data=x", "CONTOSO\\carol"));
             Assert.Matches(@"^\[.*\]$", HostedFarm.Get(service + "GetAllOwners"));
             Assert.Contains("\"LicenceErrorCode\":900,\"LicenceIsValid\":false", HostedFarm.Get(service + "GetPIDServiceData"));
         }
