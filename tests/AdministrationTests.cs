@@ -10,7 +10,7 @@ namespace Zenvera.Service.Tests
     /// </summary>
     public class AdministrationTests
     {
-        private static string ApplicationId()
+        internal static string ApplicationId()
         {
             HostedFarm.ServiceApplication();
             HostedFarm.CentralAdministrationFeatures();
