@@ -93,9 +93,7 @@ angular.module('activeNotificationsApp').directive('activeNotifications', ['$htt
             };
 
             scope.pageChanged = function (page) {
-                if (page) {
-                    scope.currentPage = page;
-                }
+                scope.currentPage = page;
                 load();
             };
 

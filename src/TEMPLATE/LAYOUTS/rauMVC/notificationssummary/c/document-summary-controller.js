@@ -56,9 +56,7 @@ angular.module('notificationsSummaryApp').controller('documentSummary_controller
         };
 
         $scope.pageChanged = function (page) {
-            if (page) {
-                $scope.currentPage = page;
-            }
+            $scope.currentPage = page;
             load();
         };
 
