@@ -2,7 +2,7 @@
 // notificationsSummaryApp, started on the web part's #notificationsSummaryApp element once the page
 // and the controllers after this file are loaded, and its model documentIdModel, the document
 // chosen in the summary, shared by the summary, chart and questionnaire controllers.
-angular.module('notificationsSummaryApp', ['ui.bootstrap.pagination', 'template/pagination/pagination.html', 'rau.modal', 'rau.googlechart'])
+angular.module('notificationsSummaryApp', ['ui.bootstrap.pagination', 'template/pagination/pagination.html', 'ui.bootstrap.modal', 'googlechart'])
     .constant('rauClientAccess', '/_vti_bin/rau/rauClientAccess.svc/')
     .factory('documentIdModel', function () {
         return {

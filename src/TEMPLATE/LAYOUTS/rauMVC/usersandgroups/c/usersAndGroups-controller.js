@@ -23,7 +23,7 @@
         return type === 'SPGroup' ? 'SharePoint' : (type === 'SecGroup' || type === 'DistList') ? 'Domain' : type;
     }
 
-    angular.module('usersAndGroupsApp', ['rau.modal'])
+    angular.module('usersAndGroupsApp', ['ui.bootstrap.modal'])
         .controller('usersAndGroups_controller', ['$scope', '$http', '$filter', function ($scope, $http, $filter) {
             $scope.Groups = [];
             $scope.State = 'loading';

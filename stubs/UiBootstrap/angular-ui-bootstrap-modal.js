@@ -1,7 +1,9 @@
-// The angular attribute directive `modal` (module rau.modal): <div modal="showModal" close="ok()">
-// shows its element as a dialog over a backdrop while the expression is true and hides it when it is
-// false; Escape or a click on the backdrop calls the close expression.
-angular.module('rau.modal', []).directive('modal', ['$document', function ($document) {
+// Stand-in for UI Bootstrap's modal (module ui.bootstrap.modal), the attribute directive `modal`
+// of <div modal="showModal" close="ok()">: it shows its element as a dialog over a backdrop while
+// the expression is true and hides it when it is false; Escape or a click on the backdrop calls the
+// close expression. Not UI Bootstrap's own code; see the README. host/frontend serves it as
+// rauMVC/ajs/angular-ui-bootstrap-modal.js and .min.js, the names the code loads.
+angular.module('ui.bootstrap.modal', []).directive('modal', ['$document', function ($document) {
     return {
         restrict: 'A',
         link: function (scope, element, attrs) {

@@ -1,8 +1,9 @@
-// The angular attribute directive `google-chart` (module rau.googlechart): <div google-chart
-// chart="chart"> draws chart = { type: 'BarChart' | 'PieChart', data: [[label, series...], [row
-// label, values...], ...], options: { title, colors, isStacked } } as plain SVG in the element.
-// Google's chart loader is an outside service, so the chart is drawn here from the given data only.
-angular.module('rau.googlechart', []).directive('googleChart', function () {
+// Stand-in for the angular directive `google-chart` (module googlechart), which draws through
+// Google's chart loader, an outside service: <div google-chart chart="chart"> draws chart = { type:
+// 'BarChart', data: [[label, series...], [row label, values...], ...], options: { title, colors,
+// isStacked } } as plain SVG in the element, from the given data only. Not the directive's own code;
+// see the README. host/frontend serves it as rauMVC/ajs/d/googlechart.js, the name the code loads.
+angular.module('googlechart', []).directive('googleChart', function () {
     var width = 600, height = 250, colours = ['#3366cc', '#dc3912', '#ff9900', '#109618', '#990099', '#0099c6'];
 
     function text(value) {
@@ -59,31 +60,6 @@ angular.module('rau.googlechart', []).directive('googleChart', function () {
         return out + legend(series, colourOf, right + 20, top);
     }
 
-    function pieChart(rows, colourOf) {
-        var cx = 150, cy = 140, radius = 95, total = 0, angle = -Math.PI / 2, out = '', names = [];
-        angular.forEach(rows, function (row) {
-            total += number(row[1]);
-        });
-        if (total === 0) {
-            return '<text x="' + cx + '" y="' + cy + '" font-size="12" text-anchor="middle">No data</text>';
-        }
-        angular.forEach(rows, function (row, i) {
-            var value = number(row[1]), share = value / total;
-            names.push(row[0] + ': ' + value + ' (' + Math.round(share * 100) + '%)');
-            if (share >= 1) {
-                out += '<circle cx="' + cx + '" cy="' + cy + '" r="' + radius + '" fill="' + colourOf(i) + '"></circle>';
-            } else if (share > 0) {
-                var end = angle + share * 2 * Math.PI;
-                out += '<path d="M' + cx + ',' + cy +
-                    ' L' + (cx + radius * Math.cos(angle)) + ',' + (cy + radius * Math.sin(angle)) +
-                    ' A' + radius + ',' + radius + ' 0 ' + (share > 0.5 ? 1 : 0) + ',1 ' +
-                    (cx + radius * Math.cos(end)) + ',' + (cy + radius * Math.sin(end)) + ' Z" fill="' + colourOf(i) + '"></path>';
-                angle = end;
-            }
-        });
-        return out + legend(names, colourOf, 290, 50);
-    }
-
     function draw(element, chart) {
         if (!chart || !angular.isArray(chart.data) || chart.data.length === 0) {
             element.html('');
@@ -92,7 +68,7 @@ angular.module('rau.googlechart', []).directive('googleChart', function () {
         var options = chart.options || {}, palette = options.colors || colours,
             colourOf = function (i) { return palette[i % palette.length]; },
             series = chart.data[0].slice(1), rows = chart.data.slice(1),
-            body = chart.type === 'PieChart' ? pieChart(rows, colourOf) : barChart(rows, series, colourOf, !!options.isStacked);
+            body = barChart(rows, series, colourOf, !!options.isStacked);
         element.html('<svg xmlns="http://www.w3.org/2000/svg" class="rau-chart" width="100%" height="100%" viewBox="0 0 ' + width + ' ' + height +
             '" preserveAspectRatio="xMinYMin meet" font-family="Segoe UI, Arial, sans-serif">' +
             (options.title ? '<text x="10" y="18" font-size="13" font-weight="bold">' + text(options.title) + '</text>' : '') +
