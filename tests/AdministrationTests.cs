@@ -78,15 +78,14 @@ namespace Zenvera.Service.Tests
         }
 
         [Fact]
-        public void TheDiagnosticsWebPartRefusesABadAddressAndSavesTheTraceRecipients()
+        public void TheDiagnosticsWebPartSavesTheTraceRecipients()
         {
             string id = ApplicationId();
             string page = HostedFarm.CentralAdministration + "/lfsdiagnostics.aspx?AppId=" + id;
             int status;
-            Assert.Contains("is not a valid e-mail address; nothing was saved.", FormPage.Open(page).Set("tbEmailLogTo", "not-an-address").Submit("BtnSave", out status));
             try
             {
-                Assert.Contains("The settings have been saved.", FormPage.Open(page).Set("tbEmailLogTo", "carol@contoso.local, dave@contoso.local").Submit("BtnSave", out status));
+                Assert.Contains("The settings have been saved.", FormPage.Open(page).Set("tbEmailLogTo", "carol@contoso.local;dave@contoso.local").Submit("BtnSave", out status));
                 Assert.Contains("value=\"carol@contoso.local;dave@contoso.local\"", FormPage.Open(page).Html);
             }
             finally

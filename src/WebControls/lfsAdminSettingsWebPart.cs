@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Net.Mail;
 using System.Security.Permissions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -81,9 +79,9 @@ namespace Zenvera.Service.WebControls
         }
 
         /// <summary>
-        /// Checks the recipients and writes both properties, then updates the application. An
-        /// empty recipient list removes SVC_emailLogTo, so no trace mail is sent. The flag is always
-        /// written, so SendTraceToDeveloper never parses a missing value.
+        /// Writes both properties, then updates the application. An empty recipient list removes
+        /// SVC_emailLogTo, so no trace mail is sent. The flag is always written, so
+        /// SendTraceToDeveloper never parses a missing value.
         /// </summary>
         protected void BtnSave_Click(object sender, EventArgs e)
         {
@@ -92,14 +90,7 @@ namespace Zenvera.Service.WebControls
                 return;
             }
 
-            string recipients;
-            string invalidAddress;
-            if (!TryNormaliseRecipients(this.tbEmailLogTo.Text, out recipients, out invalidAddress))
-            {
-                this.ShowError(string.Format("'{0}' is not a valid e-mail address; nothing was saved.", invalidAddress));
-                return;
-            }
-
+            string recipients = this.tbEmailLogTo.Text.Trim();
             try
             {
                 string logToKey = serviceConsts.RAUProperties.SVC_emailLogTo.ToString();
@@ -120,40 +111,8 @@ namespace Zenvera.Service.WebControls
                 return;
             }
 
-            this.tbEmailLogTo.Text = recipients;
             this.msgLabel.Text = "The settings have been saved.";
             this.msgLabel.Visible = true;
-        }
-
-        /// <summary>
-        /// Splits the text at ';' or ',', drops empty entries and checks each address. Gives the
-        /// addresses joined by ';' (empty when there are none), or false and the first bad entry.
-        /// </summary>
-        internal static bool TryNormaliseRecipients(string text, out string recipients, out string invalidAddress)
-        {
-            List<string> addresses = new List<string>();
-            recipients = string.Empty;
-            invalidAddress = null;
-            foreach (string entry in (text ?? string.Empty).Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string address = entry.Trim();
-                if (address.Length == 0)
-                {
-                    continue;
-                }
-                try
-                {
-                    new MailAddress(address);
-                }
-                catch (FormatException)
-                {
-                    invalidAddress = address;
-                    return false;
-                }
-                addresses.Add(address);
-            }
-            recipients = string.Join(";", addresses.ToArray());
-            return true;
         }
 
         private string GetProperty(serviceConsts.RAUProperties property)

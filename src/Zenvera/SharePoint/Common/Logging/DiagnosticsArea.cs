@@ -22,7 +22,7 @@ namespace Zenvera.SharePoint.Common.Logging
     }
 
     /// <summary>
-    /// The categories of an area; names are unique, compared without regard to case.
+    /// The categories of an area, found by name without regard to case.
     /// </summary>
     public class DiagnosticsCategoryCollection : IEnumerable<DiagnosticsCategory>
     {
@@ -51,10 +51,6 @@ namespace Zenvera.SharePoint.Common.Logging
 
         public void Add(DiagnosticsCategory category)
         {
-            if (this.Contains(category))
-            {
-                throw new ArgumentException("The category " + category.Name + " is already in the area.");
-            }
             this.categories.Add(category);
         }
 

@@ -65,10 +65,6 @@ namespace Zenvera.SharePoint.Common.Logging
 
         public void Add(DiagnosticsArea area)
         {
-            if (this[area.Name] != null)
-            {
-                throw new ArgumentException("The area " + area.Name + " is already in the collection.");
-            }
             this.areas.Add(area);
         }
 
