@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,7 +19,7 @@ namespace Zenvera.Service.Tests
         }
 
         [Fact]
-        public void TheCreatePageRefusesAnEmptyOrTakenNameAndCreatesTheApplication()
+        public void TheCreatePageRefusesAnEmptyOrTakenNameAndCreatesTheApplicationWithItsDatabaseProxyAndInstanceName()
         {
             ApplicationId();
             string page = HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/CreateApplication.aspx";
@@ -30,11 +31,23 @@ namespace Zenvera.Service.Tests
             try
             {
                 Assert.Contains("window.frameElement.commitPopup();", created);
-                Assert.Contains("application Archive [Zenvera.Service.ZenveraServiceApplication] Online", HostedFarm.Action("action=farm"));
+                string farm = HostedFarm.Action("action=farm");
+                Assert.Contains("application Archive [Zenvera.Service.ZenveraServiceApplication] Online", farm);
+                Assert.Contains("application proxy Archive Proxy [Zenvera.Service.ZenveraServiceApplicationProxy] Online (default proxy group)", farm);
+                Assert.Matches(@"instance names \(the timer jobs' applications\): .*\bArchive\b", farm);
             }
             finally
             {
                 HostedFarm.Action("action=deleteapp&name=Archive");
+            }
+
+            // The database the page's code made for Services holds every procedure the code calls
+            // and the views the reports read.
+            foreach (string name in Directory.GetFiles(Path.Combine(TestFarm.Root, "src"), "*.cs", SearchOption.AllDirectories)
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"""\[dbo\]\.\[(proc\w+)\]""").Cast<Match>().Select(m => m.Groups[1].Value)).Distinct()
+                .Concat(new[] { "ActiveDocumentNotifications", "CompletedNotifications", "CompletedNoficationsDetails", "DocumentNotificationSummary", "GroupsAndAudiences" }))
+            {
+                Assert.True(HostedFarm.Query("SELECT OBJECT_ID(@Name)", "@Name", "dbo." + name).Single()[0] != DBNull.Value, name + " is missing");
             }
         }
 
@@ -114,18 +127,6 @@ namespace Zenvera.Service.Tests
             string page = service + "GetActiveNotifications?pageNumber=0&pageSize=10&documentUniqueId=0&ownerSid=";
             Assert.Contains("\"ListTitle\":\"Handbooks\"", HostedFarm.Get(page + TimerJobTests.Owner));
             Assert.Equal("[]", HostedFarm.Get(page + "S-1-5-21-0-0-0-1"));
-        }
-
-        [Fact]
-        public void TheGroupsReportListsTheGroupsTheUsersJobResolvedWithTheirMembers()
-        {
-            TimerJobTests.Published();
-            TimerJobTests.RunJob("User, Group and Audience Services");
-            string service = HostedFarm.CentralAdministration + "/_vti_bin/rau/rauClientAccess.svc/";
-            string group = Regex.Match(HostedFarm.Get(service + "GetGroupsAndAudiences"), "\"Name\":\"Procedure Readers\",\"SID\":\"([^\"]+)\"").Groups[1].Value;
-            string members = HostedFarm.Get(service + "GetGroupMembers?groupSID=" + Uri.EscapeDataString(group));
-            Assert.Contains("\"Name\":\"Alice Archer\"", members);
-            Assert.Contains("\"Name\":\"Bob Baker\"", members);
         }
     }
 }

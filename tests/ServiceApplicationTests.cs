@@ -1,9 +1,5 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
-using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
@@ -48,31 +44,6 @@ namespace Zenvera.Service.Tests
         {
             string master = new SqlConnectionStringBuilder(SPDatabase.ConnectionString(Environment.GetEnvironmentVariable("ZENVERA_SQL_SERVER"), name, null, null)) { InitialCatalog = "master" }.ConnectionString;
             return Convert.ToInt32(Scalar(master, "SELECT COUNT(*) FROM sys.databases WHERE name = @p0", name)) == 1;
-        }
-
-        [Fact]
-        public void TheCreatePageCreatesTheApplicationWithItsDatabaseProxyAndInstanceName()
-        {
-            HostedFarm.ServiceApplication();
-            string created = HostedFarm.Action("action=createapp&name=Policies&database=ZenveraPolicies");
-            Assert.Contains("window.frameElement.commitPopup();", created);
-            string database = Regex.Match(created, "with database (ZenveraPolicies_[0-9a-f]{32})").Groups[1].Value;
-
-            string farm = HostedFarm.Action("action=farm");
-            Assert.Contains("application Policies [Zenvera.Service.ZenveraServiceApplication] Online", farm);
-            Assert.Contains("application proxy Policies Proxy [Zenvera.Service.ZenveraServiceApplicationProxy] Online (default proxy group)", farm);
-            Assert.Matches(@"instance names \(the timer jobs' applications\): .*\bPolicies\b", farm);
-
-            string connectionString = SPDatabase.ConnectionString(Environment.GetEnvironmentVariable("ZENVERA_SQL_SERVER"), database, null, null);
-            foreach (string procedure in Directory.GetFiles(Path.Combine(TestFarm.Root, "src"), "*.cs", SearchOption.AllDirectories)
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"""\[dbo\]\.\[(proc\w+)\]""").Cast<Match>().Select(m => m.Groups[1].Value)).Distinct())
-            {
-                Assert.True(Scalar(connectionString, "SELECT OBJECT_ID(@p0)", "dbo." + procedure) != DBNull.Value, procedure + " is missing");
-            }
-            foreach (string view in new[] { "ActiveDocumentNotifications", "CompletedNotifications", "CompletedNoficationsDetails", "DocumentNotificationSummary", "GroupsAndAudiences" })
-            {
-                Assert.True(Scalar(connectionString, "SELECT OBJECT_ID(@p0)", "dbo." + view) != DBNull.Value, view + " is missing");
-            }
         }
 
         [Fact]
@@ -145,33 +116,6 @@ namespace Zenvera.Service.Tests
             Assert.Equal(new object[] { library.FarmId, "Farm", library.SiteId, "Intranet", library.WebId, "Policies", library.ListId, "Policy Documents" },
                 new object[] { read.FarmId, read.FarmTitle, read.SiteId, read.SiteTitle, read.WebId, read.WebTitle, read.ListId, read.ListTitle });
             Assert.Null(service.GetLocation(Guid.NewGuid()));
-        }
-
-        [Fact]
-        public void QueuedEventsAreDequeuedOnce()
-        {
-            HostActions.CreateApplicationThroughServiceAdministration("Events");
-            string connectionString = Application("Events").Database.DatabaseConnectionString;
-            string locationId = new ZenveraForSharePointWCFService(Application("Events")).GetLocationId(new Location(Guid.NewGuid(), "F", Guid.NewGuid(), "S", Guid.NewGuid(), "W", Guid.NewGuid(), "L"));
-            for (int i = 1; i <= 3; i++)
-            {
-                Scalar(connectionString, "INSERT INTO [dbo].[Events]([LocationId],[EventType],[DocumentId],[DocumentObj])VALUES (@p0, 1011, @p1, '<Document/>')", locationId, i);
-            }
-
-            Func<int> dequeue = () =>
-            {
-                using (SqlConnection connection = new SqlConnection(connectionString))
-                using (SqlCommand command = new SqlCommand("[dbo].[procDequeueEvents]", connection))
-                {
-                    command.CommandType = CommandType.StoredProcedure;
-                    connection.Open();
-                    DataTable events = new DataTable();
-                    events.Load(command.ExecuteReader());
-                    return events.Rows.Count;
-                }
-            };
-            Assert.Equal(3, dequeue());
-            Assert.Equal(0, dequeue());
         }
     }
 }

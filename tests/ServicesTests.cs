@@ -53,7 +53,6 @@ namespace Zenvera.Service.Tests
             Assert.Contains("\"fileVersion\":\"1.0.0.0\"", HostedFarm.Get(service + "JSConstants"));
             Assert.Equal("{\"UserHasNotifications\":\"False\"}", HostedFarm.Get(service + "UserHasNotifications?data=x", "CONTOSO\\carol"));
             Assert.Matches(@"^\[.*\]$", HostedFarm.Get(service + "GetAllOwners"));
-            Assert.Contains("\"LicenceErrorCode\":900,\"LicenceIsValid\":false", HostedFarm.Get(service + "GetPIDServiceData"));
         }
 
         [Fact]

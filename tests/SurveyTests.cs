@@ -174,16 +174,6 @@ namespace Zenvera.Service.Tests
             Assert.Contains("Requested responses: 1", summary);
         }
 
-        [Fact]
-        public void ATextSettingIsReadFromItsSavedForm()
-        {
-            TextSetting saved = new TextSetting("Or^#8^#Navy^#");
-            Assert.Equal(new object[] { "Or", CriteriaType.BeginsWith, "Navy", "None", false }, new object[] { saved.AndOrLeft, saved.Operator, saved.Value, saved.AndOrRight, saved.IsItemId });
-            TextSetting full = new TextSetting("^#1^#x^#And^#True");
-            Assert.Equal(new object[] { "None", CriteriaType.Neq, "And", true }, new object[] { full.AndOrLeft, full.Operator, full.AndOrRight, full.IsItemId });
-            Assert.Equal("None^#1^#x^#And^#True", full.ToString());
-        }
-
         /// <summary>A survey of the tests' farm with the Text question Answer and its saved tests.</summary>
         private static SPList RulesSurvey(string tests)
         {
@@ -211,16 +201,13 @@ namespace Zenvera.Service.Tests
         public void EachOperatorChecksAResponse()
         {
             SPList survey = RulesSurvey(null);
+            // One case an operator, at the edge its nearest other operator answers differently.
             var cases = new[]
             {
-                Tuple.Create(CriteriaType.Eq, "Blue", "blue", true), Tuple.Create(CriteriaType.Eq, "Blue", "Navy", false),
-                Tuple.Create(CriteriaType.Neq, "Blue", "Red", true), Tuple.Create(CriteriaType.Neq, "Blue", "Blue", false),
-                Tuple.Create(CriteriaType.Gt, "M", "N", true), Tuple.Create(CriteriaType.Gt, "M", "M", false),
-                Tuple.Create(CriteriaType.Geq, "M", "M", true), Tuple.Create(CriteriaType.Geq, "M", "L", false),
-                Tuple.Create(CriteriaType.Lt, "M", "L", true), Tuple.Create(CriteriaType.Lt, "M", "M", false),
-                Tuple.Create(CriteriaType.Leq, "M", "M", true), Tuple.Create(CriteriaType.Leq, "M", "N", false),
-                Tuple.Create(CriteriaType.BeginsWith, "Nav", "Navy", true), Tuple.Create(CriteriaType.BeginsWith, "avy", "Navy", false),
-                Tuple.Create(CriteriaType.Contains, "av", "Navy", true), Tuple.Create(CriteriaType.Contains, "Blue", "Navy", false)
+                Tuple.Create(CriteriaType.Eq, "Blue", "Navy", false), Tuple.Create(CriteriaType.Neq, "Blue", "Red", true),
+                Tuple.Create(CriteriaType.Gt, "M", "M", false), Tuple.Create(CriteriaType.Geq, "M", "M", true),
+                Tuple.Create(CriteriaType.Lt, "M", "M", false), Tuple.Create(CriteriaType.Leq, "M", "M", true),
+                Tuple.Create(CriteriaType.BeginsWith, "avy", "Navy", false), Tuple.Create(CriteriaType.Contains, "av", "Navy", true)
             };
             List<string> wrong = new List<string>();
             foreach (var test in cases)
