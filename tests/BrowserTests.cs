@@ -65,6 +65,7 @@ namespace Zenvera.Service.Tests
             string shown = Open("lfsreaders");
             Assert.Matches("\"first\":\\[(\"[^\"]*\",?){10}\\]", shown);
             Assert.Matches("\"second\":\\[\"[^\"]+\"", shown);
+            Assert.DoesNotMatch("\"first\":(\\[[^\\]]*\\]),\"second\":\\1", shown);
         }
 
         [Fact]

@@ -45,7 +45,8 @@ const checks = {
     lfsreaders: async page => {
         const first = await rows(page, '#activeNotificationsApp table');
         await page.click('#activeNotificationsApp ul.pagination a:text-is("2")');
-        await page.waitForFunction(f => document.querySelector('#activeNotificationsApp tbody tr').innerText !== f, first[0], { timeout: 60000 });
+        await page.waitForFunction(f => JSON.stringify([...document.querySelectorAll('#activeNotificationsApp tbody tr')]
+            .map(e => e.innerText.trim().replace(/\s+/g, ' '))) !== f, JSON.stringify(first), { timeout: 60000 });
         return { first, second: await texts(page, '#activeNotificationsApp tbody tr') };
     },
     // The completed documents, then the recipients of the first in its dialog.
