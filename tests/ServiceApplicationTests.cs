@@ -77,6 +77,7 @@ namespace Zenvera.Service.Tests
             HostActions.UnprovisionApplication("Drop", true);
             Assert.True(DatabaseExists("Keep"));
             Assert.False(DatabaseExists("Drop"));
+            Assert.Throws<SPDuplicateObjectException>(() => DatabaseHelpers.ProvisionDatabase(SPDatabaseParameters.CreateParameters("Drop", SPDatabaseParameterOptions.None), null, out ZenveraDatabase stale));
             Assert.Empty(SPFarm.Local.Services.GetValue<ZenveraService>().GetChild<ServiceApplicationInstanceNames>(ServiceApplicationInstanceNames.Name).InstanceNames);
 
             ZenveraDatabase database = Application("Keep").Database;

@@ -48,8 +48,8 @@ namespace Zenvera.Service.Helpers
             serviceAppDb = (app != null) ? app.Database : null;
             if (serviceAppDb == null && databaseParameters != null)
             {
-                // SPDuplicateObjectException and SPUncleanDatabaseException are swallowed, so
-                // serviceAppDb keeps whatever was assigned before the throw.
+                // SPDuplicateObjectException and SPUncleanDatabaseException are thrown on to the
+                // caller: the database object was then neither provisioned nor saved.
                 try
                 {
                     // Each call gives the database object a fresh Guid.
@@ -69,9 +69,11 @@ namespace Zenvera.Service.Helpers
                 }
                 catch (SPDuplicateObjectException)
                 {
+                    throw;
                 }
                 catch (SPUncleanDatabaseException)
                 {
+                    throw;
                 }
             }
         }
