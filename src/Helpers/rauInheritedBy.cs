@@ -116,11 +116,11 @@ namespace Zenvera.Service.Helpers
 
         public void Remove(SPListItem shadowListReadingCategoryItem)
         {
-            // Overwrites the stored content type name, so later Count, InheritedBy and Contains
-            // switch on the removed item's type.
-            inheritedContentTypeName = shadowListReadingCategoryItem.ContentType.Name;
+            // The removed item's type picks the id to remove; the stored content type name stays
+            // the inherited item's, which Count, InheritedBy and Contains switch on.
+            string removedContentTypeName = shadowListReadingCategoryItem.ContentType.Name;
 
-            switch (inheritedContentTypeName)
+            switch (removedContentTypeName)
             {
                 case "Content Type reading category": RemoveFromInheritedBy(shadowListReadingCategoryItem.ID.ToString()); break;
                 case "Document Library reading category": RemoveFromInheritedBy(shadowListReadingCategoryItem.ID.ToString()); break;
@@ -132,7 +132,7 @@ namespace Zenvera.Service.Helpers
                     RemoveFromInheritedBy(selectedDoc.ShadowListItemID.ToString());
                     break;
                 default:
-                    throw new Exception("rauInheritedBy unsuported content type :" + inheritedContentTypeName);
+                    throw new Exception("rauInheritedBy unsuported content type :" + removedContentTypeName);
             }
         }
 
