@@ -215,7 +215,8 @@ namespace Zenvera.Service.Helpers
     }
 
     /// <summary>
-    /// Gets the list based on the current <see cref="Location"/>.
+    /// Gets the list based on the current <see cref="Location"/>. Its web and site are opened for
+    /// it and stay open: the caller disposes list.ParentWeb and list.ParentWeb.Site.
     /// </summary>
     /// <returns></returns>
     public Microsoft.SharePoint.SPList GetList()
@@ -223,13 +224,9 @@ namespace Zenvera.Service.Helpers
       Microsoft.SharePoint.SPList foundList;
 
       // Needs SiteId, WebId and ListId. The site and web constructors leave WebId or ListId empty.
-      using (SPSite site = new SPSite(this.SiteId))
-      {
-        using (SPWeb web = site.OpenWeb(this.WebId))
-        {
-          foundList = web.Lists[this.ListId];
-        }
-      }
+      SPSite site = new SPSite(this.SiteId);
+      SPWeb web = site.OpenWeb(this.WebId);
+      foundList = web.Lists[this.ListId];
       return foundList;
     }
   }

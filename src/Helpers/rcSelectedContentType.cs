@@ -220,16 +220,15 @@ namespace Zenvera.Service.Helpers
         }
         /// <summary>
         /// Needs SPContext.Current. WebID and LibraryID must name a web and a list inside the
-        /// current site collection.
+        /// current site collection. The list's web is opened for it and stays open: the caller
+        /// disposes list.ParentWeb.
         /// </summary>
         public SPList GetList()
         {
             SPList list;
             SPSite site = SPContext.Current.Site;
-            using (SPWeb web = site.OpenWeb(WebID))
-            {
-                list = web.Lists[LibraryID];
-            }
+            SPWeb web = site.OpenWeb(WebID);
+            list = web.Lists[LibraryID];
 
             return list;
         }
