@@ -68,6 +68,18 @@ namespace Zenvera.Service.Tests
             string page = HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/lfsAdministration.aspx?AppId=" + id);
             Assert.Contains("Lēgeris Administration: Services", page);
             Assert.Contains("href='/lfsemailtemplates.aspx?AppId=" + id + "'", page);
+            // A node whose address has a query of its own gets the AppId after it.
+            System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://localhost/", "AppId=" + id), new System.Web.HttpResponse(null));
+            try
+            {
+                System.Web.SiteMapNode node = new System.Web.SiteMapNode(new System.Web.XmlSiteMapProvider(), "lfsReaders", "/lfsreaders.aspx?View=1", "Active notifications", null, null,
+                    new System.Collections.Specialized.NameValueCollection { { "category", "Reports" } }, null, null);
+                Assert.Contains("href='/lfsreaders.aspx?View=1&AppId=" + id + "'", Helpers.SiteMap.GetMarkup(node, "Reports"));
+            }
+            finally
+            {
+                System.Web.HttpContext.Current = null;
+            }
             Assert.Contains("<td>Services</td>", HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/Properties.aspx?id=" + id));
         }
 

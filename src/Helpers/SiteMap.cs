@@ -63,12 +63,12 @@ namespace Zenvera.Service.Helpers
             sb.Append("<a class='static menu-itemReadingCategoryReadingCategory' href='");
             string value = dataNode.Url;
 
-            // Carries the current request's AppId onto the link, escaped. HttpContext.Current must
-            // be set.
+            // Carries the current request's AppId onto the link, escaped, after the node's own
+            // query if it has one. HttpContext.Current must be set.
             string currentAppID = System.Web.HttpContext.Current.Request.QueryString["AppId"];
             if (!string.IsNullOrEmpty(currentAppID))
             {
-                value += string.Format("?AppId={0}", Uri.EscapeDataString(currentAppID));
+                value += string.Format("{0}AppId={1}", value != null && value.Contains("?") ? "&" : "?", Uri.EscapeDataString(currentAppID));
             }
 
 
