@@ -124,6 +124,8 @@ namespace Zenvera.Service.Helpers
                 LastSortDirection = e.SortDirection;
 
             }
+            // Raises the Sorting event for the page's handlers, with the direction set above.
+            base.OnSorting(e);
         }
     }
 }
