@@ -51,8 +51,7 @@ namespace Zenvera.Service.Helpers
                     WebTitle = web.Title;
                     WebID = web.ID;
 
-                    ListItemValue =
-                        shadowItemSelectFieldValue[0];
+                    ListItemValue = string.Format("{0}", WebID.ToString());
 
                     // The constructor that takes an SPListItem replaces this -1 with item.ID
                     // afterwards.
