@@ -76,6 +76,11 @@ namespace Zenvera.Service.Helpers
                 string.Format("{0}::{1}::{2}", FileItemID.ToString(), LirbaryID.ToString(),
                 WebID.ToString());
 
+            // A web opened here is disposed; the web passed in stays the caller's.
+            if (currentWeb != web)
+            {
+                currentWeb.Dispose();
+            }
         }
 
         public rcSelectedDocument(SPFieldMultiColumnValue shadowItemSelectFieldValue,
