@@ -128,6 +128,9 @@ namespace Zenvera.Service.Tests
                 .Set("cbInheritAcknowledgementReminderRepeats", null).Set("txtAcknowledgementReminderRepeats", "3")
                 .Set("cbInheritAcknowledgementSendOverDueEmail", null).Set("cbAcknowledgementSendOverDueEmail", "on")
                 .Submit("save", out status);
+            // An event of another farm queued first is skipped, not the end of the batch.
+            HostedFarm.Query("INSERT INTO Locations (Id, FarmId, SiteId, WebId, ListId) VALUES (@Id, NEWID(), NEWID(), NEWID(), NEWID()) "
+                + "INSERT INTO Events (LocationId, EventType, DocumentId, DocumentObj) SELECT TOP (1) @Id, EventType, DocumentId, DocumentObj FROM Events", "@Id", Guid.NewGuid());
             HostedFarm.Action("action=upload&content=text&name=rules.txt&list=" + Uri.EscapeDataString(Handbooks));
             RunJob("Document Events");
             const string Templates = "SELECT E.Category, E.DueInDays, E.DueOn FROM EmailTemplates E INNER JOIN Documents D ON D.Id = E.DocumentId WHERE D.Name = 'rules.txt' ORDER BY E.Id";

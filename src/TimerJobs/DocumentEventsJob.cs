@@ -160,7 +160,7 @@ namespace Zenvera.Service.TimerJobs
 
         /// <summary>
         /// Opens the site, web, target list and shadow list for one queued event and dispatches on
-        /// its type. After the farm check, failures are logged and not rethrown.
+        /// its type. Failures, and an event from another farm, are logged and not rethrown.
         /// </summary>
         private void ProcessEvent(System.Guid locationID, short eventId, DateTime when, Document document)
         {
@@ -178,9 +178,9 @@ namespace Zenvera.Service.TimerJobs
             {
                 System.NotImplementedException notImplemented = new System.NotImplementedException("RAU ItemAdded document is not in the local farm and remote farms are not supported.");
                 Diagnostics.LogToOperations(notImplemented, 3999, EventSeverity.Warning, ref rauLogger, traceDetails);
-                // This throw comes before the try below, so it is not caught here and ends the
-                // whole Execute run.
-                throw notImplemented;
+                // The event is logged and skipped, so the rest of the dequeued batch is still
+                // processed.
+                return;
             }
 
             try
