@@ -1575,51 +1575,51 @@ namespace Zenvera.Service.TimerJobs
 
                     }
                 }
+            }
 
-                // The procedure call and its member rows commit together or not at all.
-                using (TransactionScope transactionScope = new TransactionScope())
+            // The procedure call and its member rows commit together or not at all.
+            using (TransactionScope transactionScope = new TransactionScope())
+            {
+                using (SqlConnection dbConnection = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
                 {
-                    using (SqlConnection dbConnection = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+                    dbConnection.Open();
+
+                    using (SqlCommand sqlCommand = new SqlCommand("[dbo].[procGroupAndMembersINSERT]"))
                     {
-                        dbConnection.Open();
+                        sqlCommand.CommandType = CommandType.StoredProcedure;
+                        sqlCommand.Connection = dbConnection;
 
-                        using (SqlCommand sqlCommand = new SqlCommand("[dbo].[procGroupAndMembersINSERT]"))
+                        sqlCommand.Parameters.AddWithValue("@Name", group.Name);
+                        // Builds the "<group id>-<location id>" form that SPGroupValidation
+                        // later splits at its first hyphen.
+                        sqlCommand.Parameters.AddWithValue("@SID", String.Format("{0}-{1}", group.ID.ToString(), Id.ToString()));
+                        sqlCommand.Parameters.AddWithValue("@Type", serviceConsts.RecipientType.SPGroup);
+
+                        //Send new members to xml then the parameters should look like this...
+                        sqlCommand.Parameters.AddWithValue("@Members", members.OuterXml);
+
+                        // Domain groups among the members are expanded here, but they are not
+                        // added to active notifications.
+                        sqlCommand.Parameters.AddWithValue("@ExpandDomainGroups",1);
+                        sqlCommand.Parameters.AddWithValue("@AddToActiveNotifications",0);
+
+                        if (verboseTracingEnabled)
                         {
-                            sqlCommand.CommandType = CommandType.StoredProcedure;
-                            sqlCommand.Connection = dbConnection;
-
-                            sqlCommand.Parameters.AddWithValue("@Name", group.Name);
-                            // Builds the "<group id>-<location id>" form that SPGroupValidation
-                            // later splits at its first hyphen.
-                            sqlCommand.Parameters.AddWithValue("@SID", String.Format("{0}-{1}", group.ID.ToString(), Id.ToString()));
-                            sqlCommand.Parameters.AddWithValue("@Type", serviceConsts.RecipientType.SPGroup);
-
-                            //Send new members to xml then the parameters should look like this...
-                            sqlCommand.Parameters.AddWithValue("@Members", members.OuterXml);
-
-                            // Domain groups among the members are expanded here, but they are not
-                            // added to active notifications.
-                            sqlCommand.Parameters.AddWithValue("@ExpandDomainGroups",1);
-                            sqlCommand.Parameters.AddWithValue("@AddToActiveNotifications",0);
-
-                            if (verboseTracingEnabled)
-                            {
-                                Diagnostics.TraceToDeveloper(String.Format(" [dbo].[procGroupAndMembersINSERT] Members: {0}", items.OuterXml), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
-                            }
-
-                            //Send users added to the roup back because one of the recipients could have been a Domain group
-                            SqlParameter sqlParameterUsers = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
-                            sqlParameterUsers.Direction = ParameterDirection.Output;
-                            sqlParameterUsers.Size = Int32.MaxValue;
-                            sqlCommand.Parameters.Add(sqlParameterUsers);
-
-                            sqlCommand.ExecuteNonQuery();
-                            groupMembers = ((String)sqlCommand.Parameters["@Users"].Value).Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-
+                            Diagnostics.TraceToDeveloper(String.Format(" [dbo].[procGroupAndMembersINSERT] Members: {0}", items.OuterXml), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
                         }
 
-                        transactionScope.Complete();
+                        //Send users added to the roup back because one of the recipients could have been a Domain group
+                        SqlParameter sqlParameterUsers = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
+                        sqlParameterUsers.Direction = ParameterDirection.Output;
+                        sqlParameterUsers.Size = Int32.MaxValue;
+                        sqlCommand.Parameters.Add(sqlParameterUsers);
+
+                        sqlCommand.ExecuteNonQuery();
+                        groupMembers = ((String)sqlCommand.Parameters["@Users"].Value).Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+
                     }
+
+                    transactionScope.Complete();
                 }
             }
 
