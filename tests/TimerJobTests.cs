@@ -152,14 +152,16 @@ namespace Zenvera.Service.Tests
             Published();
             const string Bob = "S-1-5-21-3623811015-3361044348-30300820-1102";
             const string Gone = "S-1-5-21-3623811015-3361044348-30300820-1199";
-            HostedFarm.Query("UPDATE Users SET Email = 'old@contoso.local' WHERE SID = @Sid", "@Sid", Alice);
+            HostedFarm.Query("UPDATE Users SET Email = 'old@contoso.local' WHERE SID = @Sid", "@Sid", Bob);
+            HostedFarm.Query("UPDATE Users SET LoginName = 'contoso\\alice' WHERE SID = @Sid", "@Sid", Alice);
             HostedFarm.Query("INSERT INTO Users (SID, Name, Email, LoginName) VALUES (@Sid, 'Gone Away', 'gone@contoso.local', 'CONTOSO\\gone')", "@Sid", Gone);
             HostedFarm.Query("DELETE FROM GroupMembership WHERE UserSID = @Sid", "@Sid", Bob);
 
             Assert.StartsWith("Ran ", RunJob("User, Group and Audience Services"));
-            Assert.Equal("alice@contoso.local", HostedFarm.Query("SELECT Email FROM Users WHERE SID = @Sid", "@Sid", Alice).Single()[0]);
+            Assert.Equal("bob@contoso.local", HostedFarm.Query("SELECT Email FROM Users WHERE SID = @Sid", "@Sid", Bob).Single()[0]);
             Assert.Equal(true, HostedFarm.Query("SELECT UserDeleted FROM Users WHERE SID = @Sid", "@Sid", Gone).Single()[0]);
             Assert.Single(HostedFarm.Query("SELECT Id FROM GroupMembership WHERE UserSID = @Sid", "@Sid", Bob));
+            Assert.Empty(HostedFarm.Query("SELECT Id FROM GroupMembership WHERE UserSID = @Sid AND UserDeleted = 1", "@Sid", Alice));
         }
 
         [Fact]

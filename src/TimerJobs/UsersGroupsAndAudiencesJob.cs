@@ -495,16 +495,16 @@ namespace Zenvera.Service.TimerJobs
                 // adds group-only members with their SPUser as the value. Example: stored {A, B},
                 // group {B, C} gives {A: object, C: SPUser}; C is inserted and A is removed.
                 // ToDictionary throws ArgumentException on a duplicate stored login, and the catch
-                // at the end of the method logs that.
+                // at the end of the method logs that. Logins are compared without regard to case,
+                // as Windows compares them.
                 Dictionary<String, object> allTheSPGroupMembersInTheDatabaseShouldBeRemovedLater
-                    = groupMembersFromTheDatabase.ToDictionary(u => u, u => new object());
+                    = groupMembersFromTheDatabase.ToDictionary(u => u, u => new object(), StringComparer.InvariantCultureIgnoreCase);
 
                 //Find the users in the group collection
                 foreach (SPUser member in group.Users)
                 {
-                    // Keys are compared with the default case-sensitive comparer. A login stored
-                    // in a different case or form from member.LoginName counts as removed and
-                    // re-added, not as unchanged.
+                    // A login stored in another case matches; one stored in a different form
+                    // from member.LoginName counts as removed and re-added, not as unchanged.
                     if (allTheSPGroupMembersInTheDatabaseShouldBeRemovedLater.ContainsKey(member.LoginName))
                     {
                         allTheSPGroupMembersInTheDatabaseShouldBeRemovedLater.Remove(member.LoginName);
