@@ -551,8 +551,8 @@ namespace Zenvera.Service.TimerJobs
                                         SPUser memberUser = (SPUser)kvp.Value;
 
                                         // A member whose SID cannot be resolved is left out of the
-                                        // insert. The SID written to the XML still comes from
-                                        // memberUser.Sid.
+                                        // insert. The resolved SID is the one written to the XML,
+                                        // since SharePoint holds none for a member added by claims.
                                         String userSID = GetSIDSForAccounts(memberUser.LoginName, web, site, ref rauLogger);
 
                                         // An empty result means GetSIDSForAccounts resolved no SID
@@ -568,7 +568,7 @@ namespace Zenvera.Service.TimerJobs
                                             Diagnostics.TraceToDeveloper(String.Format(" New user account Name: {0} LoginName: {1})", memberUser.Name, memberUser.LoginName), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
 
                                             XmlAttribute sidAttribute = members.CreateAttribute("SID");
-                                            sidAttribute.Value = memberUser.Sid;
+                                            sidAttribute.Value = userSID;
                                             member.Attributes.Append(sidAttribute);
 
                                             XmlAttribute eMailAttribute = members.CreateAttribute("eMail");
