@@ -1754,7 +1754,7 @@ namespace Zenvera.Service.TimerJobs
 
                         try
                         {
-                            group = SPContext.Current.Site.RootWeb.SiteGroups[value];
+                            group = site.RootWeb.SiteGroups[value];
                             sids.Add(String.Format("{0}-{1}", group.ID.ToString(), id.ToString()));
                         }
                         catch (Exception ex)
@@ -1763,7 +1763,7 @@ namespace Zenvera.Service.TimerJobs
                             // group and the root web.
                             if (ex.Message.Equals("Group cannot be found."))
                             {
-                                throw new SPFieldValidationException(String.Format("Group: {0} does not have any permissions to access web: {1}", value, SPContext.Current.Site.RootWeb.Url));
+                                throw new SPFieldValidationException(String.Format("Group: {0} does not have any permissions to access web: {1}", value, site.RootWeb.Url));
                             }
 
                             throw ex;
