@@ -192,6 +192,7 @@ namespace Zenvera.Service
       }
       else if (depth < 0 ||
                int.Parse(inherits) == -2 ||
+               sourceItem == null ||
                sourceItem.ContentType.Name != "Email templates reading category")
       {
         // if we are here, then we must be at the level where all email templates are considered to have inherited
