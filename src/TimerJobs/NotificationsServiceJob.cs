@@ -595,7 +595,8 @@ namespace Zenvera.Service.TimerJobs
 
                                         // The setting is turned off only around the permission
                                         // check and restored in finally, so the rest of the job
-                                        // sees the site's default handling.
+                                        // sees the site's default handling. Turned off, a denied
+                                        // access throws UnauthorizedAccessException.
                                         site.CatchAccessDeniedException = false;
 
                                         try
@@ -606,7 +607,7 @@ namespace Zenvera.Service.TimerJobs
                                                 processNotification = false;
                                             }
                                         }
-                                        catch (AccessViolationException ex)
+                                        catch (UnauthorizedAccessException ex)
                                         {
                                             Diagnostics.TraceToDeveloper(ex.Message, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
 
