@@ -4,7 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration.Claims;
 using Xunit;
+using Zenvera.Service.Administration;
+using Zenvera.Service.Helpers;
+using Zenvera.Service.TimerJobs;
 
 namespace Zenvera.Service.Tests
 {
@@ -144,6 +149,23 @@ namespace Zenvera.Service.Tests
             HostedFarm.Query("UPDATE EmailTemplates SET DueOn = @Due WHERE Category = 1 AND DueInDays = 6", "@Due", DateTime.Now.AddMinutes(-1));
             RunJob("Notification Services");
             Assert.Equal(new[] { "bob@contoso.local" }, Mails().Where(m => m.Subject == "Reminder: please acknowledge rules.txt in Handbooks").Select(m => m.To));
+        }
+
+        [Fact]
+        public void RecipientsThatNoLongerResolveKeepTheirPlaceAndAreSkipped()
+        {
+            TestFarm.Load();
+            SPSite site = new SPSite(HostedFarm.Intranet + "/");
+            RAULogger logger = null;
+            TraceDetails details = null;
+            object gate = new object();
+            ServiceHelpers.InitialiseDiagnostics(new MailHelper(), ref gate, ref details, ref logger);
+            Assert.Equal(",CONTOSO\\alice", DocumentEventsJob.GetAccountsForSIDS("999," + Alice, site, ref logger, details));
+
+            string name;
+            int type;
+            DocumentEventsJob.NormaliseRecipient("c:0+.w|S-1-5-21-3623811015-3361044348-30300820-2199", new SPActiveDirectoryClaimProvider("rau"), SPClaimProviderManager.Local, site, site.RootWeb, out name, out type, ref logger);
+            Assert.Equal(-1, type);
         }
 
         [Fact]

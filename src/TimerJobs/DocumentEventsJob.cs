@@ -576,8 +576,12 @@ namespace Zenvera.Service.TimerJobs
                             case "http://schemas.microsoft.com/ws/2008/06/identity/claims/groupsid":
                                 // For a group SID claim only the first picker entity is used. Its
                                 // EntityType picks distribution list (2) or security group (1);
-                                // any other type keeps -1.
+                                // any other type, or no entity (a deleted group), keeps -1.
                                 PickerEntity[] FoundEntity = adClaimProvider.Resolve(new Uri(site.Url), null, spClaim);
+                                if (FoundEntity.Length == 0)
+                                {
+                                    break;
+                                }
                                 userOrGroupName = FoundEntity[0].DisplayText;
                                 switch (FoundEntity[0].EntityType)
                                 {
@@ -1119,6 +1123,11 @@ namespace Zenvera.Service.TimerJobs
                     foreach (string recipient in recipients)
                     {
                         index++;
+                        // An account that did not resolve is left empty in its place.
+                        if (string.IsNullOrEmpty(recipient))
+                        {
+                            continue;
+                        }
                         string userOrGroupName = null;
                         int recepientType = -1;
 
@@ -1337,8 +1346,8 @@ namespace Zenvera.Service.TimerJobs
             List<string> accounts = new List<string>(sids.Length);
             foreach (string sid in sids)
             {
-                // Windows SIDs resolve to an account. An entry that fails is traced and left out
-                // of the result.
+                // Windows SIDs resolve to an account. An entry that fails is traced and kept as an
+                // empty entry, so each account stays at the index of its SID.
                 if (sid.StartsWith("S-"))
                 {
                     SecurityIdentifier securityidentifier = new SecurityIdentifier(sid);
@@ -1353,6 +1362,7 @@ namespace Zenvera.Service.TimerJobs
                     {
                         Diagnostics.TraceToDeveloper(string.Format(" GetAccountsForSIDS() Error getting SID's account SID: {0} Exception: {1}", sid, exception.Message),
                             0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+                        accounts.Add(string.Empty);
                     }
                 }
                 else // spgroup
@@ -1361,7 +1371,7 @@ namespace Zenvera.Service.TimerJobs
                     {
                         // Other entries are SharePoint group IDs, and only the text before the
                         // first '-' is parsed, so "12-x" is group 12. Non-numeric entries throw,
-                        // are traced, and are dropped.
+                        // are traced, and are kept empty.
                         SPGroup g = site.RootWeb.Groups.GetByID(int.Parse(sid.Contains("-") ? sid.Substring(0, sid.IndexOf("-")) : sid));
                         accounts.Add(g.Name);
                     }
@@ -1369,6 +1379,7 @@ namespace Zenvera.Service.TimerJobs
                     {
                         Diagnostics.TraceToDeveloper(string.Format(" GetAccountsForSIDS() Error finding SPGroup for rau SID: {0} Exception: {1}", sid, exception.Message),
                             0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+                        accounts.Add(string.Empty);
                     }
                 }
             }
