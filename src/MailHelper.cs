@@ -336,9 +336,14 @@ namespace Zenvera.Service
                                                 replacementValue = "?no survey is associated?";
                                             }
                                             // If no list comes back, the next line throws and the
-                                            // catch below turns the token into "?[...]".
+                                            // catch below turns the token into "?[...]". The list's
+                                            // web and site were left open for this link.
                                             SPList surveyList = GetSurveyByEnabledId(rauEnabledSurveyId);
-                                            surveyLink = $"{ surveyList.ParentWeb.Site.Url}{ surveyList.ParentWeb.ServerRelativeUrl}/Lists/{ surveyList.RootFolder.Name}/NewForm.aspx";
+                                            using (SPSite surveySite = surveyList.ParentWeb.Site)
+                                            using (SPWeb surveyWeb = surveyList.ParentWeb)
+                                            {
+                                                surveyLink = $"{surveyWeb.Url}/Lists/{surveyList.RootFolder.Name}/NewForm.aspx";
+                                            }
                                             replacementValue = string.Format("<a href='{0}'{1}>{2}</a>", surveyLink, imgstyle, tags[1]);
                                             Diagnostics.TraceToDeveloper(String.Format("[a:displayname:<SURVEY>]: generated html: {0}", replacementValue), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
                                             break;
@@ -415,7 +420,8 @@ namespace Zenvera.Service
 
         /// <summary>
         /// Returns null when no row is found or when the query or lookup fails; failures are logged
-        /// with event id 9800. With several rows, the last one read wins.
+        /// with event id 9800. With several rows, the last one read wins. The list's web and site
+        /// are left open: the caller disposes them.
         /// </summary>
         private SPList GetSurveyByEnabledId(int surveyId)
         {
@@ -442,13 +448,9 @@ namespace Zenvera.Service
                                     // cast and lands in the catch.
                                     Guid locationGuid = (Guid)reader[reader.GetOrdinal("SurveyLocationId")];
                                     Location location = service.GetLocation(locationGuid);                                   
-                                    using (SPSite site = new SPSite(location.SiteId))
-                                    {
-                                        using (SPWeb web = site.OpenWeb(location.WebId))
-                                        {
-                                            surveyList = web.Lists[location.ListId];
-                                        }
-                                    }
+                                    SPSite site = new SPSite(location.SiteId);
+                                    SPWeb web = site.OpenWeb(location.WebId);
+                                    surveyList = web.Lists[location.ListId];
                                 }
 
 

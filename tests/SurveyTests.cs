@@ -148,6 +148,7 @@ namespace Zenvera.Service.Tests
         public void AResponseIsCheckedAgainstTheExpectedAnswerAndCompletesTheQuestionnaire()
         {
             Answered();
+            Assert.Contains(TimerJobTests.Mails(), m => m.To == "alice@contoso.local" && m.Body.Contains("<a href='" + Web + "/Lists/ColourQuiz/NewForm.aspx'>Open the questionnaire</a>"));
             Assert.Contains("<span class=\"ms-formvalidation\">You must specify a value for this required field.</span>", emptyResponse);
             Assert.Contains("rauAnswer_Colour = Yes\n", Action("action=items&list=" + Uri.EscapeDataString(Web + "/Lists/" + quizId)));
             Assert.Single(HostedFarm.Query("SELECT N.Id FROM Notifications N INNER JOIN EmailTemplates E ON E.Id = N.EmailTemplateId INNER JOIN Documents D ON D.Id = E.DocumentId "

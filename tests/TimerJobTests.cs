@@ -24,7 +24,7 @@ namespace Zenvera.Service.Tests
         private static readonly string Handbooks = HostedFarm.CentralAdministration + "/Handbooks";
         private static string category;
 
-        private sealed class Mail
+        internal sealed class Mail
         {
             internal string To;
             internal string Subject;
@@ -34,7 +34,7 @@ namespace Zenvera.Service.Tests
         /// <summary>
         /// The mails in the pickup folder: their recipients, subjects and decoded bodies.
         /// </summary>
-        private static List<Mail> Mails()
+        internal static List<Mail> Mails()
         {
             List<Mail> mails = new List<Mail>();
             foreach (string file in Directory.Exists(TestFarm.MailFolder) ? Directory.GetFiles(TestFarm.MailFolder, "*.eml") : new string[0])
