@@ -334,6 +334,7 @@ namespace Zenvera.Service
                                             if (rauEnabledSurveyId == -1)
                                             {
                                                 replacementValue = "?no survey is associated?";
+                                                break;
                                             }
                                             // If no list comes back, the next line throws and the
                                             // catch below turns the token into "?[...]". The list's
