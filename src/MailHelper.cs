@@ -295,7 +295,7 @@ namespace Zenvera.Service
                                     // is cut from DefaultViewUrl and replaced by Web.Url. E.g.
                                     // "/sites/qa/Docs/Forms/AllItems.aspx" under web "/sites/qa"
                                     // becomes Web.Url + "/Docs/Forms/AllItems.aspx".
-                                    string source = String.Format("{0}{1}", li.Web.Url, li.ParentList.DefaultViewUrl.Substring(li.Web.ServerRelativeUrl.Length));
+                                    string source = String.Format("{0}{1}", li.Web.Url, li.ParentList.DefaultViewUrl.Substring(li.Web.ServerRelativeUrl.TrimEnd('/').Length));
 
                                     // Strips the angle brackets and upper-cases, so <acknowledge>
                                     // and <ACKNOWLEDGE> match alike.
