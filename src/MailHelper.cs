@@ -478,10 +478,12 @@ namespace Zenvera.Service
         private string GetColumnValue(SPListItem li, string columnNameValue)
         {
             string returnString;
+            // A trailing character count, LOGIN(x) or LOGIN(x,y), is not part of the column name.
+            string varString = columnNameValue.LastIndexOf(')') == columnNameValue.Length - 1 ? columnNameValue.Substring(0, columnNameValue.LastIndexOf('(')) : columnNameValue;
 
             // GetField throws for an unknown name. ParseForListColumn's caller path catches it and
             // marks the token.
-            SPField sPField = li.Fields.GetField(columnNameValue);
+            SPField sPField = li.Fields.GetField(varString);
             switch (sPField.Type)
             {
                 case SPFieldType.DateTime:
@@ -510,44 +512,44 @@ namespace Zenvera.Service
                     SPWeb web = li.ParentList.ParentWeb;
                     // The stored value is reparsed from its string form and rendered by
                     // SPUtility.FormatDate for the item's web.
-                    DateTime dtColumn = DateTime.Parse(li[columnNameValue].ToString());
+                    DateTime dtColumn = DateTime.Parse(li[varString].ToString());
                     returnString = SPUtility.FormatDate(li.ParentList.ParentWeb, dtColumn, (SPDateFormat)format);
                     break;
                 case SPFieldType.Lookup:
-                    SPFieldLookupValue spFieldLookup = new SPFieldLookupValue(li[columnNameValue].ToString());
+                    SPFieldLookupValue spFieldLookup = new SPFieldLookupValue(li[varString].ToString());
                     returnString = spFieldLookup.LookupValue;
                     break;
                 case SPFieldType.Text:
                     // A document with a blank Title falls back to its file name.
-                    if ((columnNameValue == "Title") && (li[columnNameValue] == null))
+                    if ((varString == "Title") && (li[varString] == null))
                     {
                         returnString = li["FileLeafRef"].ToString();
                         break;
                     }
-                    returnString = li[columnNameValue].ToString();
+                    returnString = li[varString].ToString();
                     break;
                 case SPFieldType.Calculated:
                     // Calculated values are stored as "type;#value", so "string;#Approved" gives
                     // "Approved".
-                    if (li[columnNameValue].ToString().IndexOf(";#") >= 0)
+                    if (li[varString].ToString().IndexOf(";#") >= 0)
                     {
-                        returnString = li[columnNameValue].ToString().Split(new string[] { ";#" }, StringSplitOptions.None)[1];
+                        returnString = li[varString].ToString().Split(new string[] { ";#" }, StringSplitOptions.None)[1];
                         break;
                     }
                     // Returns at once, so a calculated value without ";#" skips the (x)/(x,y)
                     // trimming below.
-                    return li[columnNameValue].ToString();
+                    return li[varString].ToString();
                 case SPFieldType.User:
                     // User values are stored as "id;#name"; the user's display name is returned.
-                    SPFieldUserValue spFieldUser = new SPFieldUserValue(li.ParentList.ParentWeb, (li[columnNameValue] as String));
+                    SPFieldUserValue spFieldUser = new SPFieldUserValue(li.ParentList.ParentWeb, (li[varString] as String));
                     returnString = spFieldUser.User.Name;
                     break;
                 case SPFieldType.URL:
-                    SPFieldUrlValue spFieldUrlValue = new SPFieldUrlValue(li[columnNameValue].ToString());
+                    SPFieldUrlValue spFieldUrlValue = new SPFieldUrlValue(li[varString].ToString());
                     returnString = spFieldUrlValue.Description;
                     break;
                 default:
-                    returnString = li[columnNameValue].ToString();
+                    returnString = li[varString].ToString();
                     break;
             }
 
@@ -560,7 +562,6 @@ namespace Zenvera.Service
                 Regex regCount = new Regex("[\\(](?<substring>[0-9,]*)[\\)]");
                 Match mvarCount = regCount.Match(columnNameValue);
                 string[] varLengths = mvarCount.Groups["substring"].Value.Split(',');
-                string varString = columnNameValue.Substring(0, columnNameValue.LastIndexOf('('));
                 if (varLengths.Length == 1)
                 {
                     returnString = returnString.Substring(0, int.Parse(varLengths[0]));

@@ -169,6 +169,16 @@ namespace Zenvera.Service.Tests
         }
 
         [Fact]
+        public void AColumnTokenWithACountKeepsThatManyCharacters()
+        {
+            TestFarm.Load();
+            SPWeb web = new SPSite(HostedFarm.Intranet + "/").RootWeb;
+            SPListItem item = web.Lists[web.Lists.Add("Tokens", string.Empty, SPListTemplateType.GenericList)].AddItem();
+            item["Title"] = "handbook";
+            Assert.Equal("Han", new MailHelper().ParseForListColumn("[Title(3)]", item, null, null, null));
+        }
+
+        [Fact]
         public void TheUsersJobBringsStoredUsersAndGroupMembersInLineWithTheDirectory()
         {
             Published();
