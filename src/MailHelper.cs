@@ -510,10 +510,10 @@ namespace Zenvera.Service
                     }
 
                     SPWeb web = li.ParentList.ParentWeb;
-                    // The stored value is reparsed from its string form and rendered by
-                    // SPUtility.FormatDate for the item's web.
+                    // The stored value is reparsed from its string form, the web's local time, and
+                    // rendered by SPUtility.FormatDate for the item's web, which takes UTC.
                     DateTime dtColumn = DateTime.Parse(li[varString].ToString());
-                    returnString = SPUtility.FormatDate(li.ParentList.ParentWeb, dtColumn, (SPDateFormat)format);
+                    returnString = SPUtility.FormatDate(li.ParentList.ParentWeb, web.RegionalSettings.TimeZone.LocalTimeToUTC(dtColumn), (SPDateFormat)format);
                     break;
                 case SPFieldType.Lookup:
                     SPFieldLookupValue spFieldLookup = new SPFieldLookupValue(li[varString].ToString());

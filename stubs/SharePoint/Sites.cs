@@ -367,6 +367,12 @@ namespace Microsoft.SharePoint
             get { return new CultureInfo((int)this.Language); }
         }
 
+        /// <summary>The web's regional settings; its time zone is the machine's.</summary>
+        public SPRegionalSettings RegionalSettings
+        {
+            get { return new SPRegionalSettings(); }
+        }
+
         public SPSite Site
         {
             get { return this.site; }
@@ -626,6 +632,28 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>The request's site, web, list and item, as the host sets them from the URL.</summary>
+    public sealed class SPRegionalSettings
+    {
+        public SPTimeZone TimeZone
+        {
+            get { return new SPTimeZone(); }
+        }
+    }
+
+    /// <summary>A web's time zone: list item values are in its local time, the rest in UTC.</summary>
+    public sealed class SPTimeZone
+    {
+        public DateTime LocalTimeToUTC(DateTime date)
+        {
+            return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(date, DateTimeKind.Unspecified), TimeZoneInfo.Local);
+        }
+
+        public DateTime UTCToLocalTime(DateTime date)
+        {
+            return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date, DateTimeKind.Unspecified), TimeZoneInfo.Local);
+        }
+    }
+
     public sealed class SPContext
     {
         internal const string ContextItem = "StandIn.SPContext";

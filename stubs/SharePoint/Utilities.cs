@@ -80,9 +80,11 @@ namespace Microsoft.SharePoint.Utilities
             return source;
         }
 
+        /// <summary>Formats a UTC date in the web's local time.</summary>
         public static string FormatDate(SPWeb web, DateTime date, SPDateFormat format)
         {
             CultureInfo culture = web.Locale;
+            date = web.RegionalSettings.TimeZone.UTCToLocalTime(date);
             switch (format)
             {
                 case SPDateFormat.DateOnly:
