@@ -163,8 +163,9 @@ namespace Zenvera.Service.TimerJobs
                     }
                     else
                     {
-                        // Library link: the web Url, then "/", then the root folder name.
-                        _serverRelativeUrlToLibrary = $"{spDocWeb.Url}/{docLibrary.RootFolder.Name}";
+                        // Library link: the web Url, then "/", then the root folder's web-relative
+                        // URL (for example "Lists/Tasks").
+                        _serverRelativeUrlToLibrary = $"{spDocWeb.Url}/{docLibrary.RootFolder.Url}";
                     }
                 }
             }
