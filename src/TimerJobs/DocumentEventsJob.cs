@@ -503,14 +503,15 @@ namespace Zenvera.Service.TimerJobs
                             {
                                 // The commit runs whether or not the template inserts threw, so
                                 // rows written before an exception are kept. Errors from the
-                                // commit itself are ignored.
+                                // commit itself are logged.
                                 SqlCommand cmdCreateTransaction = new SqlCommand(String.Format("COMMIT TRANSACTION {0};", sqlTransactionName));
                                 cmdCreateTransaction.CommandType = CommandType.Text;
                                 cmdCreateTransaction.Connection = conn;
                                 cmdCreateTransaction.ExecuteNonQuery();
                             }
-                            catch (Exception)
+                            catch (Exception exception)
                             {
+                                Diagnostics.LogToOperations(exception, 3800, EventSeverity.Warning, ref rauLogger, traceDetails);
                             }
 
                             conn.Close();
