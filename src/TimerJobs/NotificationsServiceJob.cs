@@ -1317,7 +1317,7 @@ namespace Zenvera.Service.TimerJobs
                                             // DataContractJsonSerializer.
                                             ser.WriteObject(ms, allResults);
 
-                                            xmlResult = Encoding.Default.GetString(ms.ToArray());
+                                            xmlResult = Encoding.UTF8.GetString(ms.ToArray());
                                         }
                                     }
                                 }
