@@ -1001,7 +1001,7 @@ namespace Zenvera.Service.TimerJobs
                                                         action = "acknowledged";
                                                     }
 
-                                                    ack += string.Format(" {0} at: {1}", action, ((DateTime)row["Acknowledged"]).ToString("hh:mm on dddd dd MMMMM yyyy"));
+                                                    ack += string.Format(" {0} at: {1}", action, ((DateTime)row["Acknowledged"]).ToString("HH:mm on dddd dd MMMMM yyyy"));
 
                                                     if (row["Comments"].GetType().Name != "DBNull")
                                                     {
