@@ -644,6 +644,7 @@ namespace Zenvera.Service.TimerJobs
                         if (userPrincipal != null)
                         {
                             recipientType = 0;
+                            userPrincipal.Dispose();
                         }
                         else
                         {
@@ -659,8 +660,10 @@ namespace Zenvera.Service.TimerJobs
                                 {
                                     recipientType = 2;
                                 }
+                                groupPrincipal.Dispose();
                             }
                         }
+                        pContext.Dispose();
                     }
                 }
                 else // must be an SPGroup
