@@ -631,7 +631,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>The request's site, web, list and item, as the host sets them from the URL.</summary>
+    /// <summary>A web's regional settings; its time zone is the machine's.</summary>
     public sealed class SPRegionalSettings
     {
         public SPTimeZone TimeZone
@@ -654,6 +654,7 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>The request's site, web, list and item, as the host sets them from the URL.</summary>
     public sealed class SPContext
     {
         internal const string ContextItem = "StandIn.SPContext";
