@@ -31,6 +31,7 @@ namespace Zenvera.Service.Tests
             try
             {
                 Assert.Contains("window.frameElement.commitPopup();", created);
+                Assert.DoesNotContain("Exception", created);
                 string farm = HostedFarm.Action("action=farm");
                 Assert.Contains("application Archive [Zenvera.Service.ZenveraServiceApplication] Online", farm);
                 Assert.Contains("application proxy Archive Proxy [Zenvera.Service.ZenveraServiceApplicationProxy] Online (default proxy group)", farm);

@@ -180,6 +180,10 @@ namespace Zenvera.Service.Administration
                     // redirecting.
                     operation.EndScript("window.frameElement.commitPopup();");
                 }
+                catch (System.Threading.ThreadAbortException)
+                {
+                    // EndScript ends the response, which aborts the thread: everything was created.
+                }
                 catch (System.Exception exc)
                 {
                     // Any failure in the sequence shows the full exception text on the error page.

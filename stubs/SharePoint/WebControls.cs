@@ -105,13 +105,10 @@ namespace Microsoft.SharePoint.WebControls
             this.Finish();
         }
 
+        /// <summary>Ends the response as SharePoint does: Response.End, which aborts the thread.</summary>
         private void Finish()
         {
-            HttpContext.Current.Response.SuppressContent = true;
-            if (HttpContext.Current != null && HttpContext.Current.ApplicationInstance != null)
-            {
-                HttpContext.Current.ApplicationInstance.CompleteRequest();
-            }
+            HttpContext.Current.Response.End();
         }
 
         public void Dispose()
