@@ -82,6 +82,18 @@ namespace Zenvera.Service.Tests
                 System.Web.HttpContext.Current = null;
             }
             Assert.Contains("<td>Services</td>", HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/Properties.aspx?id=" + id));
+
+            // The application's name is encoded as the title's text is.
+            HostedFarm.Action("action=createappadmin&name=R%26D");
+            try
+            {
+                string rd = Regex.Match(HostedFarm.Action("action=farm"), @"application R&D \[\S+\] Online ([0-9a-f-]{36})").Groups[1].Value;
+                Assert.Contains("Lēgeris Administration: R&amp;D", HostedFarm.Get(HostedFarm.CentralAdministration + "/_admin/Zenvera.Service/lfsAdministration.aspx?AppId=" + rd));
+            }
+            finally
+            {
+                HostedFarm.Action("action=deleteapp&name=R%26D");
+            }
         }
 
         [Fact]

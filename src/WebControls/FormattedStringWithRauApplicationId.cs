@@ -44,8 +44,7 @@ namespace Zenvera.Service.WebControls
  
                 string ptFormatText = null;
  
-                // Only the format text is encoded. The id or name substituted into it is written
-                // as it is.
+                // The format text and the id or name substituted into it are encoded alike.
                 switch (EncodeMethod)
                 {
                     case SPEncodeMethod.None:
@@ -53,12 +52,15 @@ namespace Zenvera.Service.WebControls
                         break;
                     case SPEncodeMethod.HtmlEncode:
                         ptFormatText = SPHttpUtility.HtmlEncode(FormatText);
+                        args[0] = SPHttpUtility.HtmlEncode(serviceApplicationId);
                         break;
                     case SPEncodeMethod.HtmlEncodeAllowSimpleTextFormatting:
                         ptFormatText = SPHttpUtility.HtmlEncodeAllowSimpleTextFormatting(FormatText);
+                        args[0] = SPHttpUtility.HtmlEncode(serviceApplicationId);
                         break;
                     case SPEncodeMethod.EcmaScriptStringLiteralEncode:
                         ptFormatText = SPHttpUtility.EcmaScriptStringLiteralEncode(FormatText);
+                        args[0] = SPHttpUtility.EcmaScriptStringLiteralEncode(serviceApplicationId);
                         break;
                 }
  
@@ -85,9 +87,10 @@ namespace Zenvera.Service.WebControls
         /// <returns>Escaped string.</returns>
         private string EscapeForStringFormat(string str)
         {
-            // Doubles every brace that is not part of a {digits} placeholder. For example, "Set
-            // {x} for {0}" becomes "Set {{x}} for {0}" and formats as "Set {x} for <id>".
-            System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex("({(?![0-9]+})|(?<!{[0-9]+)})");
+            // Doubles every brace that is not part of the {0} placeholder. For example, "Set {x}
+            // for {0}" becomes "Set {{x}} for {0}" and formats as "Set {x} for <id>", and "{1}"
+            // stays as written.
+            System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex("({(?!0})|(?<!{0)})");
             return re.Replace(str, "$1$1");
         }
  
