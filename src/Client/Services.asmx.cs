@@ -495,7 +495,8 @@ namespace Zenvera.Service.Client
         #region Retrieving entry point information
         public IsDocumentTargetedAndUserIsOwnerResult IsDocumentTargetedAndUserIsOwner(string itemId, string listId)
         {
-            using (var web = SPContext.Current.Web)
+            // The request's own web: it is SharePoint's to dispose.
+            var web = SPContext.Current.Web;
             {
                 currentList = web.Lists[new Guid(listId)];
                 targetItem = currentList.Items.GetItemById(Int32.Parse(itemId));
@@ -513,7 +514,8 @@ namespace Zenvera.Service.Client
 
                             SPSecurity.RunWithElevatedPrivileges(delegate()
                             {
-                                using (var elevatedWeb = web.Site.OpenWeb(new Guid(shadowListTokens[0])))
+                                using (var elevatedSite = new SPSite(web.Site.ID))
+                                using (var elevatedWeb = elevatedSite.OpenWeb(new Guid(shadowListTokens[0])))
                                 {
                                     var shadowList = elevatedWeb.Lists[new Guid(shadowListTokens[1])];
                                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
@@ -578,7 +580,8 @@ namespace Zenvera.Service.Client
 
         public IsDocumentTargetedResult IsDocumentTargeted(string itemId, string listId)
         {
-            using (var web = SPContext.Current.Web)
+            // The request's own web: it is SharePoint's to dispose.
+            var web = SPContext.Current.Web;
             {
                 currentList = web.Lists[new Guid(listId)];
                 targetItem = currentList.Items.GetItemById(Int32.Parse(itemId));
@@ -593,7 +596,8 @@ namespace Zenvera.Service.Client
 
                         SPSecurity.RunWithElevatedPrivileges(delegate()
                         {
-                            using (var elevatedWeb = web.Site.OpenWeb(new Guid(shadowListTokens[0])))
+                            using (var elevatedSite = new SPSite(web.Site.ID))
+                            using (var elevatedWeb = elevatedSite.OpenWeb(new Guid(shadowListTokens[0])))
                             {
                                 var shadowList = elevatedWeb.Lists[new Guid(shadowListTokens[1])];
                                 ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
