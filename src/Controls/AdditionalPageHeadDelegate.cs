@@ -88,7 +88,7 @@ namespace Zenvera.Service.Controls
                 }
             }
 
-            else if (wp is Microsoft.SharePoint.WebPartPages.XsltListViewWebPart)
+            else if (wp is Microsoft.SharePoint.WebPartPages.XsltListViewWebPart && Microsoft.SharePoint.SPContext.Current.List != null)
             {
                 if (Microsoft.SharePoint.SPContext.Current.List.BaseType == SPBaseType.Survey
                     && System.Web.HttpContext.Current.Request.Path.Contains("overview.aspx"))
