@@ -96,7 +96,7 @@ namespace Zenvera.Service.Features.ZenveraWebParts
                 foreach (string rauAdminPage in rauAdminPages)
                 {
                 SPFile rauFile = theRootWeb.GetFile(rauAdminPage);
-                if (rauFile == null)
+                if (!rauFile.Exists)
                 {
                     Diagnostics.TraceToDeveloper(string.Format(" file {0} not found?", rauAdminPage), 2000, TraceSeverity.Monitorable, ref rauLogger, traceDetails);
                 } else {
@@ -185,11 +185,12 @@ namespace Zenvera.Service.Features.ZenveraWebParts
             foreach (string fileToDelete in filesToDelete)
             {
                 SPFile theFile = theWeb.GetFile(fileToDelete);
-                if (theFile != null)
+                bool exists = theFile.Exists;
+                if (exists)
                 {
                     theFile.Delete();
                 }
-                string msg = String.Format(" File: {0} {1} deleted", fileToDelete, theFile == null ? "was not " : "successfully");
+                string msg = String.Format(" File: {0} {1} deleted", fileToDelete, !exists ? "was not " : "successfully");
                 Diagnostics.TraceToDeveloper(msg, 2000, TraceSeverity.Verbose, ref rauLogger, traceDetails);
             }
 
