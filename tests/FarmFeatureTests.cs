@@ -55,6 +55,24 @@ namespace Zenvera.Service.Tests
         }
 
         [Fact]
+        public void TheCentralAdministrationFeatureDeactivatesAndUninstalls()
+        {
+            string ca = "http://localhost:" + System.Environment.GetEnvironmentVariable("ZENVERA_CA_PORT") + "/";
+            foreach (string feature in new[] { Feature, "ZenveraCentralAdministration", "ZenveraWebParts", "Zenvera" })
+            {
+                HostActions.InstallFeature(feature);
+            }
+            HostActions.ActivateFeature(Feature, null);
+            HostActions.ActivateFeature("ZenveraCentralAdministration", ca);
+            SPWeb root = new SPSite(ca).RootWeb;
+            Assert.True(root.GetFile("_catalogs/wp/lfslicensing.webpart").Exists);
+
+            HostActions.DeactivateFeature("ZenveraCentralAdministration", ca);
+            Assert.False(root.GetFile("_catalogs/wp/lfslicensing.webpart").Exists);
+            HostActions.UninstallFeature("ZenveraCentralAdministration");
+        }
+
+        [Fact]
         public void InstallKeepsSavedCategoriesAndUninstallRemovesOnlyItsOwn()
         {
             FarmConfigManager config = new FarmConfigManager();

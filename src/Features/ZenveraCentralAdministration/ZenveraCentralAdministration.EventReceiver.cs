@@ -109,14 +109,16 @@ namespace Zenvera.Service.Features.ZenveraCentralAdministration
          }
 
         /// <summary>
-        /// Uninstalling also removes the admin pages, and it likewise requires site-collection
-        /// scope.
+        /// Uninstalling also removes the admin pages. SharePoint gives no feature here, so they are
+        /// removed from Central Administration's site collection.
         /// </summary>
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
         {
             ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
             SPSite site;
-            if (!properties.TryCastToSiteCollection(out site))
+            if (properties.Feature == null)
+                site = SPAdministrationWebApplication.Local.Sites[0];
+            else if (!properties.TryCastToSiteCollection(out site))
                 throw new Exception("Feature scope mismatch, Feature was not a Site scoped feature");
 
             KillModuleFiles(properties, site, ref rauLogger, ref traceDetails);
