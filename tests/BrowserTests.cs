@@ -40,9 +40,11 @@ namespace Zenvera.Service.Tests
         {
             TimerJobTests.Published();
             TimerJobTests.RunJob("User, Group and Audience Services");
+            HostedFarm.Query("UPDATE Groups SET LastVerified = @Now", "@Now", DateTime.Now);
             string shown = Open("lfsaudituandg");
             Assert.Contains("\"groups\":[\"Group: Procedure Readers (SPGroup)\"]", shown);
             Assert.Contains("\"Bob Baker CONTOSO\\\\bob bob@contoso.local\"", shown);
+            Assert.Matches("\"dates\":\\[\"Last Verified : \\w+ \\d+, \\d{4}", shown);
         }
 
         [Fact]

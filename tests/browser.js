@@ -28,12 +28,12 @@ const rows = async (page, selector) => {
 };
 
 const checks = {
-    // The groups, then the members of the first in its dialog.
+    // The groups, then the members and dates of the first in its dialog.
     lfsaudituandg: async page => {
         await page.waitForSelector('#uandgApp li', { timeout: 60000 });
         const groups = await texts(page, '#uandgApp li h4');
         await page.click('#uandgApp li >> nth=0');
-        return { groups, members: await rows(page, '#modalContainer') };
+        return { groups, members: await rows(page, '#modalContainer'), dates: await texts(page, '#modalContainer .modal-body > div') };
     },
     // The licence state: the activation form, and Activate refused while the values are too short.
     lfslicensing: async page => {

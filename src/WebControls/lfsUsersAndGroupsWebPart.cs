@@ -107,8 +107,8 @@ function showDialog(){
                 </div>
                 <div class=""modal-body"">
                         <div>
-                            <span ng-show=""DateIsRecent(selectedGroup.LastVerifed)""><strong> Last Verified :</strong> {{user.LastVerifed | date:'medium'}}</span>
-                            <span ng-show=""DateIsRecent(selectedGroup.UserDeletedFromGroupOn)""><strong> Deleted From Group: </strong> {{user.UserDeletedFromGroupOn | date:'medium'}}</span>
+                            <span ng-show=""DateIsRecent(selectedGroup.LastVerified)""><strong> Last Verified :</strong> {{selectedGroup.LastVerified | date:'medium'}}</span>
+                            <span ng-show=""DateIsRecent(selectedGroup.UserDeletedFromGroupOn)""><strong> Deleted From Group: </strong> {{selectedGroup.UserDeletedFromGroupOn | date:'medium'}}</span>
                         </div>
                         <div>
                             <strong>Membership Last Resolved: </strong>
