@@ -55,6 +55,7 @@ namespace Zenvera.Service
 		{
 			
 			Helpers.ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
+			this.serviceApplication = serviceApplication;
 			Database = serviceApplication.Database;
 		}
 

@@ -117,6 +117,7 @@ namespace Zenvera.Service.Tests
             Assert.Equal(new object[] { library.FarmId, "Farm", library.SiteId, "Intranet", library.WebId, "Policies", library.ListId, "Policy Documents" },
                 new object[] { read.FarmId, read.FarmTitle, read.SiteId, read.SiteTitle, read.WebId, read.WebTitle, read.ListId, read.ListTitle });
             Assert.Null(service.GetLocation(Guid.NewGuid()));
+            Assert.Null(service.GetServiceApplicationPropertyValue("SVC_emailLogTo"));
         }
     }
 }
