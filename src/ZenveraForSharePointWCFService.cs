@@ -516,6 +516,7 @@ namespace Zenvera.Service
 				catch (Exception xc)
 				{
 					Diagnostics.LogToOperations(xc, 6800, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
+					throw;
 				}
 
 				return locationId;
