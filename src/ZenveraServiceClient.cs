@@ -11,7 +11,7 @@ namespace Zenvera.Service
         internal static ZenveraServiceApplicationProxy GetProxy()
         {
             ZenveraServiceProxy proxy =
-                SPFarm.Local.Services.GetValue<ZenveraServiceProxy>();
+                SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
 
             ZenveraServiceApplicationProxy applicationProxy = null;
             foreach (SPServiceApplicationProxy spServiceApplicationProxy in proxy.ApplicationProxies)

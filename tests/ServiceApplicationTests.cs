@@ -55,6 +55,7 @@ namespace Zenvera.Service.Tests
             Assert.Equal("Quality", application.Database.Name);
             Assert.True(application.Database.Exists);
             Assert.Equal(SPObjectStatus.Online, application.Status);
+            Assert.NotNull(ZenveraServiceClient.GetProxy());
 
             IServiceAdministration administration = SPFarm.Local.Services.GetValue<ZenveraService>();
             Assert.Same(application, administration.CreateApplication("Quality", typeof(ZenveraServiceApplication), null));
