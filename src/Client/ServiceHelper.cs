@@ -96,8 +96,8 @@ namespace Zenvera.Service.Client
                 OutgoingWebResponseContext context = WebOperationContext.Current.OutgoingResponse;
                 context.StatusCode = HttpStatusCode.InternalServerError;
                 // Doubled braces are literal braces in string.Format. For example, "Not found"
-                // gives { "Message": "Not found" }.
-                context.StatusDescription = string.Format("{{ \"Message\": \"{0}\" }}", fault.Message);
+                // gives { "Message": "Not found" }; quotes, backslashes and line breaks are escaped.
+                context.StatusDescription = string.Format("{{ \"Message\": \"{0}\" }}", System.Web.HttpUtility.JavaScriptStringEncode(fault.Message));
             }
         }
     }
