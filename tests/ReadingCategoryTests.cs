@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.SharePoint;
 using Xunit;
+using Zenvera.Service.CustomFields;
 
 namespace Zenvera.Service.Tests
 {
@@ -134,6 +136,13 @@ namespace Zenvera.Service.Tests
             string html = FormPage.Open(Categories + "/EditForm.aspx?ID=1").Set("txtAcknowledgementDueDays", "two").Submit("save", out int status);
             Assert.Equal(200, status);
             Assert.Contains("Acknowledgement due days must be a whole number of 0 or more.", html);
+        }
+
+        [Fact]
+        public void ARequiredParentOrTargetSavedWithoutAValueIsRefused()
+        {
+            Assert.Throws<SPFieldValidationException>(() => new rauReadingCategoryInheritsField(null, "lfsReadingCategoryInheritsSite", "Site inherits from") { Required = true }.GetValidatedString(null));
+            Assert.Throws<SPFieldValidationException>(() => new rauReadingCategoryShadowItemSelectField(null, "lfsReadingCategorySites", "Site") { Required = true }.GetValidatedString(null));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Zenvera.Service.CustomFields
         {
             if (this.Required)
             {
-                if (value.ToString().Equals(string.Empty))
+                if (value == null || value.ToString().Equals(string.Empty))
                 {
                     throw new SPFieldValidationException("No List selected");
                 }

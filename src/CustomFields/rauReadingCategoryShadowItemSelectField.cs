@@ -29,14 +29,14 @@ namespace Zenvera.Service.CustomFields
         }
 
         /// <summary>
-        /// Only a required field rejects an empty string here; every other value goes to base
-        /// validation unchanged.
+        /// Only a required field rejects a missing value or an empty string here; every other
+        /// value goes to base validation unchanged.
         /// </summary>
         public override string GetValidatedString(object value)
         {
             if (this.Required)
             {
-                if (value.ToString().Equals(string.Empty))
+                if (value == null || value.ToString().Equals(string.Empty))
                 {
                     throw new SPFieldValidationException("No List selected");
                 }
