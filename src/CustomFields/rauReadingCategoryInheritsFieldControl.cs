@@ -91,7 +91,7 @@ namespace Zenvera.Service.CustomFields
         {
             if (this.Field.Required)
             {
-                if (((string)this.Value).Length == 0)
+                if (new SPFieldMultiColumnValue((string)this.Value)[0].Length == 0)
                 {
                     this.ErrorMessage = this.Field.Title + " must have a value";
                     this.IsValid = false;

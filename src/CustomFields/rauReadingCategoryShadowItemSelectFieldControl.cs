@@ -113,7 +113,7 @@ namespace Zenvera.Service.CustomFields
         {
             if (this.Field.Required)
             {
-                if (Value.ToString().Length == 0)
+                if (new SPFieldMultiColumnValue(Value.ToString())[0].Length == 0)
                 {
                     this.ErrorMessage = this.Field.Title + " must have a value";
                     this.IsValid = false;
