@@ -71,10 +71,10 @@ namespace Zenvera.Service.CustomFields
 
                 // Index 0 holds the parent ID and index 1 its label, the same order the getter
                 // writes.
-                SPFieldMultiColumnValue loValue = (SPFieldMultiColumnValue)this.ItemFieldValue;
+                SPFieldMultiColumnValue loValue = (SPFieldMultiColumnValue)value;
 
-                // A stored parent that this level's query no longer offers is put back at index 1,
-                // just after the blank line, so the saved selection can still be shown.
+                // An assigned parent that this level's query no longer offers is put back at index
+                // 1, just after the blank line, so the saved selection can still be shown.
                 if (ddlInheritsFrom.Items.FindByValue(loValue[0]) == null)
                 {
                     ddlInheritsFrom.Items.Insert(1, new ListItem(loValue[1], loValue[0]));

@@ -102,9 +102,9 @@ namespace Zenvera.Service.CustomFields
             set
             {
                 this.EnsureChildControls();
-                // The setter reads ItemFieldValue rather than the assigned value. Entry 0 must
-                // match the value of one of the dropdown options.
-                SPFieldMultiColumnValue fmc = (SPFieldMultiColumnValue)this.ItemFieldValue;
+                // Entry 0 of the assigned value must match the value of one of the dropdown
+                // options.
+                SPFieldMultiColumnValue fmc = (SPFieldMultiColumnValue)value;
                 this.ddlSelector.SelectedValue = fmc[0];
             }
         }
