@@ -566,7 +566,9 @@ namespace Zenvera.Service.CustomFields
                             this.GetSelectableDocuments(((SPListItem)inheritanceTree[1]), shadowListReadingCategoryItem, ref selectedDocuments);
                         }
                     }
-                    else
+                    // Without a library, documents need both a site and a content type; a chain that
+                    // lacks either offers none.
+                    else if (site != null && ct != null)
                     {
                         List<rcSelectedLibrary> selectedLibraries = new List<rcSelectedLibrary>(50);
                         this.GetRAUEnabledLibraries(shadowListReadingCategoryItem, ref selectedLibraries);
@@ -665,7 +667,11 @@ namespace Zenvera.Service.CustomFields
                         default:
                             break;
                     }
-                    this.GetSelectableDocuments(shadowListReadingCategoryItem, tmpLibrary, ct, ref selectedDocuments);
+                    // A chain with no library level offers no documents.
+                    if (tmpLibrary != null)
+                    {
+                        this.GetSelectableDocuments(shadowListReadingCategoryItem, tmpLibrary, ct, ref selectedDocuments);
+                    }
                     break;
                 default:
                     throw new Exception("FATAL ERROR GetAssociatedCollection(SPListItem rauInherits, rcSelectedDocument rcDocument) inherited by chain is too long and unsupported");
