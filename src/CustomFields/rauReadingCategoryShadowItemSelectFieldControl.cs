@@ -9,8 +9,10 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 
+using Zenvera.Service.Administration;
 using Zenvera.Service.Helpers;
 
 namespace Zenvera.Service.CustomFields
@@ -46,10 +48,14 @@ namespace Zenvera.Service.CustomFields
         /// </summary>
         private bool autoPostBackCall;
         private string newInherits;
+        public static TraceDetails traceDetails = null;
+        static object _lock = new object();
+        private RAULogger rauLogger;
 
         public rauReadingCategoryShadowItemSelectFieldControl(rauReadingCategoryShadowItemSelectField field)
         {
             this._ParentField = field;
+            ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref this.rauLogger);
         }
         #region Names
 
@@ -1054,7 +1060,8 @@ namespace Zenvera.Service.CustomFields
 
         /// <summary>
         /// Asks the back-end service which libraries are enabled for the shadow list's location and
-        /// turns each entry into a library choice. Entries are handled one at a time inside try.
+        /// turns each entry into a library choice. Entries are handled one at a time inside try; an
+        /// entry whose web or list cannot be opened is traced and left out.
         /// </summary>
         private void GetRAUEnabledLibraries(SPListItem shadowListReadingCategoryItem, ref List<rcSelectedLibrary> selectedLibraries)
         {
@@ -1083,7 +1090,7 @@ namespace Zenvera.Service.CustomFields
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Debugger.Break();
+                    Diagnostics.TraceToDeveloper(string.Format(" GetRAUEnabledLibraries() skipped {0}: {1}", factoryEnabledGuids, ex.Message), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
                 }
             }
         }

@@ -61,6 +61,8 @@ namespace Zenvera.Service.Administration.Features
                           ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
 			{ "Zenvera.Service.CustomFields.rauReadingCategoryFieldControl", 
                            new TraceCategoryDetails(TraceCategory.Field_Controls.ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
+			{ "Zenvera.Service.CustomFields.rauReadingCategoryShadowItemSelectFieldControl", 
+                           new TraceCategoryDetails(TraceCategory.Field_Controls.ToString().Replace('_', ' '), EventSeverity.Error, traceSeverity) }, 
 			{ "Zenvera.Service.Helpers.DatabaseHelpers", new TraceCategoryDetails(TraceCategory.Installation.
                           ToString().Replace('_', ' '), EventSeverity.Information, traceSeverity) }, 
 			{ "Zenvera.Service.EventReceivers.Documents", new TraceCategoryDetails(TraceCategory.EventReceivers.
