@@ -263,10 +263,13 @@ namespace Zenvera.Service.EventReceivers
                 string[] shadowListTokens = ((string)(properties.List.RootFolder.Properties[serviceConsts.RAUProperties.RAU_OwningShadowList.ToString()])).Split(';');
 
                 // Runs elevated so the shadow list's web can be opened whatever the current user's
-                // rights; the using block disposes only the web opened here, not properties.Web.
+                // rights: the site is opened again inside the elevated code, as a site from the
+                // user's context keeps the user's rights; the using blocks dispose only what is
+                // opened here, not properties.Web.
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    using (SPWeb shadowListWeb = properties.Web.Site.OpenWeb(new Guid(shadowListTokens[0].ToString())))
+                    using (SPSite shadowListSite = new SPSite(properties.SiteId))
+                    using (SPWeb shadowListWeb = shadowListSite.OpenWeb(new Guid(shadowListTokens[0].ToString())))
                     {
                         SPList shadowList = shadowListWeb.Lists[new Guid(shadowListTokens[1].ToString())];
 
