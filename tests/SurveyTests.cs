@@ -173,6 +173,11 @@ namespace Zenvera.Service.Tests
             Assert.Matches(new Regex(@">Correct answers<(?:(?!answers).)*>1 \(100%\)", RegexOptions.Singleline), summary);
             Assert.Matches(new Regex(@">Incorrect answers<(?:(?!answers).)*>0 \(0%\)", RegexOptions.Singleline), summary);
             Assert.Contains("Requested responses: 1", summary);
+
+            string mixed = Regex.Match(Action("action=newlist&url=" + Uri.EscapeDataString(Web + "/") + "&title=Mixed&listurl=Lists/Mixed&template=102"), "[0-9a-f-]{36}").Value;
+            Action("action=addquestion&type=MultiChoice&question=Pick&list=" + Uri.EscapeDataString(Web + "/Lists/Mixed"));
+            Action("action=addquestion&question=Name&list=" + Uri.EscapeDataString(Web + "/Lists/Mixed"));
+            Assert.Contains("value=\"Configure expected answer\"", HostedFarm.Get(Page("rauSurveyAnswers.aspx", "List=" + mixed)));
         }
 
         /// <summary>A survey of the tests' farm with the Text question Answer and its saved tests.</summary>

@@ -128,12 +128,16 @@ namespace Zenvera.Service.Survey
                     String.Format("rauSurveyQuestionType{0}Answer", questionField.TypeAsString));
 
                 // Questions whose type has no template named rauSurveyQuestionType{type}Answer get
-                // no control and do not use up a number.
-                if (template == null) continue;
+                // no control but still use up their number, as OnPreRender numbers every question.
+                if (template == null)
+                {
+                    questionNumber++;
+                    continue;
+                }
 
                 TemplateContainer templateCtrl = new TemplateContainer();
                 template.InstantiateIn(templateCtrl);
-                // For example, the second templated Text question gets the id
+                // For example, a Text question that is the survey's second question gets the id
                 // "rauSurveyQuestionTypeTextAnswer_q2".
                 templateCtrl.ID = String.Format("rauSurveyQuestionType{0}Answer_q{1}", questionField.TypeAsString, (questionNumber++).ToString());
 
