@@ -124,8 +124,8 @@ namespace Zenvera.Service.EventReceivers
             Diagnostics.TraceToDeveloper(string.Format("++ItemAdded() List={0} - {1} Item ID={2}", properties.List.Title, properties.List.Description, properties.ListItemId.ToString()), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
 
             SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemAdded") as SPFieldMultiColumnValue;
-            // With no parent, the item only needs one save.
-            if (inheritedItem == null || inheritedItem.Count == 0)
+            // With no parent, or an empty first entry, the item only needs one save.
+            if (inheritedItem == null || inheritedItem.Count == 0 || string.IsNullOrEmpty(inheritedItem[0]))
             {
                 // Just update the item so the RowID is set
                 SPSecurity.CodeToRunElevated updateParent = () =>
@@ -336,9 +336,10 @@ namespace Zenvera.Service.EventReceivers
             {
                 this.EventFiringEnabled = false;
 
-                // An absent or empty Inherits value leaves the parent null. An ID no longer in the
-                // list makes GetItemById throw, and the outer catch cancels the update.
-                this.inherited = inheritedItem == null || inheritedItem.Count == 0 ? null : properties.List.Items.GetItemById(int.Parse(inheritedItem[0]));
+                // An absent or empty Inherits value, or an empty first entry, leaves the parent null.
+                // An ID no longer in the list makes GetItemById throw, and the outer catch cancels
+                // the update.
+                this.inherited = inheritedItem == null || inheritedItem.Count == 0 || string.IsNullOrEmpty(inheritedItem[0]) ? null : properties.List.Items.GetItemById(int.Parse(inheritedItem[0]));
 
                 SPFieldMultiColumnValue iColumnValues = null;
                 if (properties.AfterProperties[Consts.rauShadowItemSelectFieldInternalName.rau_x0020_Reading_x0020_Category.ToString()] != null)
