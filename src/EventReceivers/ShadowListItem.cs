@@ -285,10 +285,10 @@ namespace Zenvera.Service.EventReceivers
             {
                 // Use elevated privileges - to cater for users which don't have access to the content type
                 SPContentTypeId ctid = properties.ListItem.ContentTypeId;
-                // This runs in the finally block, so it runs on every outcome, including the early
-                // return and a cancelled delete. It makes visible again the list content type that
+                // This runs in the finally block, but only for a delete that goes ahead, not for a
+                // refused or failed one. It makes visible again the list content type that
                 // ItemUpdating hides for items whose content type is a direct child of this ID.
-                if (ctid.Parent.Equals(new SPContentTypeId("0x01002A56619FB0899C4D829B03550DC5323C")))
+                if (!properties.Cancel && ctid.Parent.Equals(new SPContentTypeId("0x01002A56619FB0899C4D829B03550DC5323C")))
                 {
 
                     SPSecurity.CodeToRunElevated elevated = () =>
