@@ -72,9 +72,9 @@ namespace Zenvera.Service.Tests
         public void EnablingALibraryGivesItsSiteAndLibraryCategoriesTheirComputedColumns()
         {
             Libraries();
-            Assert.Contains("Title = Site: Central Administration \n", enabledItems);
+            Assert.Contains("Title = Site: Central Administration\n", enabledItems);
             Assert.Contains("rauNotifyPriority = 63\n", enabledItems);
-            Assert.Contains("Title = Site: Central Administration > Library: Procedures \n", enabledItems);
+            Assert.Contains("Title = Site: Central Administration > Library: Procedures\n", enabledItems);
             Assert.Contains("rauLevel2 = Library: Procedures\n", enabledItems);
             Assert.Contains("rauNotifyPriority = 115\n", enabledItems);
             Assert.Contains("Inherited_x0020_By = 1\n", enabledItems);
@@ -86,8 +86,8 @@ namespace Zenvera.Service.Tests
         {
             Libraries();
             FormPage form = FormPage.Open(Categories + "/NewForm.aspx?ContentType=" + Uri.EscapeDataString("Content Type reading category"));
-            Assert.Contains(">Site: Central Administration  (Site reading category)</option>", form.Html);
-            Assert.Contains(">Site: Central Administration &gt; Library: Procedures  (Document Library reading category)</option>", form.Html);
+            Assert.Contains(">Site: Central Administration (Site reading category)</option>", form.Html);
+            Assert.Contains(">Site: Central Administration &gt; Library: Procedures (Document Library reading category)</option>", form.Html);
 
             form = form.Set("ddlInheritsFrom", "1").Post("field_rauInheritsContentType$ctl00$ddlInheritsFrom");
             string documentType = Regex.Match(form.Html, "<option value=\"([^\"]+)\">Document</option>").Groups[1].Value;
@@ -95,7 +95,7 @@ namespace Zenvera.Service.Tests
             form.Set("ddlSelector", documentType).Submit("save", out status);
             Assert.Equal(302, status);
             string items = Items();
-            Assert.Contains("Title = Site: Central Administration > Content Type: Document \n", items);
+            Assert.Contains("Title = Site: Central Administration > Content Type: Document\n", items);
             Assert.Contains("rauNotifyPriority = 108\n", items);
         }
 
@@ -107,7 +107,7 @@ namespace Zenvera.Service.Tests
             Assert.Contains("This item ReadingCategory cannot be deleted while it is inherited by other reading categories.", refused);
 
             string added = HostedFarm.Action("action=additem&list=" + Uri.EscapeDataString(Categories) + "&contenttype=" + Uri.EscapeDataString("Content Type reading category")
-                + "&f.rauInheritsContentType=" + Uri.EscapeDataString(";#1;#Site: Central Administration  (Site reading category);#")
+                + "&f.rauInheritsContentType=" + Uri.EscapeDataString(";#1;#Site: Central Administration (Site reading category);#")
                 + "&f.rau_x0020_Reading_x0020_Category=" + Uri.EscapeDataString(Regex.Match(enabledItems, @"rau_x0020_Reading_x0020_Category = (;#[^\n]*)").Groups[1].Value));
             string id = Regex.Match(added, @"Added item (\d+)").Groups[1].Value;
             Assert.Matches("rau_inheritedBy = ([0-9]+,)*" + manualsCategory + ",([0-9]+,)*" + id + "\n", Items());

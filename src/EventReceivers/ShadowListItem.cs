@@ -622,10 +622,10 @@ namespace Zenvera.Service.EventReceivers
             }
 
             SetTitleForItem(properties.ListItem, ref title);
-            // Every segment ends with " > ", and the last two characters are cut, e.g. "Site: A >
-            // Library: B > " becomes "Site: A > Library: B ". If no segment was added, the title
+            // Every segment ends with " > ", and the last three characters are cut, e.g. "Site: A >
+            // Library: B > " becomes "Site: A > Library: B". If no segment was added, the title
             // is too short and Substring throws.
-            properties.AfterProperties["Title"] = title.Substring(0, title.Length - 2);
+            properties.AfterProperties["Title"] = title.Substring(0, title.Length - 3);
         }
 
         private void SetTitleForItem(SPListItem item, ref string title)
