@@ -41,9 +41,9 @@ namespace Zenvera.Service.CustomFields
         public override String GetValidatedString(Object value)
         {
            
-            // Throws InvalidCastException for any value that is not an SPFieldMultiColumnValue,
-            // before base validation runs.
-            SPFieldMultiColumnValue v = (SPFieldMultiColumnValue)value;
+            // A value that is not an SPFieldMultiColumnValue, such as the plain string form, goes
+            // to base validation as it is.
+            SPFieldMultiColumnValue v = value as SPFieldMultiColumnValue;
             return base.GetValidatedString(value); ;
         }
     }
