@@ -366,7 +366,7 @@ namespace Zenvera.Service.Survey
 
 				firstAndOrSpanArray[i].Controls.Add(AndOrDropDownListArray[i]);
 				noBreakWrapperDiv.Controls.Add(firstAndOrSpanArray[i]);
-				noBreakWrapperDiv.Controls.Add(nonBreakingSpace);
+				noBreakWrapperDiv.Controls.Add(new LiteralControl(nonBreakingSpace.Text));
 
 				#endregion
 
@@ -389,7 +389,7 @@ namespace Zenvera.Service.Survey
 				OperatorDropDownListArray[i].Attributes.Add("onchange", ddPropTestOnChange);
 
 				propAndValueSpanArray[i].Controls.Add(OperatorDropDownListArray[i]);
-				propAndValueSpanArray[i].Controls.Add(nonBreakingSpace);
+				propAndValueSpanArray[i].Controls.Add(new LiteralControl(nonBreakingSpace.Text));
 
 				PropValueTextBoxArray[i] = new TextBox();
 				PropValueTextBoxArray[i].ID = tbPropValue_IdPrefix + id;
@@ -398,7 +398,7 @@ namespace Zenvera.Service.Survey
 				propAndValueSpanArray[i].Controls.Add(PropValueTextBoxArray[i]);
 
 				noBreakWrapperDiv.Controls.Add(propAndValueSpanArray[i]);
-				noBreakWrapperDiv.Controls.Add(nonBreakingSpace);
+				noBreakWrapperDiv.Controls.Add(new LiteralControl(nonBreakingSpace.Text));
 
 				#endregion
 
@@ -428,7 +428,7 @@ namespace Zenvera.Service.Survey
 
 				secondAndOrSpanArray[i].Controls.Add(AndOrInnerDropDownListArray[i]);
 				noBreakWrapperDiv.Controls.Add(secondAndOrSpanArray[i]);
-				noBreakWrapperDiv.Controls.Add(nonBreakingSpace);
+				noBreakWrapperDiv.Controls.Add(new LiteralControl(nonBreakingSpace.Text));
 
 				#endregion
 
@@ -459,7 +459,7 @@ namespace Zenvera.Service.Survey
 				AddLinkArray[i].Controls.Add(img1);
 				AddLinkArray[i].Attributes.Add("style", "visibility:hidden");
 				spanPlusMinus.Controls.Add(AddLinkArray[i]);
-				spanPlusMinus.Controls.Add(nonBreakingSpace);
+				spanPlusMinus.Controls.Add(new LiteralControl(nonBreakingSpace.Text));
 
 
 				RemoveLinkArray[i] = new HtmlGenericControl("a");
