@@ -150,6 +150,7 @@ namespace Zenvera.Service.Survey
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             // AddQuestionAnswerTemplate looks up containers using the same type-and-number id
             // pattern that CreateChildControls builds.
             questionNumber = 1;

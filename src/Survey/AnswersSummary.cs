@@ -195,6 +195,7 @@ namespace Zenvera.Service.Survey
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             String failed2Find = FindControl(out placeHolderMain, "placeHolderMain", Page.Master );
 
             int questionNumber = 1;

@@ -96,6 +96,7 @@ namespace Zenvera.Service.Survey
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             string scriptBlock = "<script type=\"text/javascript\">\n";
             // confirm() returns false when the user cancels, so a caller that returns this value
             // can stop the postback.

@@ -215,6 +215,7 @@ namespace Zenvera.Service.Survey
 
 		protected override void OnPreRender(EventArgs e)
 		{
+			base.OnPreRender(e);
 
 			if (btnSaveExiting) return; // Shoortcircuit if save button is exiting, because Context.Response.End() is called and that causes a ThreadAbortException which cannot be trapped from a try.catch if placed around Context.Response.End() because Context.Response.End() causes immediate exit.
 
