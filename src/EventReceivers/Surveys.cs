@@ -136,9 +136,9 @@ namespace Zenvera.Service.EventReceivers
         }
 
         /// <summary>
-        /// Looks up the list by the event's own ListId and returns true whenever that list is
-        /// found. Callers pass the answersList field, so GetOrCreateAnswerItem works on what this
-        /// stores.
+        /// Looks up the survey's answers list, the list whose title is the event's own ListId (not
+        /// the survey itself), and returns true whenever that list is found. Callers pass the
+        /// answersList field, so GetOrCreateAnswerItem works on what this stores.
         /// </summary>
         private bool RAUAnswerEnabled(SPItemEventProperties properties, out SPList answersList)
         {
