@@ -41,19 +41,19 @@ namespace Zenvera.Service.Administration
         /// uninitialised traceDetails arrives with a null rauLogger, it is flagged initialised
         /// here, so the version line below is skipped.
         /// </summary>
-        public static void Intialise(ref RAULogger rauLogger, ref TraceDetails traceDetails,
+        public static void Initialise(ref RAULogger rauLogger, ref TraceDetails traceDetails,
          string areaName, Type type, Dictionary<string, TraceCategoryDetails> TypeNameToTraceCategory, SPContext spContext)
         {
             if (traceDetails == null || rauLogger == null)
             {
                 if (rauLogger == null)
                 {
-                    InitiliserauLogger(ref rauLogger, traceDetails);
+                    InitialiseRauLogger(ref rauLogger, traceDetails);
                 }
 
                 if (traceDetails == null)
                 {
-                    traceDetails = IntitialiseTraceDetails(areaName, TypeNameToTraceCategory, type, ref rauLogger, spContext);
+                    traceDetails = InitialiseTraceDetails(areaName, TypeNameToTraceCategory, type, ref rauLogger, spContext);
                 }
                 else if (!traceDetails.Initialised)
                 {
@@ -63,7 +63,7 @@ namespace Zenvera.Service.Administration
             }
             if (!traceDetails.Initialised)
             {
-                // This is the assembly that called Intialise. Its product version is traced.
+                // This is the assembly that called Initialise. Its product version is traced.
                 Assembly asm = Assembly.GetCallingAssembly();
                 FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location);
                 TraceToDeveloper(string.Format("{0} ({1})", type.FullName, fileVersionInfo.ProductVersion), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
@@ -74,7 +74,7 @@ namespace Zenvera.Service.Administration
         /// User name and managed thread id are captured once, so a logger reused on another thread
         /// keeps the first thread's values in its prefixes.
         /// </summary>
-        public static void InitiliserauLogger(ref RAULogger rauLogger, TraceDetails traceDetails)
+        public static void InitialiseRauLogger(ref RAULogger rauLogger, TraceDetails traceDetails)
         {
             rauLogger = new RAULogger();
             rauLogger.logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
@@ -90,7 +90,7 @@ namespace Zenvera.Service.Administration
         /// The lookup key is the type's full name. Throws SPException, after logging it, for any
         /// type without a key, so every traced type needs an entry.
         /// </summary>
-        public static TraceDetails IntitialiseTraceDetails(string areaName, Dictionary<string, TraceCategoryDetails> TypeNameToTraceCategory, Type type, ref RAULogger rauLogger, SPContext spContext)
+        public static TraceDetails InitialiseTraceDetails(string areaName, Dictionary<string, TraceCategoryDetails> TypeNameToTraceCategory, Type type, ref RAULogger rauLogger, SPContext spContext)
         {
             TraceCategoryDetails objectOfTrace;
             string nameOfObject = type.FullName;

@@ -40,10 +40,10 @@ namespace Zenvera.Service.Helpers
                 {
                     if (traceDetails == null || rauLogger == null)
                     {
-                        // Both values are passed by ref so Intialise can assign the caller's
+                        // Both values are passed by ref so Initialise can assign the caller's
                         // fields. o must not be null, and SPContext.Current may be null outside a
                         // web request.
-                        Zenvera.Service.Administration.Diagnostics.Intialise(ref rauLogger, ref traceDetails, serviceConsts.lfsName,
+                        Zenvera.Service.Administration.Diagnostics.Initialise(ref rauLogger, ref traceDetails, serviceConsts.lfsName,
                             o.GetType(), Zenvera.Service.Administration.Features.ZenveraServiceAdministrationEventReceiver.TypeNameToTraceCategory,
                             SPContext.Current);
                     }
