@@ -22,7 +22,7 @@ namespace Zenvera.Service.Controls
         /// Per-request flags, so each web part type queues its scripts once even when the page
         /// holds several instances of it.
         /// </summary>
-        bool rauNotificationsSummaryWebPartDone, lfsUsersAndGroupsWebPartDone, lfsActiveNotificationsWebPart,lfsLicensingWebPartDone;
+        bool rauNotificationsSummaryWebPartDone, lfsUsersAndGroupsWebPartDone, lfsActiveNotificationsWebPartDone,lfsLicensingWebPartDone;
 
         System.Web.UI.ScriptManager scriptManager; //Need to control page resources even when the page receives an 401
 
@@ -180,10 +180,10 @@ namespace Zenvera.Service.Controls
             }
             else if (wp is Zenvera.Service.WebControls.lfsActiveNotificationsWebPart)
             {
-                if (!lfsActiveNotificationsWebPart)
+                if (!lfsActiveNotificationsWebPartDone)
                 {
                     addDollarRAU(scriptManager, ref jqueryDone);
-                    lfsActiveNotificationsWebPart = true;
+                    lfsActiveNotificationsWebPartDone = true;
 
                     System.Web.UI.ScriptReference s1 = new System.Web.UI.ScriptReference();
                     s1.Path = String.Format("/_layouts/rauMVC/ajs/angular.min.js" + REF_JS_FILE_QUERY, Zenvera.Service.Helpers.lfsAssembly.Version);
