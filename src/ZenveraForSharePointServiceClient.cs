@@ -163,20 +163,20 @@ namespace Zenvera.Service
             this.ExecuteOnChannel<IZenveraForSharePointWCFService>(codeToExecuteOnChannel, false);
         }
 
-        public void RegisterrauEnabledSurvey(Zenvera.Service.Helpers.Location serveyLocation)
+        public void RegisterrauEnabledSurvey(Zenvera.Service.Helpers.Location surveyLocation)
         {
             BaseServiceClient.CodeToExecuteOnChannel<IZenveraForSharePointWCFService> codeToExecuteOnChannel = delegate(IZenveraForSharePointWCFService serviceApplication)
             {
-                serviceApplication.RegisterrauEnabledSurvey(serveyLocation);
+                serviceApplication.RegisterrauEnabledSurvey(surveyLocation);
             };
             this.ExecuteOnChannel<IZenveraForSharePointWCFService>(codeToExecuteOnChannel, false);
         }
 
-        public void AssignSurveyToDocument(Guid serveyLocation, int surveyId, Zenvera.Service.Helpers.Location documentLocation, string itemVersion, int itemVersionId, short itemVersionIdDelta)
+        public void AssignSurveyToDocument(Guid surveyLocationId, int surveyId, Zenvera.Service.Helpers.Location documentLocation, string itemVersion, int itemVersionId, short itemVersionIdDelta)
         {   // 2.0 used to assign surveys created in the App
             BaseServiceClient.CodeToExecuteOnChannel<IZenveraForSharePointWCFService> codeToExecuteOnChannel = delegate(IZenveraForSharePointWCFService serviceApplication)
             {
-                serviceApplication.AssignSurveyToDocument(serveyLocation, surveyId, documentLocation, itemVersion, itemVersionId, itemVersionIdDelta);
+                serviceApplication.AssignSurveyToDocument(surveyLocationId, surveyId, documentLocation, itemVersion, itemVersionId, itemVersionIdDelta);
             };
             this.ExecuteOnChannel<IZenveraForSharePointWCFService>(codeToExecuteOnChannel, false);
         }
