@@ -244,29 +244,29 @@ namespace Zenvera.Service.Administration.Features
 
             // Service and proxy are created only when missing, so activating again reuses the
             // existing farm objects instead of adding new ones.
-            ZenveraService ct = SPFarm.Local.Services.GetValue<ZenveraService>();
-            if (ct == null)
+            ZenveraService service = SPFarm.Local.Services.GetValue<ZenveraService>();
+            if (service == null)
             {
-                ct = new ZenveraService(SPFarm.Local);
-                ct.Update();
+                service = new ZenveraService(SPFarm.Local);
+                service.Update();
             }
             
-            ZenveraServiceProxy ta = SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
-            if (ta == null)
+            ZenveraServiceProxy serviceProxy = SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
+            if (serviceProxy == null)
             {
-                ta = new ZenveraServiceProxy(SPFarm.Local);
-                ta.Update(true);
+                serviceProxy = new ZenveraServiceProxy(SPFarm.Local);
+                serviceProxy.Update(true);
             }
 
             // A service instance is constructed and saved for the local server on every
             // activation, bound to the service found or created above.
-            ZenveraServiceInstance si = new ZenveraServiceInstance(SPServer.Local, ct);
+            ZenveraServiceInstance si = new ZenveraServiceInstance(SPServer.Local, service);
             si.Update(true);
 
             // Any job with the same name is removed before it is recreated, so reactivating leaves
             // one job per name and the new schedule replaces the old one.
-            this.DeleteJob(ct, serviceConsts.documentEventsTimerJobName);
-            DocumentEventsJob deJob = new DocumentEventsJob(serviceConsts.documentEventsTimerJobName, ct);
+            this.DeleteJob(service, serviceConsts.documentEventsTimerJobName);
+            DocumentEventsJob deJob = new DocumentEventsJob(serviceConsts.documentEventsTimerJobName, service);
             // A daily window of 00:00 to 01:00. The three jobs use back-to-back hour windows:
             // document events from 0 to 1, users, groups and audiences from 1 to 2, and
             // notifications from 2 to 3.
@@ -280,8 +280,8 @@ namespace Zenvera.Service.Administration.Features
             deJob.Schedule = ds;
             deJob.Update();
 
-            this.DeleteJob(ct, serviceConsts.notificationServiceTimerJobName);
-            NotificationsServiceJob nJob = new NotificationsServiceJob(serviceConsts.notificationServiceTimerJobName, ct);
+            this.DeleteJob(service, serviceConsts.notificationServiceTimerJobName);
+            NotificationsServiceJob nJob = new NotificationsServiceJob(serviceConsts.notificationServiceTimerJobName, service);
             SPDailySchedule nds = new SPDailySchedule();
             nds.BeginHour = 2;
             nds.BeginMinute = 0;
@@ -292,8 +292,8 @@ namespace Zenvera.Service.Administration.Features
             nJob.Schedule = nds;
             nJob.Update();
 
-            this.DeleteJob(ct, serviceConsts.usersGroupsAndAudiencesTimerJob);
-            UsersGroupsAndAudiencesJob uagJob = new UsersGroupsAndAudiencesJob(serviceConsts.usersGroupsAndAudiencesTimerJob, ct);
+            this.DeleteJob(service, serviceConsts.usersGroupsAndAudiencesTimerJob);
+            UsersGroupsAndAudiencesJob uagJob = new UsersGroupsAndAudiencesJob(serviceConsts.usersGroupsAndAudiencesTimerJob, service);
             SPDailySchedule uagds = new SPDailySchedule();
             uagds.BeginHour = 1;
             uagds.EndMinute = 0;
@@ -315,14 +315,14 @@ namespace Zenvera.Service.Administration.Features
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
             //Get existing service proxy
-            ZenveraServiceProxy ta = SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
+            ZenveraServiceProxy serviceProxy = SPFarm.Local.ServiceProxies.GetValue<ZenveraServiceProxy>();
 
             //If it exists, kill it.
-            if (ta != null)
+            if (serviceProxy != null)
             {
                 // The proxy is removed by Id from the farm collection, and the instance by Id from
                 // the local server's collection.
-                SPFarm.Local.ServiceProxies.Remove(ta.Id);
+                SPFarm.Local.ServiceProxies.Remove(serviceProxy.Id);
             }
             //Get existing service instance
             ZenveraServiceInstance si = SPServer.Local.ServiceInstances.GetValue<ZenveraServiceInstance>();
@@ -332,19 +332,19 @@ namespace Zenvera.Service.Administration.Features
             {
                 SPServer.Local.ServiceInstances.Remove(si.Id);
             }
-            ZenveraService ct = SPFarm.Local.Services.GetValue<ZenveraService>();
+            ZenveraService service = SPFarm.Local.Services.GetValue<ZenveraService>();
 
-            if (ct != null)
+            if (service != null)
             {
                 // Jobs are deleted while the service still exists, because DeleteJob finds them
                 // through the service's JobDefinitions. Deleting the service first would leave
                 // nothing to enumerate.
-                DeleteJob(ct, serviceConsts.documentEventsTimerJobName);
-                DeleteJob(ct, serviceConsts.notificationServiceTimerJobName);
-                DeleteJob(ct, serviceConsts.usersGroupsAndAudiencesTimerJob);
+                DeleteJob(service, serviceConsts.documentEventsTimerJobName);
+                DeleteJob(service, serviceConsts.notificationServiceTimerJobName);
+                DeleteJob(service, serviceConsts.usersGroupsAndAudiencesTimerJob);
 
                 // The service is deleted last, after its proxy, its local instance and its jobs.
-                ct.Delete();
+                service.Delete();
             }
         }
 
