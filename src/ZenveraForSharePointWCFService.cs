@@ -386,7 +386,7 @@ namespace Zenvera.Service
 				using (SqlConnection cn = new SqlConnection(this.database.DatabaseConnectionString))
 				{
 					cn.Open();
-					if ((eventId == 1013) && (document.RauEnabledSurveyId > 0))
+					if ((eventId == (int)serviceConsts.RAUEvents.ItemCheckedIn) && (document.RauEnabledSurveyId > 0))
 					{
 						// get the id of the surveyid set in last version
 						string sSQL = @"SELECT Id, rauEnabledSurveyId, currentVersionsId        FROM [dbo].[Documents]        WHERE DocumentUniqueId = @DocumentUniqueId";
