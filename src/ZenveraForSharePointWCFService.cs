@@ -193,7 +193,7 @@ namespace Zenvera.Service
 		public string[] GetrauEnabledLibraries(Location shadowListLocation)
 		{
 			Diagnostics.TraceToDeveloper(String.Format("++GetrauEnabledLibraries() {0}", shadowListLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
-			List<string> ShadowListUrls = new List<string>(25);
+			List<string> enabledLibraries = new List<string>(25);
 			string shadowListLocationId = GetLocationId(shadowListLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
@@ -210,7 +210,7 @@ namespace Zenvera.Service
 						{
 							while (sqldr.Read())
 							{
-								ShadowListUrls.Add(String.Format(@"{0};{1}", ((Guid)sqldr[sqldr.GetOrdinal("WebId")]).ToString(), ((Guid)sqldr[sqldr.GetOrdinal("ListId")]).ToString()));
+								enabledLibraries.Add(String.Format(@"{0};{1}", ((Guid)sqldr[sqldr.GetOrdinal("WebId")]).ToString(), ((Guid)sqldr[sqldr.GetOrdinal("ListId")]).ToString()));
 							}
 						}
 						sqldr.Close();
@@ -218,7 +218,7 @@ namespace Zenvera.Service
 				}
 			}
 			Diagnostics.TraceToDeveloper("--GetrauEnabledLibraries() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
-			return ShadowListUrls.ToArray();
+			return enabledLibraries.ToArray();
 		}
 
 		/// <summary>
