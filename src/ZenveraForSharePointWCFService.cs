@@ -31,7 +31,7 @@ namespace Zenvera.Service
 				this.database = value;
 			}
 		}
-		Administration.RAULogger rauLogger;
+		RAULogger rauLogger;
 		public static TraceDetails traceDetails = null;
 		ZenveraServiceApplication serviceApplication;
 		private static Object _lock = new Object();
@@ -41,7 +41,7 @@ namespace Zenvera.Service
 		/// </summary>
 		public ZenveraForSharePointWCFService()
 		{			
-			Helpers.ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
+			ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
 			this.serviceApplication = SPIisWebServiceApplication.Current as ZenveraServiceApplication;
 			if (this.serviceApplication == null)
 			{
@@ -54,7 +54,7 @@ namespace Zenvera.Service
 		public ZenveraForSharePointWCFService(ZenveraServiceApplication serviceApplication)
 		{
 			
-			Helpers.ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
+			ServiceHelpers.InitialiseDiagnostics(this, ref _lock, ref traceDetails, ref rauLogger);
 			this.serviceApplication = serviceApplication;
 			Database = serviceApplication.Database;
 		}
@@ -66,7 +66,7 @@ namespace Zenvera.Service
 		/// <param name="sid"></param>
 		public void UpdateOrAddUser(string userLogin, string sid, Guid siteId, Guid webId)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++UpdateOrAddUser() {0} {1} {2} {3}", userLogin, sid, siteId.ToString(), webId.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++UpdateOrAddUser() {0} {1} {2} {3}", userLogin, sid, siteId.ToString(), webId.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			using (SPSite site = new SPSite(siteId))
 			{
 				using (SPWeb web = site.OpenWeb(webId))
@@ -74,12 +74,12 @@ namespace Zenvera.Service
 					DocumentEventsJob.UpdateOrAddUser(web, web.EnsureUser(userLogin), sid, Database.DatabaseConnectionString, ref rauLogger, traceDetails);
 				}
 			}
-			Diagnostics.TraceToDeveloper(String.Format("--UpdateOrAddUser() {0} {1} {2} {3}", userLogin, sid, siteId.ToString(), webId.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("--UpdateOrAddUser() {0} {1} {2} {3}", userLogin, sid, siteId.ToString(), webId.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 		public void AcknowledgeReadingNotification(Int32 id, string comments, Int32 offsetMinutes = 0)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++AcknowledgeReadingNotification() {0}", id.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++AcknowledgeReadingNotification() {0}", id.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			try
 			{
 				using (SqlConnection cn = new SqlConnection(this.database.DatabaseConnectionString))
@@ -101,7 +101,7 @@ namespace Zenvera.Service
 				Diagnostics.LogToOperations(xc, 5800, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
 				throw;
 			}
-			Diagnostics.TraceToDeveloper(@"--AcknowledgeReadingNotification()", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(@"--AcknowledgeReadingNotification()", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 
@@ -136,7 +136,7 @@ namespace Zenvera.Service
 		///
 		public bool IsReadingCategoryUsed(Location location, Guid itemUniqueId)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++IsReadingCategoryUsed() {0} ItemUniqueId: {1}", location.ToString(), itemUniqueId.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++IsReadingCategoryUsed() {0} ItemUniqueId: {1}", location.ToString(), itemUniqueId.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			bool hasRows = false;
 			string shadowListLocationId = ZenveraForSharePointWCFService.GetLocationId(location, database.DatabaseConnectionString, ref rauLogger, traceDetails);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
@@ -155,7 +155,7 @@ namespace Zenvera.Service
 					}
 				}
 			}
-			Diagnostics.TraceToDeveloper(String.Format("--IsReadingCategoryUsed() rc={0}", hasRows.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("--IsReadingCategoryUsed() rc={0}", hasRows.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			return hasRows;
 		}
 
@@ -166,7 +166,7 @@ namespace Zenvera.Service
 		/// <returns></returns>
 		public bool UserHasNotifications(string sid)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++UserHasNotifications() {0}", sid), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++UserHasNotifications() {0}", sid), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			bool hasRows = false;
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
@@ -182,7 +182,7 @@ namespace Zenvera.Service
 					}
 				}
 			}
-			Diagnostics.TraceToDeveloper(String.Format("--UserHasNotifications() rc={0}", hasRows.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("--UserHasNotifications() rc={0}", hasRows.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			return hasRows;
 		}
 
@@ -192,7 +192,7 @@ namespace Zenvera.Service
 		/// <returns></returns>
 		public string[] GetrauEnabledLibraries(Location shadowListLocation)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++GetrauEnabledLibraries() {0}", shadowListLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++GetrauEnabledLibraries() {0}", shadowListLocation.ListTitle), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			List<string> enabledLibraries = new List<string>(25);
 			string shadowListLocationId = GetLocationId(shadowListLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
@@ -217,7 +217,7 @@ namespace Zenvera.Service
 					}
 				}
 			}
-			Diagnostics.TraceToDeveloper("--GetrauEnabledLibraries() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--GetrauEnabledLibraries() rc={0}", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			return enabledLibraries.ToArray();
 		}
 
@@ -227,7 +227,7 @@ namespace Zenvera.Service
 		/// <param name="listLocation"></param>
 		public void ListAdded(Location listLocation)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++ListAdded() {0}", listLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++ListAdded() {0}", listLocation.ListTitle), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			string listLocationId = GetLocationId(listLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
@@ -240,7 +240,7 @@ namespace Zenvera.Service
 					cmd.ExecuteNonQuery();
 				}
 			}
-			Diagnostics.TraceToDeveloper("--ListAdded() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--ListAdded() rc={0}", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 		/// <summary>
@@ -250,7 +250,7 @@ namespace Zenvera.Service
 		/// <param name="libraryLocation">The library to register</param>
 		public void RegisterrauEnabledLibrary(Location libraryLocation, Location shadowListLocation)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++RegisterrauEnabledLibrary() {0}", libraryLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++RegisterrauEnabledLibrary() {0}", libraryLocation.ListTitle), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			string shadowListLocationId = GetLocationId(shadowListLocation);
 			string libraryLocationId = GetLocationId(libraryLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
@@ -265,7 +265,7 @@ namespace Zenvera.Service
 					cmd.ExecuteNonQuery();
 				}
 			}
-			Diagnostics.TraceToDeveloper("--RegisterrauEnabledLibrary() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--RegisterrauEnabledLibrary() rc={0}", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 		/// <summary>
@@ -274,7 +274,7 @@ namespace Zenvera.Service
 		/// <param name="surveyLocation"></param>
 		public void RegisterrauEnabledSurvey(Location surveyLocation)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++RegisterSurveyAsReadingSurvey() {0}", surveyLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++RegisterSurveyAsReadingSurvey() {0}", surveyLocation.ListTitle), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			string surveyLocationId = GetLocationId(surveyLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
@@ -287,7 +287,7 @@ namespace Zenvera.Service
 					cmd.ExecuteNonQuery();
 				}
 			}
-			Diagnostics.TraceToDeveloper("--RegisterSurveyAsReadingSurvey() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--RegisterSurveyAsReadingSurvey() rc={0}", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 		/// <summary>
@@ -297,7 +297,7 @@ namespace Zenvera.Service
 		/// <param name="userSid"></param>
 		public void SurveyCompleted(Guid surveyLocationId, string userSid)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++SurveyCompleted() {0} {1}", surveyLocationId, userSid), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++SurveyCompleted() {0} {1}", surveyLocationId, userSid), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
 				cn.Open();
@@ -310,7 +310,7 @@ namespace Zenvera.Service
 					cmd.ExecuteNonQuery();
 				}
 			}
-			Diagnostics.TraceToDeveloper("--SurveyCompleted()", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--SurveyCompleted()", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 		/// <summary>
@@ -320,7 +320,7 @@ namespace Zenvera.Service
 		/// <param name="documentLocation"></param>
 		public void AssignSurveyToDocument(Guid surveyLocationId, int surveyId, Location documentLocation, string itemVersion, Int32 itemVersionId, Int16 itemVersionIdDelta)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++AssignSurveyToDocument() {0} {1}", surveyLocationId.ToString(), documentLocation.ListTitle), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++AssignSurveyToDocument() {0} {1}", surveyLocationId.ToString(), documentLocation.ListTitle), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			string documentLocationId = GetLocationId(documentLocation);
 			using (SqlConnection cn = new SqlConnection(database.DatabaseConnectionString))
 			{
@@ -363,7 +363,7 @@ namespace Zenvera.Service
 						}
 					}
 				}
-			Diagnostics.TraceToDeveloper("--AssignSurveyToDocument() rc={0}", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper("--AssignSurveyToDocument() rc={0}", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 		}
 
 
@@ -376,7 +376,7 @@ namespace Zenvera.Service
 		/// <param name="document"></param>
 		public void db_QueueEvent(Location location, int eventId, Document document)
 		{
-			Diagnostics.TraceToDeveloper(String.Format("++db_QueueEvent() {0} ItemId:{1} {2}", Enum.GetName(typeof(serviceConsts.RAUEvents), eventId), document.ID.ToString(), location.ToString()), 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+			Diagnostics.TraceToDeveloper(String.Format("++db_QueueEvent() {0} ItemId:{1} {2}", Enum.GetName(typeof(serviceConsts.RAUEvents), eventId), document.ID.ToString(), location.ToString()), 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			string locationId = GetLocationId(location, this.database.DatabaseConnectionString, ref rauLogger, traceDetails);
 			Int32 surveyId = -1;
 			Int32 itemVersionsId = -1;
@@ -455,7 +455,7 @@ namespace Zenvera.Service
 					}
 				}
 				ts.Complete();
-				Diagnostics.TraceToDeveloper("--db_QueueEvent() ", 6000, Microsoft.SharePoint.Administration.TraceSeverity.Medium, ref rauLogger, traceDetails);
+				Diagnostics.TraceToDeveloper("--db_QueueEvent() ", 6000, TraceSeverity.Medium, ref rauLogger, traceDetails);
 			}
 		}
 
@@ -466,7 +466,7 @@ namespace Zenvera.Service
 		/// <returns></returns>
 		public Location GetLocation(Guid locationId)
 		{
-			return Helpers.DatabaseHelpers.GetLocation(locationId, this, ref rauLogger);
+			return DatabaseHelpers.GetLocation(locationId, this, ref rauLogger);
 		}
 
 		/// <summary>
@@ -479,7 +479,7 @@ namespace Zenvera.Service
 			return ZenveraForSharePointWCFService.GetLocationId(location, Database.DatabaseConnectionString, ref rauLogger, traceDetails);			
 		}
 
-		internal static string GetLocationId(Location location, string databaseConnectionString, ref Administration.RAULogger rauLogger, TraceDetails traceDetails)
+		internal static string GetLocationId(Location location, string databaseConnectionString, ref RAULogger rauLogger, TraceDetails traceDetails)
 		{
 			string locationId = @"";
 			using (SqlConnection cn = new SqlConnection(databaseConnectionString))
