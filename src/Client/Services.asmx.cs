@@ -40,8 +40,8 @@ namespace Zenvera.Service.Client
         private const string SDKNOTLICENCED = "The Zenvera Developer SDK Option is not licenced for use in this SharePoint farm";
 
         private static object _lock = new object();
-        public static Administration.TraceDetails traceDetails = null;
-        private Zenvera.Service.Administration.RAULogger rauLogger;
+        public static TraceDetails traceDetails = null;
+        private RAULogger rauLogger;
 
         private string _result = "False";
         private string editReadingCategory = "False";
