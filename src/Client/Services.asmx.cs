@@ -1537,8 +1537,8 @@ namespace Zenvera.Service.Client
                 throw new NotSupportedException(SDKNOTLICENCED);
             }
 
-            string testString = targetWeb.ServerRelativeUrl.EndsWith("/") ? targetWeb.ServerRelativeUrl + @"/Lists/rausettings".Substring(1) : targetWeb.ServerRelativeUrl + @"/Lists/rausettings";
-            SPFolder rausettings = targetWeb.GetFolder(testString);
+            string shadowListUrl = targetWeb.ServerRelativeUrl.EndsWith("/") ? targetWeb.ServerRelativeUrl + @"/Lists/rausettings".Substring(1) : targetWeb.ServerRelativeUrl + @"/Lists/rausettings";
+            SPFolder rausettings = targetWeb.GetFolder(shadowListUrl);
 
             if (rausettings.Exists)
             {
