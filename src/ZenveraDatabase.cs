@@ -63,7 +63,7 @@ namespace Zenvera.Service
             if (!this.Exists)
             {
                 Dictionary<string, bool> sqlInjections = new Dictionary<string, bool>();
-                sqlInjections.Add(Microsoft.SharePoint.Administration.SPDatabase.SqlDatabaseOption[2], false);
+                sqlInjections.Add(SPDatabase.SqlDatabaseOption[2], false);
                 SPDatabase.Provision(this.DatabaseConnectionString, SPUtility.GetGenericSetupPath(ZenveraServiceApplicationConstants.ServiceDatabaseSQLCreateScriptPath), sqlInjections);
                 // The database account gets owner access only when the database is first created.
                 this.GrantOwnerAccessToDatabaseAccount();

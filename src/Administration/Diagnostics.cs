@@ -65,7 +65,7 @@ namespace Zenvera.Service.Administration
             {
                 // This is the assembly that called Initialise. Its product version is traced.
                 Assembly asm = Assembly.GetCallingAssembly();
-                FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location);
+                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(asm.Location);
                 TraceToDeveloper(string.Format("{0} ({1})", type.FullName, fileVersionInfo.ProductVersion), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
             }
         }

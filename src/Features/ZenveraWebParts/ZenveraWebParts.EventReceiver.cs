@@ -45,7 +45,7 @@ namespace Zenvera.Service.Features.ZenveraWebParts
                 "_catalogs/wp/lfsUsersAndGroupsWebPart.webpart", "_catalogs/wp/lfsActiveNotificationsWebPart.webpart", "_catalogs/wp/lfsAdminSettingsWebPart.webpart",
                 "_catalogs/wp/rauNotificationsSummaryWebPart.webpart", "_catalogs/wp/DefaultEmailTemplatesWebPart.webpart", "_catalogs/wp/lfslicensing.webpart" };
 
-        static public global::Zenvera.Service.Administration.TraceDetails traceDetails = null;
+        static public TraceDetails traceDetails = null;
         private static Object _lock = new Object();
         private RAULogger rauLogger;
 
