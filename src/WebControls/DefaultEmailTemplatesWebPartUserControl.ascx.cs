@@ -9,7 +9,6 @@ using Microsoft.SharePoint;
 using System.Data.SqlClient;
 using System.Data;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebControls;
 using Zenvera.Service.Administration;
 using Microsoft.SharePoint.Administration;
 using System.Security.Permissions;
