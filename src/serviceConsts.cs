@@ -54,7 +54,7 @@ namespace Zenvera.Service
         /// <summary>
         /// Raw HTML, so it must be written to the page without HTML encoding to show as an image.
         /// </summary>
-        public const string strInheritedMessaged =
+        public const string strInheritedMessage =
             "<img src=\"/_layouts/styles/rau/images/downarrow.png\" alt=\"Inherited from parent\" />";
         #endregion
         #region Txt constants

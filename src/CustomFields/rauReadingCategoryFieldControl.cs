@@ -512,7 +512,7 @@ namespace Zenvera.Service.CustomFields
                 ReadColumnState(states[column], out inherit, out locked);
                 if (HasColumnState(column) && inherit)
                 {
-                    text += serviceConsts.strInheritedMessaged;
+                    text += serviceConsts.strInheritedMessage;
                 }
 
                 this.displayLabels[column].Text = text;
