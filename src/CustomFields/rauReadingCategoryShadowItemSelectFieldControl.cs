@@ -430,7 +430,7 @@ namespace Zenvera.Service.CustomFields
             // are handled. Any other length, including zero, reaches the default branch and
             // throws.
             ArrayList inheritanceTree = new ArrayList();
-            GetIheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
+            GetInheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
             rcSelectedContentType ct = null;
             rcSelectedLibrary tmpLibrary = null;
             rcSelectedSite site = null;
@@ -779,7 +779,7 @@ namespace Zenvera.Service.CustomFields
             SPList thisInternalBrowseFiles = shadowListReadingCategoryItem.ParentList;
             SPSite site = thisInternalBrowseFiles.ParentWeb.Site;
             ArrayList inheritanceTree = new ArrayList();
-            GetIheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
+            GetInheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
             switch (inheritanceTree.Count)
             {
                 case 0:
@@ -924,7 +924,7 @@ namespace Zenvera.Service.CustomFields
             SPList thisInternalBrowseFiles = shadowListReadingCategoryItem.ParentList;
             SPSite site = SPContext.Current.Site;
             ArrayList inheritanceTree = new ArrayList();
-            GetIheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
+            GetInheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
             List<rcSelectedLibrary> selectedLibraries = new List<rcSelectedLibrary>(100);
             switch (inheritanceTree.Count)
             {
@@ -1101,7 +1101,7 @@ namespace Zenvera.Service.CustomFields
         /// For example, if the current item inherits B and B inherits A, the result is [A, B]. The
         /// chain must not loop, or the recursion never ends.
         /// </summary>
-        public static void GetIheritanceTree(ref ArrayList inheritanceTree, SPList list, object inheritsID)
+        public static void GetInheritanceTree(ref ArrayList inheritanceTree, SPList list, object inheritsID)
         {
             if (inheritsID == null)
             {
@@ -1125,7 +1125,7 @@ namespace Zenvera.Service.CustomFields
                     break;
             }
             SPListItem inheritsListItem = list.Items.GetItemById(id);
-            GetIheritanceTree(ref inheritanceTree, list, inheritsListItem["Inherits"]);
+            GetInheritanceTree(ref inheritanceTree, list, inheritsListItem["Inherits"]);
             inheritanceTree.Add(inheritsListItem);
         }
 

@@ -468,7 +468,7 @@ namespace Zenvera.Service.EventReceivers
                     // update is the one followed.
                     if (GetCurrentColumnValue("Inherits", properties) != null)
                     {
-                        rauReadingCategoryShadowItemSelectFieldControl.GetIheritanceTree(ref this.inheritanceTree, properties.List, GetCurrentColumnValue("Inherits", properties));
+                        rauReadingCategoryShadowItemSelectFieldControl.GetInheritanceTree(ref this.inheritanceTree, properties.List, GetCurrentColumnValue("Inherits", properties));
                     }
 
                     // Recalculate the new Title of the RC, the new level of the RC, the new Level 1234 and the new rNotifyPriority
