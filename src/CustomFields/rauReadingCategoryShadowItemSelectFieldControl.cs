@@ -643,8 +643,8 @@ namespace Zenvera.Service.CustomFields
                     switch (((SPListItem)inheritanceTree[0])["ContentType"].ToString())
                     {
                         case "Content Type reading category":
-                            SPListItem _0 = (SPListItem)inheritanceTree[0];
-                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)_0[_0.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
+                            SPListItem rootItem = (SPListItem)inheritanceTree[0];
+                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)rootItem[rootItem.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
                             break;
                         default:
                             break;
@@ -652,8 +652,8 @@ namespace Zenvera.Service.CustomFields
                     switch (((SPListItem)inheritanceTree[1])["ContentType"].ToString())
                     {
                         case "Content Type reading category":
-                            SPListItem _1 = (SPListItem)inheritanceTree[1];
-                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)_1[_1.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
+                            SPListItem middleItem = (SPListItem)inheritanceTree[1];
+                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)middleItem[middleItem.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
                             break;
                         case "Document Library reading category":
                             tmpLibrary = new rcSelectedLibrary((SPFieldMultiColumnValue)((SPListItem)inheritanceTree[1])["Library"]);
@@ -664,8 +664,8 @@ namespace Zenvera.Service.CustomFields
                     switch (((SPListItem)inheritanceTree[2])["ContentType"].ToString())
                     {
                         case "Content Type reading category":
-                            SPListItem _2 = (SPListItem)inheritanceTree[2];
-                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)_2[_2.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
+                            SPListItem parentItem = (SPListItem)inheritanceTree[2];
+                            ct = new rcSelectedContentType((SPFieldMultiColumnValue)parentItem[parentItem.Fields.GetFieldByInternalName("Content_x0020_Type").Id], SPContext.Current.Site);
                             break;
                         case "Document Library reading category":
                             tmpLibrary = new rcSelectedLibrary((SPFieldMultiColumnValue)((SPListItem)inheritanceTree[2])["Library"]);
@@ -695,7 +695,7 @@ namespace Zenvera.Service.CustomFields
             string[] webListIDs = fmc[0].Split(new string[] { "::" }, StringSplitOptions.None);
             // The Document value of the item being edited. Its FileItemID is exempt from the
             // exclusion below.
-            rcSelectedDocument rcRAUcDocument = new rcSelectedDocument((SPFieldMultiColumnValue)shadowListReadingCategoryItem[Consts.rauShadowItemSelectFieldInternalName.Document.ToString()]);
+            rcSelectedDocument editedDocument = new rcSelectedDocument((SPFieldMultiColumnValue)shadowListReadingCategoryItem[Consts.rauShadowItemSelectFieldInternalName.Document.ToString()]);
             using (SPWeb web = SPContext.Current.Site.OpenWeb(new Guid(webListIDs[0])))
             {
                 SPList library = web.Lists[new Guid(webListIDs[1])];
@@ -720,7 +720,7 @@ namespace Zenvera.Service.CustomFields
                     // A document is offered if no other category holds it. The document this item
                     // already holds is also offered, so re-editing keeps the current choice
                     // selectable.
-                    if (!documentItems.ContainsKey(documentItem.ID) || documentItem.ID == rcRAUcDocument.FileItemID)
+                    if (!documentItems.ContainsKey(documentItem.ID) || documentItem.ID == editedDocument.FileItemID)
                     {
                         selectedDocuments.Add(new rcSelectedDocument(documentItem));
                     }
@@ -730,7 +730,7 @@ namespace Zenvera.Service.CustomFields
 
         private void GetSelectableDocuments(SPListItem shadowListReadingCategoryItem, rcSelectedLibrary library, rcSelectedContentType contentType, ref List<rcSelectedDocument> selectedDocuments)
         {
-            rcSelectedDocument rcRAUcDocument = new rcSelectedDocument((SPFieldMultiColumnValue)shadowListReadingCategoryItem[Consts.rauShadowItemSelectFieldInternalName.Document.ToString()]);
+            rcSelectedDocument editedDocument = new rcSelectedDocument((SPFieldMultiColumnValue)shadowListReadingCategoryItem[Consts.rauShadowItemSelectFieldInternalName.Document.ToString()]);
             SPSite site = SPContext.Current.Site;
             using (SPWeb web = site.OpenWeb(library.WebID))
             {
@@ -754,7 +754,7 @@ namespace Zenvera.Service.CustomFields
                 }
                 foreach (SPListItem item in l.Items)
                 {
-                    if (!documentItems.ContainsKey(item.ID) || item.ID == rcRAUcDocument.FileItemID)
+                    if (!documentItems.ContainsKey(item.ID) || item.ID == editedDocument.FileItemID)
                     {
                         // Items are matched by the parent of their content type, not by the list
                         // content type. Each library holds its own copy of a site content type,
@@ -776,8 +776,8 @@ namespace Zenvera.Service.CustomFields
         private int GetAssociatedCollection(SPListItem inherits, SPListItem shadowListReadingCategoryItem, out List<rcSelectedLibrary> selectedLibraries)
         {
             selectedLibraries = new List<rcSelectedLibrary>(100);
-            SPList thisInternalBrowseFiles = shadowListReadingCategoryItem.ParentList;
-            SPSite site = thisInternalBrowseFiles.ParentWeb.Site;
+            SPList shadowList = shadowListReadingCategoryItem.ParentList;
+            SPSite site = shadowList.ParentWeb.Site;
             ArrayList inheritanceTree = new ArrayList();
             GetInheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
             switch (inheritanceTree.Count)
@@ -921,7 +921,7 @@ namespace Zenvera.Service.CustomFields
         private int GetAssociatedCollection(SPListItem inherits, SPListItem shadowListReadingCategoryItem, out List<rcSelectedContentType> selectedContentTypes)
         {
             selectedContentTypes = new List<rcSelectedContentType>(100);
-            SPList thisInternalBrowseFiles = shadowListReadingCategoryItem.ParentList;
+            SPList shadowList = shadowListReadingCategoryItem.ParentList;
             SPSite site = SPContext.Current.Site;
             ArrayList inheritanceTree = new ArrayList();
             GetInheritanceTree(ref inheritanceTree, shadowListReadingCategoryItem.ParentList, inherits == null ? null : (object)inherits.ID);
@@ -1066,13 +1066,13 @@ namespace Zenvera.Service.CustomFields
         private void GetRAUEnabledLibraries(SPListItem shadowListReadingCategoryItem, ref List<rcSelectedLibrary> selectedLibraries)
         {
             ZenveraForSharePointServiceClient cli = new ZenveraForSharePointServiceClient();
-            string[] raruEnabledLibraryGuids = cli.GetrauEnabledLibraries(new Helpers.Location(shadowListReadingCategoryItem.ParentList));
+            string[] enabledLibraryGuids = cli.GetrauEnabledLibraries(new Helpers.Location(shadowListReadingCategoryItem.ParentList));
             SPSite site = SPControl.GetContextSite(this.Context);
-            foreach (string factoryEnabledGuids in raruEnabledLibraryGuids)
+            foreach (string webAndListGuids in enabledLibraryGuids)
             {
                 // Each service entry is expected as "webGuid;listGuid". Index 0 opens the web and
                 // index 1 selects the list within it.
-                string[] guids = factoryEnabledGuids.Split(';');
+                string[] guids = webAndListGuids.Split(';');
                 try
                 {
                     using (SPWeb web = site.OpenWeb(new Guid(guids[0])))
@@ -1090,7 +1090,7 @@ namespace Zenvera.Service.CustomFields
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics.TraceToDeveloper(string.Format(" GetRAUEnabledLibraries() skipped {0}: {1}", factoryEnabledGuids, ex.Message), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
+                    Diagnostics.TraceToDeveloper(string.Format(" GetRAUEnabledLibraries() skipped {0}: {1}", webAndListGuids, ex.Message), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
                 }
             }
         }
