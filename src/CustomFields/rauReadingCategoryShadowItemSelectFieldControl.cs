@@ -99,11 +99,10 @@ namespace Zenvera.Service.CustomFields
                 // Stored as a two-entry multi-column value, ";#V;#T;#". For example, value "7"
                 // with text "Doc - Lib (Web)" gives ";#7;#Doc - Lib (Web);#". Entry 0 is read back
                 // by the setter and entry 1 by display mode.
-                string finalValue = string.Format("{0}{1}{0}{2}{0}",
+                return string.Format("{0}{1}{0}{2}{0}",
                     ";#",
                     ddlSelector.SelectedValue,
                     (ddlSelector.SelectedItem == null ? string.Empty : ddlSelector.SelectedItem.Text));
-                return finalValue;
             }
             set
             {
@@ -375,7 +374,7 @@ namespace Zenvera.Service.CustomFields
             this.GetAssociatedCollection(this.inheritsItem, SPContext.Current.ListItem, out selectedLibraries);
 
             SPSite currentSite = SPControl.GetContextSite(this.Context);
-            System.Collections.Generic.SortedDictionary<string, string> titleListItemValuePairs = new System.Collections.Generic.SortedDictionary<string, string>();
+            SortedDictionary<string, string> titleListItemValuePairs = new SortedDictionary<string, string>();
             foreach (rcSelectedLibrary library in selectedLibraries)
             {
                 // Webs opened with OpenWeb are disposed here because the caller owns them.
@@ -388,11 +387,11 @@ namespace Zenvera.Service.CustomFields
                     titleListItemValuePairs.Add(web.Title, library.ListItemValue);
                 }
             }
-            foreach (System.Collections.Generic.KeyValuePair<string, string> kvp in titleListItemValuePairs)
+            foreach (KeyValuePair<string, string> kvp in titleListItemValuePairs)
             {
                 this.ddlSelector.Items.Add(new ListItem(
-                    string.Format("{0}", kvp.Key),
-                    string.Format("{0}", kvp.Value.ToString())));
+                    kvp.Key,
+                    kvp.Value.ToString()));
             }
         }
         #endregion
