@@ -43,8 +43,7 @@ namespace Zenvera.Service.CustomFields
            
             // A value that is not an SPFieldMultiColumnValue, such as the plain string form, goes
             // to base validation as it is.
-            SPFieldMultiColumnValue v = value as SPFieldMultiColumnValue;
-            return base.GetValidatedString(value); ;
+            return base.GetValidatedString(value);
         }
     }
 }
