@@ -182,7 +182,7 @@ namespace Zenvera.Service.EventReceivers
                 return "NULL";
             }
 
-            return properties.BeforeProperties["vti_level"].ToString(); ;
+            return properties.BeforeProperties["vti_level"].ToString();
         }
 
 
@@ -198,7 +198,7 @@ namespace Zenvera.Service.EventReceivers
                 return "NULL";
             }
 
-            return properties.AfterProperties["vti_level"].ToString(); ;
+            return properties.AfterProperties["vti_level"].ToString();
         }
 
 
@@ -269,9 +269,9 @@ namespace Zenvera.Service.EventReceivers
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
                     using (SPSite shadowListSite = new SPSite(properties.SiteId))
-                    using (SPWeb shadowListWeb = shadowListSite.OpenWeb(new Guid(shadowListTokens[0].ToString())))
+                    using (SPWeb shadowListWeb = shadowListSite.OpenWeb(new Guid(shadowListTokens[0])))
                     {
-                        SPList shadowList = shadowListWeb.Lists[new Guid(shadowListTokens[1].ToString())];
+                        SPList shadowList = shadowListWeb.Lists[new Guid(shadowListTokens[1])];
 
                         // A null result means no reading category targets this document, so
                         // check-in proceeds.
@@ -481,7 +481,7 @@ namespace Zenvera.Service.EventReceivers
             {
                 // Only the major part of the version is matched, so "3.2" becomes "3" and the LIKE
                 // pattern is "3%".
-                string baseVersion = (string)((SPListItem)(properties.ListItem))["Version"];
+                string baseVersion = (string)properties.ListItem["Version"];
                 baseVersion = baseVersion.Substring(0, baseVersion.IndexOf("."));
 
                 connection.Open();
@@ -491,7 +491,7 @@ namespace Zenvera.Service.EventReceivers
                     command.Connection = connection;
                     // A null location id is sent as an empty string, because a parameter whose
                     // value is null is treated by ADO.NET as not supplied.
-                    command.Parameters.AddWithValue("@locationId", (object)locationId ?? String.Empty);
+                    command.Parameters.AddWithValue("@locationId", locationId ?? String.Empty);
                     command.Parameters.AddWithValue("@itemId", properties.ListItemId);
                     command.Parameters.AddWithValue("@version", baseVersion + "%");
                     try
