@@ -164,8 +164,8 @@ namespace Zenvera.Service.EventReceivers
         {
             CheckSiteCollectionID(ref properties);
 
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper(String.Format("++ItemAdding(NOT IMPLEMENTED) ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), GetAfter_vti_level(properties)), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper("--ItemAdding(NOT IMPLEMENTED)", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper(String.Format("++ItemAdding(NOT IMPLEMENTED) ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), GetAfter_vti_level(properties)), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper("--ItemAdding(NOT IMPLEMENTED)", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
         }
 
 
@@ -210,7 +210,7 @@ namespace Zenvera.Service.EventReceivers
         /// </summary>
         public override void ItemAdded(SPItemEventProperties properties)
         {
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper(String.Format("++ItemAdded() ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), GetAfter_vti_level(properties)), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper(String.Format("++ItemAdded() ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), GetAfter_vti_level(properties)), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
 
             if (properties.List.RootFolder.Properties.ContainsKey(serviceConsts.RAUProperties.RAU_OwningShadowList.ToString()))
             {
@@ -225,7 +225,7 @@ namespace Zenvera.Service.EventReceivers
             }
 
 
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper("--ItemAdded()", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper("--ItemAdded()", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
         }
 
 
@@ -239,10 +239,10 @@ namespace Zenvera.Service.EventReceivers
         {
             CheckSiteCollectionID(ref properties);
 
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper(String.Format("++ItemCheckingIn() ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), properties.AfterProperties["vti_level"].ToString()), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper(String.Format("++ItemCheckingIn() ID:{0} beforeLevel:{1} afterLevel:{2}", properties.ListItemId.ToString(), GetBefore_vti_level(properties), properties.AfterProperties["vti_level"].ToString()), 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
             CheckSurveyAssociation(properties);
 
-            Zenvera.Service.Administration.Diagnostics.TraceToDeveloper("--ItemCheckingIn()", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+            Diagnostics.TraceToDeveloper("--ItemCheckingIn()", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
 
         }
 
@@ -314,7 +314,7 @@ namespace Zenvera.Service.EventReceivers
                                         ((beforeVtiLevel == 2 && afterVtiLevel == 2) ? "published" : "checked in"));
                                     cancellationMessage += "You can do this using the Questionnaire settings button in the Manage section of the ribbon.";
 
-                                    Zenvera.Service.Administration.Diagnostics.TraceToDeveloper(cancellationMessage, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
+                                    Diagnostics.TraceToDeveloper(cancellationMessage, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
 
                                     properties.Cancel = true;
                                     properties.ErrorMessage = cancellationMessage;
@@ -449,7 +449,7 @@ namespace Zenvera.Service.EventReceivers
                     }
                     catch (Exception ex)
                     {
-                        Zenvera.Service.Administration.Diagnostics.LogToOperations(ex, "ItemUpdate()", (int)serviceConsts.LoggingID.ItemUpdated, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
+                        Diagnostics.LogToOperations(ex, "ItemUpdate()", (int)serviceConsts.LoggingID.ItemUpdated, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
                         // A bare throw keeps the original stack trace.
                         throw;
                     }
