@@ -68,7 +68,7 @@ namespace Zenvera.Service.EventReceivers
 
             Diagnostics.TraceToDeveloper(string.Format("++ItemAdding() List={0} - {1} Item ID={2}", properties.List.Title, properties.List.Description, properties.ListItemId.ToString()), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
 
-            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemAdding") as SPFieldMultiColumnValue;
+            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemAdding");
 
             // An item restored from the recycle bin already has an ID
             if (properties.ListItemId != 0)
@@ -123,7 +123,7 @@ namespace Zenvera.Service.EventReceivers
         {
             Diagnostics.TraceToDeveloper(string.Format("++ItemAdded() List={0} - {1} Item ID={2}", properties.List.Title, properties.List.Description, properties.ListItemId.ToString()), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
 
-            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemAdded") as SPFieldMultiColumnValue;
+            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemAdded");
             // With no parent, or an empty first entry, the item only needs one save.
             if (inheritedItem == null || inheritedItem.Count == 0 || string.IsNullOrEmpty(inheritedItem[0]))
             {
@@ -222,7 +222,7 @@ namespace Zenvera.Service.EventReceivers
             Documents.CheckSiteCollectionID(ref properties);
             Diagnostics.TraceToDeveloper(string.Format("++ItemDeleting() List={0} - {1} Item ID={2}", properties.List.Title, properties.List.Description, properties.ListItemId.ToString()), 0, TraceSeverity.Medium, ref this.rauLogger, traceDetails);
 
-            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemDeleting") as SPFieldMultiColumnValue;
+            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemDeleting");
 
             // Prevent firing while the inheritance is being updated
             bool originalEventFiringEnabled = this.EventFiringEnabled;
@@ -328,7 +328,7 @@ namespace Zenvera.Service.EventReceivers
             }
             Documents.CheckSiteCollectionID(ref properties);
 
-            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemUpdating") as SPFieldMultiColumnValue;
+            SPFieldMultiColumnValue inheritedItem = this.GetInheritedColumnValue(properties, "ItemUpdating");
 
             // Prevent firing while the inheritance is being updated
             bool originalEventFiringEnabled = this.EventFiringEnabled;
