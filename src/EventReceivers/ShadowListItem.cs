@@ -530,8 +530,8 @@ namespace Zenvera.Service.EventReceivers
                     // entry 1 goes to GetColumnStates.
                     SPFieldMultiColumnValue iStateValues = new SPFieldMultiColumnValue(iInheritsValues[0].Replace(",", ";#"));
 
-                    bool canInherit, canPropagete, hasChanged;
-                    InheritanceResolution.GetColumnStates(iStateValues[1], out canInherit, out canPropagete, out hasChanged);
+                    bool canInherit, isLocked, isOwnData;
+                    InheritanceResolution.GetColumnStates(iStateValues[1], out canInherit, out isLocked, out isOwnData);
                     if (canInherit)
                     {
                         iInheritsValues[1] = CategoryTitle;
