@@ -355,7 +355,7 @@ namespace Zenvera.Service.EventReceivers
                 // Sub-value 19 of the Reading Category column must parse as a boolean, and
                 // Selects_x0020_Documents is set to its inverse. An empty or non-boolean value
                 // makes bool.Parse throw, and the outer catch then cancels the update.
-                if (!bool.Parse(iColumnValues[19]))
+                if (!bool.Parse(iColumnValues[(int)serviceConsts.ReadingCategoryFieldColumn.IsJustATemplate]))
                 {
                     properties.AfterProperties["Selects_x0020_Documents"] = true;
                 }
@@ -515,7 +515,7 @@ namespace Zenvera.Service.EventReceivers
 
             rauInheritedBy iInheritedBy = new rauInheritedBy(properties.ListItem);
             SPFieldMultiColumnValue iColumnValues = (SPFieldMultiColumnValue)properties.ListItem["rau_x0020_Reading_x0020_Category"];
-            string CategoryTitle = iColumnValues[1];
+            string CategoryTitle = iColumnValues[(int)serviceConsts.ReadingCategoryFieldColumn.BusinessDescription];
 
             // The new Title in sub-value 1 is pushed to every category listed in InheritedBy whose
             // state allows inheriting.
@@ -528,13 +528,13 @@ namespace Zenvera.Service.EventReceivers
                     // Sub-value 0 of the inheriting item holds comma-separated states. The commas
                     // become the multi-column separator so the states can be read by index, and
                     // entry 1 goes to GetColumnStates.
-                    SPFieldMultiColumnValue iStateValues = new SPFieldMultiColumnValue(iInheritsValues[0].Replace(",", ";#"));
+                    SPFieldMultiColumnValue iStateValues = new SPFieldMultiColumnValue(iInheritsValues[(int)serviceConsts.ReadingCategoryFieldColumn.ColumnInheritanceStates].Replace(",", ";#"));
 
                     bool canInherit, isLocked, isOwnData;
-                    InheritanceResolution.GetColumnStates(iStateValues[1], out canInherit, out isLocked, out isOwnData);
+                    InheritanceResolution.GetColumnStates(iStateValues[(int)serviceConsts.ReadingCategoryFieldColumn.BusinessDescription], out canInherit, out isLocked, out isOwnData);
                     if (canInherit)
                     {
-                        iInheritsValues[1] = CategoryTitle;
+                        iInheritsValues[(int)serviceConsts.ReadingCategoryFieldColumn.BusinessDescription] = CategoryTitle;
                         iInheritsItem["rau_x0020_Reading_x0020_Category"] = iInheritsValues;
                         // Event firing is not turned off here, so this update raises the
                         // inheriting item's own events. The title then passes on down the chain.
