@@ -671,23 +671,23 @@ namespace Zenvera.Service.EventReceivers
                     string[] iContentTypeParts = iContentTypeDetails[0].Split(new string[] { "::" }, StringSplitOptions.None);
                     using (SPWeb iContentTypeThisSite = item.Web.Site.OpenWeb(new Guid(iContentTypeParts[1])))
                     {
-                        SPContentType iContentTypeId = null;
-                        SPContentTypeId iContentTypeGUID = new SPContentTypeId(iContentTypeParts[0]);
+                        SPContentType iSelectedContentType = null;
+                        SPContentTypeId iSelectedContentTypeId = new SPContentTypeId(iContentTypeParts[0]);
                         if (new Guid(iContentTypeParts[2]) == Guid.Empty)
                         {
                             // A site content type
                             using (SPWeb iContentTypeActualSite = item.ParentList.ParentWeb.Site.OpenWeb(new Guid(iContentTypeParts[1])))
                             {
-                                iContentTypeId = iContentTypeActualSite.ContentTypes[iContentTypeGUID];
+                                iSelectedContentType = iContentTypeActualSite.ContentTypes[iSelectedContentTypeId];
                             }
                         }
                         else
                         {
                             // A list content type
                             SPList iList = iContentTypeThisSite.Lists[new Guid(iContentTypeParts[2])];
-                            iContentTypeId = iList.ContentTypes[iContentTypeGUID];
+                            iSelectedContentType = iList.ContentTypes[iSelectedContentTypeId];
                         }
-                        title = title + string.Format("Content Type: {0} > ", iContentTypeId.Name);
+                        title = title + string.Format("Content Type: {0} > ", iSelectedContentType.Name);
                     }
                     break;
                 default:
