@@ -704,7 +704,7 @@ namespace Zenvera.Service.EventReceivers
         /// </summary>
         private void SetNotifyPriority(ref SPItemEventProperties properties)
         {
-            int notifyFrequency = 0;
+            int notifyPriority = 0;
             int index;
 
             // Add the priority of each Reading Category in the inheritance tree
@@ -723,24 +723,24 @@ namespace Zenvera.Service.EventReceivers
                         switch ((string)itemD[iContentTypeD.Id])
                         {
                             case "Document Library reading category":
-                                notifyFrequency += docParentLibrary[index];
+                                notifyPriority += docParentLibrary[index];
                                 break;
                             case "Content Type reading category":
-                                notifyFrequency += docParentContentType[index];
+                                notifyPriority += docParentContentType[index];
                                 break;
                             case "Site reading category":
-                                notifyFrequency += docParentSite[index];
+                                notifyPriority += docParentSite[index];
                                 break;
                         }
                         break;
                     case "Site reading category":
-                        notifyFrequency += siteI[index];
+                        notifyPriority += siteI[index];
                         break;
                     case "Content Type reading category":
-                        notifyFrequency += contentTypeI[index];
+                        notifyPriority += contentTypeI[index];
                         break;
                     case "Document Library reading category":
-                        notifyFrequency += libraryI[index];
+                        notifyPriority += libraryI[index];
                         break;
 
                     default:
@@ -760,24 +760,24 @@ namespace Zenvera.Service.EventReceivers
                         switch ((string)itemP[iParentContentType.Id])
                         {
                             case "Document Library reading category":
-                                notifyFrequency += docParentLibrary[inheritanceTree.Count];
+                                notifyPriority += docParentLibrary[inheritanceTree.Count];
                                 break;
                             case "Content Type reading category":
-                                notifyFrequency += docParentContentType[inheritanceTree.Count];
+                                notifyPriority += docParentContentType[inheritanceTree.Count];
                                 break;
                             case "Site reading category":
-                                notifyFrequency += docParentSite[inheritanceTree.Count];
+                                notifyPriority += docParentSite[inheritanceTree.Count];
                                 break;
                         }
                         break;
                     case "Site reading category":
-                        notifyFrequency += siteI[inheritanceTree.Count];
+                        notifyPriority += siteI[inheritanceTree.Count];
                         break;
                     case "Content Type reading category":
-                        notifyFrequency += contentTypeI[inheritanceTree.Count];
+                        notifyPriority += contentTypeI[inheritanceTree.Count];
                         break;
                     case "Document Library reading category":
-                        notifyFrequency += libraryI[inheritanceTree.Count];
+                        notifyPriority += libraryI[inheritanceTree.Count];
                         break;
                 }
             }
@@ -789,20 +789,20 @@ namespace Zenvera.Service.EventReceivers
                 switch ((string)properties.ListItem[iContentTypes.Id])
                 {
                     case "Site reading category":
-                        notifyFrequency += siteI[0];
+                        notifyPriority += siteI[0];
                         break;
                     case "Content Type reading category":
-                        notifyFrequency += contentTypeI[0];
+                        notifyPriority += contentTypeI[0];
                         break;
                     case "Document Library reading category":
-                        notifyFrequency += libraryI[0];
+                        notifyPriority += libraryI[0];
                         break;
                     default:
                         break;
                 }
             }
 
-            properties.AfterProperties["rauNotifyPriority"] = notifyFrequency;
+            properties.AfterProperties["rauNotifyPriority"] = notifyPriority;
         }
 
         /// <summary>
