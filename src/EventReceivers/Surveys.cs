@@ -196,7 +196,7 @@ namespace Zenvera.Service.EventReceivers
                             case "Text":
                                 query = new SPQuery();
                                 query.Query = CAMLGen.GetCAMLforTextFieldAnswer2(question.InternalName,
-                                    properties.List, (int)properties.ListItemId);
+                                    properties.List, properties.ListItemId);
                                 col = properties.List.GetItems(query);
                                 // The column is "rauAnswer_" plus the internal name, e.g. question
                                 // Q1 goes to rauAnswer_Q1. The value is "Yes" when exactly one
@@ -294,7 +294,7 @@ namespace Zenvera.Service.EventReceivers
 
             if (String.IsNullOrEmpty(user.Sid))
             {
-                sUserSid = Zenvera.Service.TimerJobs.DocumentEventsJob.GetSid(sUserLogin);
+                sUserSid = DocumentEventsJob.GetSid(sUserLogin);
             }
 
             string sSQLQuery =
