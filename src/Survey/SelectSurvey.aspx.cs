@@ -139,13 +139,13 @@ namespace Zenvera.Service.Survey
             if (ddSurveys.SelectedIndex > 0)
             {
                 var svc = new Services();
-                var targetes = svc.IsDocumentTargetedAndUserIsOwner(itemId.ToString(), List.ID.ToString());
+                var targeted = svc.IsDocumentTargetedAndUserIsOwner(itemId.ToString(), List.ID.ToString());
                 Helpers.Location location;
                 try
                 {
                     location = new Helpers.Location(List.Items.GetItemById(itemId));
-                    location.ShadowListLocationId = new Guid(targetes.ShadowListLocationId);
-                    location.ShadowListItemUniqueId = new Guid(targetes.ShadowListItemUniqueId);
+                    location.ShadowListLocationId = new Guid(targeted.ShadowListLocationId);
+                    location.ShadowListItemUniqueId = new Guid(targeted.ShadowListItemUniqueId);
                     string[] pair = ddSurveys.SelectedValue.Split(new string[] {";#"}, StringSplitOptions.RemoveEmptyEntries);
                     client.AssignSurveyToDocument(new System.Guid(pair[0]), int.Parse(pair[1]), location, itemVersion, itemVersionId, itemVersionIdDelta);
                 }
