@@ -106,7 +106,7 @@ namespace Zenvera.Service.Survey
                                             if (cid.GetType().Name == "Guid") docId = (Guid)cid;
                                             ddSurveys.Items.Add(
                                                 new ListItem((string)sdr[sdr.GetOrdinal("ListTitle")],
-                                                string.Format("{0};#{1}", ((System.Guid)sdr[sdr.GetOrdinal("SurveyLocationId")]).ToString(), ((int)sdr[sdr.GetOrdinal("Id")]).ToString())));
+                                                string.Format("{0};#{1}", ((Guid)sdr[sdr.GetOrdinal("SurveyLocationId")]).ToString(), ((int)sdr[sdr.GetOrdinal("Id")]).ToString())));
 
                                             if (docId.Equals(new Guid(locationId)) && iid.GetType().Name == "Int32" && (int)iid == itemId)
                                                 ddSurveys.Items[ddSurveys.Items.Count - 1].Selected = true;
@@ -147,7 +147,7 @@ namespace Zenvera.Service.Survey
                     location.ShadowListLocationId = new Guid(targeted.ShadowListLocationId);
                     location.ShadowListItemUniqueId = new Guid(targeted.ShadowListItemUniqueId);
                     string[] pair = ddSurveys.SelectedValue.Split(new string[] {";#"}, StringSplitOptions.RemoveEmptyEntries);
-                    client.AssignSurveyToDocument(new System.Guid(pair[0]), int.Parse(pair[1]), location, itemVersion, itemVersionId, itemVersionIdDelta);
+                    client.AssignSurveyToDocument(new Guid(pair[0]), int.Parse(pair[1]), location, itemVersion, itemVersionId, itemVersionIdDelta);
                 }
                 catch (FaultException<ServiceFault> fe)
                 {
