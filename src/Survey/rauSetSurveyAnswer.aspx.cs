@@ -237,7 +237,7 @@ namespace Zenvera.Service.Survey
 			switch (fieldType)
 			{
 				case "Text":
-					this.AddControlsrForTextFieldQuestionAnswer();
+					this.AddControlsForTextFieldQuestionAnswer();
 					break;
 				default:
 					throw new Exception("field type " + targetField.TypeAsString + " not coded for");
@@ -314,7 +314,7 @@ namespace Zenvera.Service.Survey
 
 
 
-		private void AddControlsrForTextFieldQuestionAnswer()
+		private void AddControlsForTextFieldQuestionAnswer()
 		{
 
 			this.AddFieldTypeAndQuestion();
@@ -380,7 +380,7 @@ namespace Zenvera.Service.Survey
 				OperatorDropDownListArray[i].ID = ddOperator_IdPrefix + id;
 
 				// insert operators into select
-				AddCAMLOpperators(OperatorDropDownListArray[i], testHasSettings ? "" + ((int) settingsObj.Operator) : "0");
+				AddCAMLOperators(OperatorDropDownListArray[i], testHasSettings ? "" + ((int) settingsObj.Operator) : "0");
 
 
 				// Set value in hidden field when assemblig test query so no need to have this txt box
@@ -546,7 +546,7 @@ namespace Zenvera.Service.Survey
 			}
 		}
 
-		private void AddCAMLOpperators(HtmlGenericControl operatorDd, string selected = null)
+		private void AddCAMLOperators(HtmlGenericControl operatorDd, string selected = null)
 		{
 			foreach (var op in strarrCAMLTextOperators)
 			{
@@ -636,7 +636,7 @@ namespace Zenvera.Service.Survey
 					throw new Exception("BtnSave_Click field type " + targetField.TypeAsString + " not coded for");
 			}
 
-			this.CreateOrUpdateAnwersList();
+			this.CreateOrUpdateAnswersList();
 
 			if (btnTestDataExecuting) return;
 
@@ -653,7 +653,7 @@ namespace Zenvera.Service.Survey
 
 		}
 
-		private void CreateOrUpdateAnwersList()
+		private void CreateOrUpdateAnswersList()
 		{
 			using (SPSite elevatedSite = new SPSite(Site.ID))
 				using (SPWeb elevatedWeb = elevatedSite.OpenWeb(Web.ID))
