@@ -166,18 +166,18 @@ namespace Zenvera.Service.Survey
 			if (!Page.IsPostBack)
 			{
 				var type = GetType();
-				var ZenveraForSharePointServiceClient = new ZenveraForSharePointServiceClient();
+				var client = new ZenveraForSharePointServiceClient();
 
 				// Act on proxy object.
 				string proxyError = null;
 				string errorMsg = "";
 
-				try { if (ZenveraForSharePointServiceClient != null) ZenveraForSharePointServiceClient.HelloWorld(); } catch (Exception ex) { proxyError = ex.Message; };
+				try { if (client != null) client.HelloWorld(); } catch (Exception ex) { proxyError = ex.Message; };
 
-				if ((ZenveraForSharePointServiceClient == null) || ! String.IsNullOrEmpty(proxyError))
+				if ((client == null) || ! String.IsNullOrEmpty(proxyError))
 				{
 					errorMsg = "ERROR: Lēgeris service application is not available. ";
-					if (ZenveraForSharePointServiceClient == null)
+					if (client == null)
 						errorMsg += " (ZenveraServiceApplicationProxy == null)";
 					errorMsg += proxyError;
 
