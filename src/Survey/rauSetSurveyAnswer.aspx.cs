@@ -535,14 +535,14 @@ namespace Zenvera.Service.Survey
 		{
 			foreach (string andOr in AndOrOptions)
 			{
-				HtmlGenericControl onteOfAndOrDd = new HtmlGenericControl("option");
+				HtmlGenericControl option = new HtmlGenericControl("option");
 				var value = String.IsNullOrEmpty(andOr) ? "None" : andOr;
-				onteOfAndOrDd.Attributes.Add("value", String.IsNullOrEmpty(andOr) ? "None" : andOr);
-				onteOfAndOrDd.InnerText = andOr;
+				option.Attributes.Add("value", String.IsNullOrEmpty(andOr) ? "None" : andOr);
+				option.InnerText = andOr;
 				if (selected != null)
-					if (value == selected) onteOfAndOrDd.Attributes.Add("selected", "selected");
+					if (value == selected) option.Attributes.Add("selected", "selected");
 
-				andOrDd.Controls.Add(onteOfAndOrDd);
+				andOrDd.Controls.Add(option);
 			}
 		}
 
@@ -550,14 +550,14 @@ namespace Zenvera.Service.Survey
 		{
 			foreach (var op in strarrCAMLTextOperators)
 			{
-				HtmlGenericControl onteOfAndOrDd = new HtmlGenericControl("option");
+				HtmlGenericControl option = new HtmlGenericControl("option");
 				string value = ((int)(CAMLTextOperators)Enum.Parse(typeof(CAMLTextOperators), op.Replace(' ', '_'))).ToString();
-				onteOfAndOrDd.Attributes.Add("value", value);
-				onteOfAndOrDd.InnerText = op;
+				option.Attributes.Add("value", value);
+				option.InnerText = op;
 				if (selected != null)
-					if (value == selected) onteOfAndOrDd.Attributes.Add("selected", "selected");
+					if (value == selected) option.Attributes.Add("selected", "selected");
 
-				operatorDd.Controls.Add(onteOfAndOrDd);
+				operatorDd.Controls.Add(option);
 			}
 		}
 
