@@ -275,7 +275,7 @@ namespace Zenvera.Service.Survey
                 message += lastError;
                 try
                 {
-                    Zenvera.Service.Administration.Diagnostics.LogToOperations(message, 6800, Microsoft.SharePoint.Administration.EventSeverity.Warning, ref rauLogger, traceDetails);
+                    Diagnostics.LogToOperations(message, 6800, EventSeverity.Warning, ref rauLogger, traceDetails);
                 }
                 catch (Exception ex)
                 {
