@@ -62,7 +62,7 @@ namespace Zenvera.Service.Survey
         /// Templates go into placeHolderMain from index 2 onward, after the first two children, in
         /// question order.
         /// </summary>
-        int insertAt = 1 + 1;
+        int insertAt = 2;
         private int questionCount;
 
         public Answers () 
