@@ -659,10 +659,10 @@ namespace Zenvera.Service.EventReceivers
                     SPFieldMultiColumnValue iDocDetails = (SPFieldMultiColumnValue)item["Library"];
                     // The first part is the web GUID and the second is the library's list GUID.
                     string[] iWebParts = iDocDetails[0].Split(new string[] { "::" }, StringSplitOptions.None);
-                    SPWeb iSiteColl = item.Web.Site.OpenWeb(new Guid(iWebParts[0]));
-                    SPList iLibrary = iSiteColl.Lists[new Guid(iWebParts[1])];
+                    SPWeb iLibraryWeb = item.Web.Site.OpenWeb(new Guid(iWebParts[0]));
+                    SPList iLibrary = iLibraryWeb.Lists[new Guid(iWebParts[1])];
                     title = title + string.Format("Library: {0} > ", iLibrary.Title);
-                    iSiteColl.Dispose();
+                    iLibraryWeb.Dispose();
                     break;
                 case "Content Type reading category":
                     SPFieldMultiColumnValue iContentTypeDetails = (SPFieldMultiColumnValue)item[item.Fields.GetFieldByInternalName("Content_x0020_Type").Id];
