@@ -135,7 +135,7 @@ namespace Zenvera.Service.Survey
                     if (answersList == null)
                     {
                         //  Create a new list for the survey answers
-                        answersList = Survey.SetAnswer.CreateAnswersList(root, List);
+                        answersList = SetAnswer.CreateAnswersList(root, List);
                     }
                 }
             }
