@@ -281,7 +281,7 @@ namespace Zenvera.Service.CustomFields
                 foreach (rcSelectedDocument document in selectedDocuments)
                 {
                     this.ddlSelector.Items.Add(new ListItem(
-                        string.Format("{0} - {1} ({2})", document.FileName, document.LibraryTitle, document.WebTile),
+                        string.Format("{0} - {1} ({2})", document.FileName, document.LibraryTitle, document.WebTitle),
                         document.ListItemValue));
                 }
             }

@@ -13,8 +13,8 @@ namespace Zenvera.Service.Helpers
         public string FileName { get; set; }
         public int FileItemID { get; set; }
         public string LibraryTitle { get; set; }
-        public Guid LirbaryID { get; set; }
-        public string WebTile { get; set; }
+        public Guid LibraryID { get; set; }
+        public string WebTitle { get; set; }
         public Guid WebID { get; set; }
         public string ListItemValue { get; set; }
         public int ShadowListItemID { get; set; }
@@ -40,15 +40,15 @@ namespace Zenvera.Service.Helpers
                 
             FileItemID = item.ID;
             LibraryTitle = item.ParentList.Title;
-            LirbaryID = item.ParentList.ID;
-            WebTile = item.ParentList.ParentWeb.Title;
+            LibraryID = item.ParentList.ID;
+            WebTitle = item.ParentList.ParentWeb.Title;
             WebID = item.ParentList.ParentWeb.ID;
             // Here the shadow item ID is the document item's own ID. The other constructors take
             // it from a separate shadow item or use -1.
             ShadowListItemID = item.ID;
 
             ListItemValue =
-                string.Format("{0}::{1}::{2}", FileItemID.ToString(), LirbaryID.ToString(),
+                string.Format("{0}::{1}::{2}", FileItemID.ToString(), LibraryID.ToString(),
                 WebID.ToString());
         }
         public rcSelectedDocument(SPListItem shadowListItem, SPWeb web, string webID, string listID, string itemID, string name)
@@ -67,13 +67,13 @@ namespace Zenvera.Service.Helpers
             // itemID must be a decimal integer, or Int32.Parse throws FormatException.
             FileItemID = Int32.Parse(itemID);
             LibraryTitle = lst.Title;
-            LirbaryID = lst.ID;
-            WebTile = currentWeb.Title;
+            LibraryID = lst.ID;
+            WebTitle = currentWeb.Title;
             WebID = currentWeb.ID;
             ShadowListItemID = shadowListItem.ID;
 
             ListItemValue =
-                string.Format("{0}::{1}::{2}", FileItemID.ToString(), LirbaryID.ToString(),
+                string.Format("{0}::{1}::{2}", FileItemID.ToString(), LibraryID.ToString(),
                 WebID.ToString());
 
             // A web opened here is disposed; the web passed in stays the caller's.
@@ -107,7 +107,7 @@ namespace Zenvera.Service.Helpers
                 {
                     // web library options derived from library dropdown selection.
                     FileItemID = Int32.Parse(objects[0]);
-                    LirbaryID = new Guid(objects[1]);
+                    LibraryID = new Guid(objects[1]);
                     WebID = new Guid(objects[2]);
                     // The constructor that takes an item replaces this -1 with item.ID, because
                     // initClass runs first.
