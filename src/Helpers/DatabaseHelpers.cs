@@ -140,12 +140,12 @@ namespace Zenvera.Service.Helpers
         /// including not found, is logged under event 6800 and null is returned, so callers must
         /// check for null.
         /// </summary>
-        internal static Location GetLocation(Guid locationId, ZenveraForSharePointWCFService lsfWcfService, ref RAULogger rauLogger)
+        internal static Location GetLocation(Guid locationId, ZenveraForSharePointWCFService lfsWcfService, ref RAULogger rauLogger)
         {
             Location location = null;
             const string SQL_STATEMENT = "[dbo].[procLocationSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lsfWcfService.Database.DatabaseConnectionString))
+            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
                 try
