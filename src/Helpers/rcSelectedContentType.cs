@@ -94,7 +94,7 @@ namespace Zenvera.Service.Helpers
             // Example: "<ctId>::<webGuid>::00000000-0000-0000-0000-000000000000" for a content
             // type that has no library part.
             ListItemValue =
-            string.Format("{0}::{1}::{2}", Id.ToString(), WebID.ToString(), LibraryID.ToString());     
+            string.Format("{0}::{1}::{2}", Id, WebID.ToString(), LibraryID.ToString());     
         }
 
         public rcSelectedContentType(SPListItem item)
@@ -213,7 +213,7 @@ namespace Zenvera.Service.Helpers
                         ShadowListItemID = -1;
 
                         ListItemValue =
-                            shadowItemSelectFieldValue[0].ToString();
+                            shadowItemSelectFieldValue[0];
                     }
                 }
             }

@@ -114,7 +114,7 @@ namespace Zenvera.Service.Helpers
                     ShadowListItemID = -1;
 
                     ListItemValue =
-                        shadowItemSelectFieldValue[0].ToString();
+                        shadowItemSelectFieldValue[0];
                 }
                 else
                 {

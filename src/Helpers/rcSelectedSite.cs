@@ -19,7 +19,7 @@ namespace Zenvera.Service.Helpers
         {
             WebTitle = web.Title;
             WebID = web.ID;
-            ListItemValue = string.Format("{0}", WebID.ToString());
+            ListItemValue = WebID.ToString();
 
             ShadowListItemID = -1;
         }
@@ -51,7 +51,7 @@ namespace Zenvera.Service.Helpers
                     WebTitle = web.Title;
                     WebID = web.ID;
 
-                    ListItemValue = string.Format("{0}", WebID.ToString());
+                    ListItemValue = WebID.ToString();
 
                     // The constructor that takes an SPListItem replaces this -1 with item.ID
                     // afterwards.
