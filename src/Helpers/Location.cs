@@ -221,13 +221,10 @@ namespace Zenvera.Service.Helpers
     /// <returns></returns>
     public Microsoft.SharePoint.SPList GetList()
     {
-      Microsoft.SharePoint.SPList foundList;
-
       // Needs SiteId, WebId and ListId. The site and web constructors leave WebId or ListId empty.
       SPSite site = new SPSite(this.SiteId);
       SPWeb web = site.OpenWeb(this.WebId);
-      foundList = web.Lists[this.ListId];
-      return foundList;
+      return web.Lists[this.ListId];
     }
   }
 }

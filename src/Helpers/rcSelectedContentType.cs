@@ -225,12 +225,9 @@ namespace Zenvera.Service.Helpers
         /// </summary>
         public SPList GetList()
         {
-            SPList list;
             SPSite site = SPContext.Current.Site;
             SPWeb web = site.OpenWeb(WebID);
-            list = web.Lists[LibraryID];
-
-            return list;
+            return web.Lists[LibraryID];
         }
     }
 }
