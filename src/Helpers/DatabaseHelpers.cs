@@ -145,12 +145,12 @@ namespace Zenvera.Service.Helpers
             Location location = null;
             const string SQL_STATEMENT = "[dbo].[procLocationSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
                 try
                 {
-                    using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                    using (var comm = new SqlCommand(SQL_STATEMENT))
                     {
                         comm.CommandType = CommandType.StoredProcedure;
                         SqlParameter parFarmId = new SqlParameter("@FarmId", SqlDbType.UniqueIdentifier);
@@ -248,10 +248,10 @@ namespace Zenvera.Service.Helpers
             string[] users = new string[] { };
             const string SQL_STATEMENT = "[dbo].[procGetGroupMembersSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                using (var comm = new SqlCommand(SQL_STATEMENT))
                 {
                     comm.CommandType = CommandType.StoredProcedure;
                     comm.Connection = conn;
@@ -277,10 +277,10 @@ namespace Zenvera.Service.Helpers
             string sid = null;
             const string SQL_STATEMENT = "[dbo].[procGetUsersSidSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                using (var comm = new SqlCommand(SQL_STATEMENT))
                 {
                     comm.CommandType = CommandType.StoredProcedure;
                     comm.Connection = conn;
@@ -308,10 +308,10 @@ namespace Zenvera.Service.Helpers
         {
             const string SQL_STATEMENT = "SELECT Id FROM Users WHERE Sid = @Sid";
 
-            using (var conn2 = new System.Data.SqlClient.SqlConnection(databaseConnectionString))
+            using (var conn2 = new SqlConnection(databaseConnectionString))
             {
                 conn2.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                using (var comm = new SqlCommand(SQL_STATEMENT))
                 {
                     comm.CommandType = CommandType.Text;
                     comm.Connection = conn2;
@@ -343,10 +343,10 @@ namespace Zenvera.Service.Helpers
             string[] users = new string[] { };
             const string SQL_STATEMENT = "[dbo].[procGetSPGroupMembersSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                using (var comm = new SqlCommand(SQL_STATEMENT))
                 {
                     comm.CommandType = CommandType.StoredProcedure;
                     comm.Connection = conn;
@@ -377,10 +377,10 @@ namespace Zenvera.Service.Helpers
             string[] users = new string[] { };
             const string SQL_STATEMENT = "[dbo].[procGetGroupMembersSELECT]";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(SQL_STATEMENT))
+                using (var comm = new SqlCommand(SQL_STATEMENT))
                 {
                     comm.CommandType = CommandType.StoredProcedure;
                     comm.Connection = conn;
@@ -407,10 +407,10 @@ namespace Zenvera.Service.Helpers
             Location location = null;
             const string SQL_STATEMENT = "SELECT SurveyLocationId FROM rauEnabledSurveys WHERE Id = {0}";
 
-            using (var conn = new System.Data.SqlClient.SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
+            using (var conn = new SqlConnection(lfsWcfService.Database.DatabaseConnectionString))
             {
                 conn.Open();
-                using (var comm = new System.Data.SqlClient.SqlCommand(string.Format(SQL_STATEMENT, id.ToString())))
+                using (var comm = new SqlCommand(string.Format(SQL_STATEMENT, id.ToString())))
                 {
                     comm.CommandType = CommandType.Text;
                     comm.Connection = conn;
