@@ -30,7 +30,7 @@ namespace Zenvera.Service.Helpers
             }
         }
 
-        public static void InitialiseDiagnostics(object o, ref Object _lock, ref Zenvera.Service.Administration.TraceDetails traceDetails, ref Zenvera.Service.Administration.RAULogger rauLogger)
+        public static void InitialiseDiagnostics(object o, ref Object _lock, ref TraceDetails traceDetails, ref RAULogger rauLogger)
         {
             // Double-checked locking. The unlocked test avoids taking the lock once both are set,
             // and the test inside the lock stops two threads from both initialising.
@@ -43,8 +43,8 @@ namespace Zenvera.Service.Helpers
                         // Both values are passed by ref so Initialise can assign the caller's
                         // fields. o must not be null, and SPContext.Current may be null outside a
                         // web request.
-                        Zenvera.Service.Administration.Diagnostics.Initialise(ref rauLogger, ref traceDetails, serviceConsts.lfsName,
-                            o.GetType(), Zenvera.Service.Administration.Features.ZenveraServiceAdministrationEventReceiver.TypeNameToTraceCategory,
+                        Diagnostics.Initialise(ref rauLogger, ref traceDetails, serviceConsts.lfsName,
+                            o.GetType(), ZenveraServiceAdministrationEventReceiver.TypeNameToTraceCategory,
                             SPContext.Current);
                     }
                 }
