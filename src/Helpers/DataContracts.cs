@@ -20,7 +20,7 @@ namespace Zenvera.Service.Helpers
     private string _version;
     private int _versionId;
     private short _versionIdDelta;
-    private System.DateTime _modified;
+    private DateTime _modified;
 
     /// <summary>
     /// -1 means no survey id was found: it stays -1 when no row matches or the lookup fails.
@@ -106,7 +106,7 @@ namespace Zenvera.Service.Helpers
     }
 
     [DataMember]
-    public System.DateTime Modified
+    public DateTime Modified
     {
       get { return _modified; }
       set { _modified = value; }
@@ -185,7 +185,7 @@ namespace Zenvera.Service.Helpers
       if (properties.ListItem.Versions.Count > 1)
         this.VersionIdDelta = (short)(properties.ListItem.Versions[0].VersionId - properties.ListItem.Versions[1].VersionId);
 
-      this.Modified = (System.DateTime)properties.ListItem["Modified"];
+      this.Modified = (DateTime)properties.ListItem["Modified"];
     }
   }
 

@@ -65,7 +65,7 @@ namespace Zenvera.Service.Helpers
 
             // Carries the current request's AppId onto the link, escaped, after the node's own
             // query if it has one. HttpContext.Current must be set.
-            string currentAppID = System.Web.HttpContext.Current.Request.QueryString["AppId"];
+            string currentAppID = HttpContext.Current.Request.QueryString["AppId"];
             if (!string.IsNullOrEmpty(currentAppID))
             {
                 value += string.Format("{0}AppId={1}", value != null && value.Contains("?") ? "&" : "?", Uri.EscapeDataString(currentAppID));

@@ -63,7 +63,7 @@ namespace Zenvera.Service.Helpers
         /// Stays Guid.Empty unless a library is found. In ListItemValue an empty library part tells
         /// InitClass to look the content type up in the web rather than in a list.
         /// </summary>
-        private Guid _LibraryID = default(System.Guid);
+        private Guid _LibraryID = default(Guid);
         #endregion
         #region constructors
         public rcSelectedContentType(SPContentType ct)
@@ -191,7 +191,7 @@ namespace Zenvera.Service.Helpers
                         SPContentType ct = null;
                         // An empty library GUID marks a site content type, so the lookup uses the
                         // web's collection instead of a list's.
-                        if (new Guid(objects[2]) == default (System.Guid))
+                        if (new Guid(objects[2]) == default (Guid))
                         {
                             ct = web.ContentTypes[new SPContentTypeId(objects[0])];
                         }
