@@ -7,10 +7,10 @@ namespace Zenvera.Service.Helpers
   [DataContract]
   public class Location
   {
-    private System.Guid _FarmId;
-    private System.Guid _SiteId;
-    private System.Guid _WebId;
-    private System.Guid _ListId;
+    private Guid _FarmId;
+    private Guid _SiteId;
+    private Guid _WebId;
+    private Guid _ListId;
     private int _ItemId;
 
     /// <summary>
@@ -23,12 +23,12 @@ namespace Zenvera.Service.Helpers
     private string _listTitle = string.Empty;
     private string _ItemTitle = string.Empty;
     private string _ItemName = string.Empty;
-    private System.Guid _ItemUniqueId = System.Guid.Empty;
-    private System.Guid _ShadowListLocationId = System.Guid.Empty;
-    private System.Guid _ShadowListItemUniqueId = System.Guid.Empty;
+    private Guid _ItemUniqueId = Guid.Empty;
+    private Guid _ShadowListLocationId = Guid.Empty;
+    private Guid _ShadowListItemUniqueId = Guid.Empty;
 
     [DataMember]
-    public System.Guid FarmId
+    public Guid FarmId
     {
       get { return _FarmId; }
       set { _FarmId = value; }
@@ -49,7 +49,7 @@ namespace Zenvera.Service.Helpers
     }
 
     [DataMember]
-    public System.Guid SiteId
+    public Guid SiteId
     {
       get { return _SiteId; }
       set { _SiteId = value; }
@@ -63,7 +63,7 @@ namespace Zenvera.Service.Helpers
     }
 
     [DataMember]
-    public System.Guid WebId
+    public Guid WebId
     {
       get { return _WebId; }
       set { _WebId = value; }
@@ -77,7 +77,7 @@ namespace Zenvera.Service.Helpers
     }
 
     [DataMember]
-    public System.Guid ListId
+    public Guid ListId
     {
       get { return _ListId; }
       set { _ListId = value; }
@@ -128,7 +128,7 @@ namespace Zenvera.Service.Helpers
     /// <summary>
     /// SiteTitle is the root web's title, not the title of the item's own web.
     /// </summary>
-    public Location(Microsoft.SharePoint.SPListItem item)
+    public Location(SPListItem item)
     {
       _ItemUniqueId = item.UniqueId;
       _ItemId = item.ID;
@@ -147,7 +147,7 @@ namespace Zenvera.Service.Helpers
     /// <summary>
     /// ItemId -1 marks a list-level location. Item titles and ItemUniqueId stay empty.
     /// </summary>
-    public Location(Microsoft.SharePoint.SPList list)
+    public Location(SPList list)
     {
       _ItemId = -1;
       _ListId = list.ID;
@@ -163,11 +163,11 @@ namespace Zenvera.Service.Helpers
     /// <summary>
     /// Site-level location: WebId and ListId are empty, and the web and list titles stay empty.
     /// </summary>
-    public Location(Microsoft.SharePoint.SPSite site)
+    public Location(SPSite site)
     {
       _ItemId = -1;
-      _ListId = System.Guid.Empty;
-      _WebId = System.Guid.Empty;
+      _ListId = Guid.Empty;
+      _WebId = Guid.Empty;
       _SiteId = site.ID;
       this.SiteTitle = site.RootWeb.Title;
       _FarmId = site.WebApplication.Farm.Id;
@@ -177,10 +177,10 @@ namespace Zenvera.Service.Helpers
     /// <summary>
     /// Web-level location: ListId is empty, and WebTitle is not set here, so it stays empty.
     /// </summary>
-    public Location(Microsoft.SharePoint.SPWeb web)
+    public Location(SPWeb web)
     {
       _ItemId = -1;
-      _ListId = System.Guid.Empty;
+      _ListId = Guid.Empty;
       _WebId = web.ID;
       _SiteId = web.Site.ID;
       this.SiteTitle = web.Site.RootWeb.Title;
@@ -219,7 +219,7 @@ namespace Zenvera.Service.Helpers
     /// it and stay open: the caller disposes list.ParentWeb and list.ParentWeb.Site.
     /// </summary>
     /// <returns></returns>
-    public Microsoft.SharePoint.SPList GetList()
+    public SPList GetList()
     {
       // Needs SiteId, WebId and ListId. The site and web constructors leave WebId or ListId empty.
       SPSite site = new SPSite(this.SiteId);
