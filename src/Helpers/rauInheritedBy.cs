@@ -25,9 +25,9 @@ namespace Zenvera.Service.Helpers
                 {
                     case "Email templates reading category": return 0;
                     case "Document reading category": return 0;
-                    case "Content Type reading category": return contentTypeInheriteBy.Count;
-                    case "Document Library reading category": return libraryInheriteBy.Count;
-                    case "Site reading category": return webInheriteBy.Count;
+                    case "Content Type reading category": return contentTypeInheritedBy.Count;
+                    case "Document Library reading category": return libraryInheritedBy.Count;
+                    case "Site reading category": return webInheritedBy.Count;
                 }
 
                 throw new Exception("rauInheritedBy unsuported content type :" + inheritedContentTypeName);
@@ -44,9 +44,9 @@ namespace Zenvera.Service.Helpers
                 // Unlike Count, the Email-template and Document categories throw here.
                 switch (inheritedContentTypeName)
                 {
-                    case "Content Type reading category": return GetInheritedBy(contentTypeInheriteBy);
-                    case "Document Library reading category": return GetInheritedBy(libraryInheriteBy);
-                    case "Site reading category": return GetInheritedBy(webInheriteBy);
+                    case "Content Type reading category": return GetInheritedBy(contentTypeInheritedBy);
+                    case "Document Library reading category": return GetInheritedBy(libraryInheritedBy);
+                    case "Site reading category": return GetInheritedBy(webInheritedBy);
 
                 }
 
@@ -84,9 +84,9 @@ namespace Zenvera.Service.Helpers
             {
                 case "Email templates reading category": break;
                 case "Document reading category": break;
-                case "Content Type reading category": GetInheritance(ref contentTypeInheriteBy); break;
-                case "Document Library reading category": GetInheritance(ref libraryInheriteBy); break;
-                case "Site reading category": GetInheritance(ref webInheriteBy); break;
+                case "Content Type reading category": GetInheritance(ref contentTypeInheritedBy); break;
+                case "Document Library reading category": GetInheritance(ref libraryInheritedBy); break;
+                case "Site reading category": GetInheritance(ref webInheritedBy); break;
                 default:
                     throw new Exception("rauInheritedBy Add(SPListItem inheritedItem) unsuported content type :" + inheritedContentTypeName);
             }
@@ -144,9 +144,9 @@ namespace Zenvera.Service.Helpers
 
             // The same precedence as AddToInheritedBy and RemoveFromInheritedBy: library, then
             // content type, then site.
-            if (libraryInheriteBy != null) accessDict = libraryInheriteBy;
-            else if (contentTypeInheriteBy != null) accessDict = contentTypeInheriteBy;
-            else if (webInheriteBy != null) accessDict = webInheriteBy;
+            if (libraryInheritedBy != null) accessDict = libraryInheritedBy;
+            else if (contentTypeInheritedBy != null) accessDict = contentTypeInheritedBy;
+            else if (webInheritedBy != null) accessDict = webInheritedBy;
 
             if (accessDict == null)
                 throw new Exception("SNO GetInheritedByPropertyValue() didnt find an initialised inheritedBy Dictionary?");
@@ -167,22 +167,22 @@ namespace Zenvera.Service.Helpers
 
         private void AddToInheritedBy(string ID)
         {
-            if (libraryInheriteBy != null)
+            if (libraryInheritedBy != null)
             {
                 // Dictionary.Add throws on an id already present.
-                libraryInheriteBy.Add(ID, null);
+                libraryInheritedBy.Add(ID, null);
                 return;
             }
 
-            if (contentTypeInheriteBy != null)
+            if (contentTypeInheritedBy != null)
             {
-                contentTypeInheriteBy.Add(ID, null);
+                contentTypeInheritedBy.Add(ID, null);
                 return;
             }
 
-            if (webInheriteBy != null)
+            if (webInheritedBy != null)
             {
-                webInheriteBy.Add(ID, null);
+                webInheritedBy.Add(ID, null);
                 return;
             }
 
@@ -191,22 +191,22 @@ namespace Zenvera.Service.Helpers
 
         private void RemoveFromInheritedBy(string ID)
         {
-            if (libraryInheriteBy != null)
+            if (libraryInheritedBy != null)
             {
                 // Removing an id that isn't present does nothing.
-                libraryInheriteBy.Remove(ID);
+                libraryInheritedBy.Remove(ID);
                 return;
             }
 
-            if (contentTypeInheriteBy != null)
+            if (contentTypeInheritedBy != null)
             {
-                contentTypeInheriteBy.Remove(ID);
+                contentTypeInheritedBy.Remove(ID);
                 return;
             }
 
-            if (webInheriteBy != null)
+            if (webInheritedBy != null)
             {
-                webInheriteBy.Remove(ID);
+                webInheritedBy.Remove(ID);
                 return;
             }
 
@@ -231,8 +231,8 @@ namespace Zenvera.Service.Helpers
             switch (inheritedContentTypeName)
             {
                 case "Content Type reading category": throw new NotImplementedException("rauInheritedBy");
-                case "Document Library reading category": return libraryInheriteBy.ContainsKey(Id);
-                case "Site reading category": return webInheriteBy.ContainsKey(Id);
+                case "Document Library reading category": return libraryInheritedBy.ContainsKey(Id);
+                case "Site reading category": return webInheritedBy.ContainsKey(Id);
             }
 
             throw new Exception("rauInheritedBy unsuported content type :" + inheritedContentTypeName);
@@ -255,9 +255,9 @@ namespace Zenvera.Service.Helpers
             }
         }
 
-        private Dictionary<string, string> libraryInheriteBy;
-        private Dictionary<string, string> webInheriteBy;
-        private Dictionary<string, string> contentTypeInheriteBy;
+        private Dictionary<string, string> libraryInheritedBy;
+        private Dictionary<string, string> webInheritedBy;
+        private Dictionary<string, string> contentTypeInheritedBy;
         private SPListItem inheritingItem;
 
     }
