@@ -52,7 +52,7 @@ namespace Zenvera.Service.TimerJobs
         private string _userName = string.Empty;
         private string _userLoginName = string.Empty;
         private string _documentName = string.Empty;
-        private string _LibrtaryTitle = string.Empty;
+        private string _libraryTitle = string.Empty;
         private string _webTitle = string.Empty;
         private string _serverRelativeUrlToLibrary = string.Empty;
         private string _exceptionMessage = string.Empty;
@@ -126,7 +126,7 @@ namespace Zenvera.Service.TimerJobs
             string errormsg = (int)_errorNumber < notificationErrorStrings.Length ? notificationErrorStrings[(int)_errorNumber] : StringExtensions.ToSentence(Enum.GetName(typeof(ErrorNumber), _errorNumber));
             // Every value except the code name is HTML-encoded, because the templates are HTML.
             // Templates simply ignore arguments they do not reference.
-            string msg = string.Format(errormsg, _errorNumber.ToString(), HttpUtility.HtmlEncode(_userName), HttpUtility.HtmlEncode(_userLoginName), HttpUtility.HtmlEncode(_documentName), HttpUtility.HtmlEncode(_LibrtaryTitle), HttpUtility.HtmlEncode(_webTitle), HttpUtility.HtmlEncode(_serverRelativeUrlToLibrary), HttpUtility.HtmlEncode(_exceptionMessage));
+            string msg = string.Format(errormsg, _errorNumber.ToString(), HttpUtility.HtmlEncode(_userName), HttpUtility.HtmlEncode(_userLoginName), HttpUtility.HtmlEncode(_documentName), HttpUtility.HtmlEncode(_libraryTitle), HttpUtility.HtmlEncode(_webTitle), HttpUtility.HtmlEncode(_serverRelativeUrlToLibrary), HttpUtility.HtmlEncode(_exceptionMessage));
             return msg;
         }
 
@@ -152,7 +152,7 @@ namespace Zenvera.Service.TimerJobs
                           SPListItem docItem = docLibrary.Items[tmpLocation.ItemUniqueId];
                           _documentName = docItem.Name;
                        }
-                       _LibrtaryTitle = docLibrary.Title;
+                       _libraryTitle = docLibrary.Title;
                     }
                     _webTitle = spDocWeb.Title;
                     // A location at web level has no library, so the link points at the web
