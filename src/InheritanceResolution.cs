@@ -32,7 +32,7 @@ namespace Zenvera.Service
 
       // Defaults go in first so the template reads can overwrite them. A mail type with no row, or
       // whose read fails, keeps its defaults.
-      InheritanceResolution.IntialiseDefaultValues(sourceReadingCategory);
+      InheritanceResolution.InitialiseDefaultValues(sourceReadingCategory);
 
       using (SqlConnection sqlConn = new SqlConnection(connectionString))
       {
@@ -121,7 +121,7 @@ namespace Zenvera.Service
     /// Initialises the default values for the multi column field.
     /// </summary>
     /// <param name="mcv"></param>
-    internal static void IntialiseDefaultValues(SPFieldMultiColumnValue mcv)
+    internal static void InitialiseDefaultValues(SPFieldMultiColumnValue mcv)
     {
       // Reminder system defaults
       mcv[19] = "True";   // REMINDER_ENABLE
@@ -273,7 +273,7 @@ namespace Zenvera.Service
       if (target["rau_x0020_Reading_x0020_Category"] == null)
       {
         targetReadingCategory = new SPFieldMultiColumnValue(Enum.GetNames(typeof(serviceConsts.ReadingCategoryFieldColumn)).Length);
-        InheritanceResolution.IntialiseDefaultValues(targetReadingCategory);
+        InheritanceResolution.InitialiseDefaultValues(targetReadingCategory);
       }
       else
       {

@@ -1639,7 +1639,7 @@ namespace Zenvera.Service.Client
             var targetInheritedColumnValuesInitState = new SPFieldMultiColumnValue(len);
             var targetReadingCategoryColumnStates = new SPFieldMultiColumnValue(len);
             
-            InheritanceResolution.IntialiseDefaultValues(targetInheritedColumnValuesInitState);
+            InheritanceResolution.InitialiseDefaultValues(targetInheritedColumnValuesInitState);
             documentReadingCategory["rau_x0020_Reading_x0020_Category"] = targetInheritedColumnValuesInitState;
 
             var targetInheritedColumnValues = new SPFieldMultiColumnValue(Enum.GetNames(typeof(serviceConsts.ReadingCategoryFieldColumn)).Length);
@@ -1671,7 +1671,7 @@ namespace Zenvera.Service.Client
             var targetInheritedColumnValuesInitState = new SPFieldMultiColumnValue(len);
             var targetReadingCategoryColumnStates = new SPFieldMultiColumnValue(len);
 
-            InheritanceResolution.IntialiseDefaultValues(targetInheritedColumnValuesInitState);
+            InheritanceResolution.InitialiseDefaultValues(targetInheritedColumnValuesInitState);
             documentReadingCategory["rau_x0020_Reading_x0020_Category"] = targetInheritedColumnValuesInitState;
             
             var targetInheritedColumnValues = new SPFieldMultiColumnValue(Enum.GetNames(typeof(serviceConsts.ReadingCategoryFieldColumn)).Length);

@@ -685,7 +685,7 @@ namespace Zenvera.Service.CustomFields
         private static SPFieldMultiColumnValue CreateDefaultValue()
         {
             SPFieldMultiColumnValue loValue = new SPFieldMultiColumnValue(columnCount);
-            InheritanceResolution.IntialiseDefaultValues(loValue);
+            InheritanceResolution.InitialiseDefaultValues(loValue);
 
             SPFieldMultiColumnValue states = new SPFieldMultiColumnValue(columnCount);
             for (int column = 0; column < columnCount; column++)
