@@ -30,7 +30,7 @@ namespace Zenvera.Service.TimerJobs
         private ZenveraForSharePointWCFService lfsWcfService;
         private SPFieldMultiColumnValue m_targetReadingCategoryColumnStates;
         private SPFieldMultiColumnValue m_targetInheritedColumnValues;
-        private SPFieldMultiColumnValue notificatonDefintions;
+        private SPFieldMultiColumnValue notificationDefinitions;
         private SPList shadowList;
         private SPList targetList;
         private string shadowListocationId = string.Empty;
@@ -372,7 +372,7 @@ namespace Zenvera.Service.TimerJobs
                             ref m_targetInheritedColumnValues);
                     }
 
-                    notificatonDefintions = ((SPFieldMultiColumnValue)readingCategoryItem["rau_x0020_Reading_x0020_Category"]);
+                    notificationDefinitions = ((SPFieldMultiColumnValue)readingCategoryItem["rau_x0020_Reading_x0020_Category"]);
 
                     #region Merge inherited column values
                     for (int columnIndex = 0; columnIndex < Enum.GetNames(typeof(serviceConsts.ReadingCategoryFieldColumn)).Length; columnIndex++)
@@ -389,10 +389,10 @@ namespace Zenvera.Service.TimerJobs
                             // For columns marked inherited or changeable, the reading category's
                             // own value replaces what resolution produced; other columns keep the
                             // resolved value. The merged array then supplies every template row.
-                            m_targetInheritedColumnValues[columnIndex] = notificatonDefintions[columnIndex];
+                            m_targetInheritedColumnValues[columnIndex] = notificationDefinitions[columnIndex];
                         }
                     }
-                    notificatonDefintions = m_targetInheritedColumnValues;
+                    notificationDefinitions = m_targetInheritedColumnValues;
 
                     #endregion
                     #region Set location IDs
@@ -683,7 +683,7 @@ namespace Zenvera.Service.TimerJobs
         /// metadata, but supports notification BusinessDescription updated 
         /// out side a rau cycle.
         /// </summary>
-        /// <param name="addresseess">used to calculate the offset into notificatonDefintions of the notification cycle being processed</param>
+        /// <param name="addresseess">used to calculate the offset into notificationDefinitions of the notification cycle being processed</param>
         /// <param name="sqlConnection">active database connection being reused through this process</param>
         private void AddTemplatesForNotificaitonCycle(int addresseess, SqlConnection sqlConnection)
         {
@@ -699,15 +699,15 @@ namespace Zenvera.Service.TimerJobs
 
             // TryParse leaves 0 for a blank or non-numeric column. That turns off reminders and,
             // for the new-acknowledgement and survey cycles, the template row itself.
-            int.TryParse(notificatonDefintions[7 + fieldOffset], out int reminderDueInDays);
-            int.TryParse(notificatonDefintions[8 + fieldOffset], out int reminderDuration);
-            int.TryParse(notificatonDefintions[9 + fieldOffset], out int reminderSteps);
-            bool.TryParse(notificatonDefintions[16 + fieldOffset], out bool overdueNotifyAwarders);
+            int.TryParse(notificationDefinitions[7 + fieldOffset], out int reminderDueInDays);
+            int.TryParse(notificationDefinitions[8 + fieldOffset], out int reminderDuration);
+            int.TryParse(notificationDefinitions[9 + fieldOffset], out int reminderSteps);
+            bool.TryParse(notificationDefinitions[16 + fieldOffset], out bool overdueNotifyAwarders);
 
             // @Final is 1 only when the reminder duration is 0, the overdue notice is off and the
             // owner column 18 is empty. The current-acknowledgement branch below sets it to 1
             // regardless.
-            bool queueNotification = reminderDuration == 0 && !overdueNotifyAwarders && string.IsNullOrEmpty(notificatonDefintions[18]);
+            bool queueNotification = reminderDuration == 0 && !overdueNotifyAwarders && string.IsNullOrEmpty(notificationDefinitions[18]);
 
             using (SqlCommand cmd = new SqlCommand("[dbo].[procDocumentAndTemplateINSERT]"))
             {
@@ -723,20 +723,20 @@ namespace Zenvera.Service.TimerJobs
                 cmd.Parameters.AddWithValue("@Published", targetItem.Modified);
                 cmd.Parameters.AddWithValue("@Title", (targetItem.Title == null) ? "" : targetItem.Title);
                 cmd.Parameters.AddWithValue("@Name", targetItem.Name);
-                cmd.Parameters.AddWithValue("@BusinessDescription", notificatonDefintions[1]);
+                cmd.Parameters.AddWithValue("@BusinessDescription", notificationDefinitions[1]);
 
                 bool validRowData = false;
 
                 // current acknowledgement
-                if (fieldOffset == 18 && bool.Parse(notificatonDefintions[6]))
+                if (fieldOffset == 18 && bool.Parse(notificationDefinitions[6]))
                 {
                     // Column 6 switches the current-acknowledgement cycle on. bool.Parse throws on
                     // anything but True or False, and the caller's catch logs it.
                     cmd.Parameters.AddWithValue("@rauEnabledSurveyId", -1);
-                    cmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                    cmd.Parameters.AddWithValue("@Body", notificatonDefintions[22]);
-                    cmd.Parameters.AddWithValue("@Subject", notificatonDefintions[21]);
-                    cmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[20]);
+                    cmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                    cmd.Parameters.AddWithValue("@Body", notificationDefinitions[22]);
+                    cmd.Parameters.AddWithValue("@Subject", notificationDefinitions[21]);
+                    cmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[20]);
                     cmd.Parameters.AddWithValue("@DueInDays", reminderDueInDays);
                     cmd.Parameters.AddWithValue("@DueOn", nextDueOn);
                     cmd.Parameters.AddWithValue("@Category", serviceConsts.EmailTemplateCategory.Notification);
@@ -747,10 +747,10 @@ namespace Zenvera.Service.TimerJobs
                 else if (fieldOffset == 0 && reminderDueInDays > 0)
                 {
                     cmd.Parameters.AddWithValue("@rauEnabledSurveyId", -1);
-                    cmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                    cmd.Parameters.AddWithValue("@Body", notificatonDefintions[4]);
-                    cmd.Parameters.AddWithValue("@Subject", notificatonDefintions[3]);
-                    cmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[2]);
+                    cmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                    cmd.Parameters.AddWithValue("@Body", notificationDefinitions[4]);
+                    cmd.Parameters.AddWithValue("@Subject", notificationDefinitions[3]);
+                    cmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[2]);
                     cmd.Parameters.AddWithValue("@DueInDays", reminderDueInDays);
                     cmd.Parameters.AddWithValue("@DueOn", nextDueOn);
                     cmd.Parameters.AddWithValue("@Category", serviceConsts.EmailTemplateCategory.Notification);
@@ -760,10 +760,10 @@ namespace Zenvera.Service.TimerJobs
                 else if (fieldOffset == 22 && reminderDueInDays > 0)
                 {
                     cmd.Parameters.AddWithValue("@rauEnabledSurveyId", targetItem.RauEnabledSurveyId);
-                    cmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                    cmd.Parameters.AddWithValue("@Body", notificatonDefintions[26]);
-                    cmd.Parameters.AddWithValue("@Subject", notificatonDefintions[25]);
-                    cmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[24]);
+                    cmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                    cmd.Parameters.AddWithValue("@Body", notificationDefinitions[26]);
+                    cmd.Parameters.AddWithValue("@Subject", notificationDefinitions[25]);
+                    cmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[24]);
                     cmd.Parameters.AddWithValue("@DueInDays", reminderDueInDays);
                     cmd.Parameters.AddWithValue("@DueOn", nextDueOn);
                     cmd.Parameters.AddWithValue("@Category", serviceConsts.EmailTemplateCategory.Survey);
@@ -827,11 +827,11 @@ namespace Zenvera.Service.TimerJobs
                                 childCmd.Parameters.AddWithValue("@CurrentVersionsId", targetItem.CurrentVersionsId);
                                 childCmd.Parameters.AddWithValue("@Published", targetItem.Modified);
                                 childCmd.Parameters.AddWithValue("@NotificationStatus", 1);
-                                childCmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                                childCmd.Parameters.AddWithValue("@BusinessDescription", notificatonDefintions[1]);
-                                childCmd.Parameters.AddWithValue("@Body", notificatonDefintions[11 + fieldOffset]);
-                                childCmd.Parameters.AddWithValue("@Subject", notificatonDefintions[10 + fieldOffset]);
-                                childCmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[2 + fieldOffset]);
+                                childCmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                                childCmd.Parameters.AddWithValue("@BusinessDescription", notificationDefinitions[1]);
+                                childCmd.Parameters.AddWithValue("@Body", notificationDefinitions[11 + fieldOffset]);
+                                childCmd.Parameters.AddWithValue("@Subject", notificationDefinitions[10 + fieldOffset]);
+                                childCmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[2 + fieldOffset]);
                                 childCmd.Parameters.AddWithValue("@OverdueCC", string.Empty);
                                 childCmd.Parameters.AddWithValue("@DueOn", due);
                                 childCmd.Parameters.AddWithValue("@DueInDays", dif);
@@ -869,12 +869,12 @@ namespace Zenvera.Service.TimerJobs
                             childCmd.Parameters.AddWithValue("@CurrentVersionsId", targetItem.CurrentVersionsId);
                             childCmd.Parameters.AddWithValue("@Published", targetItem.Modified);
                             childCmd.Parameters.AddWithValue("@NotificationStatus", 1);
-                            childCmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                            childCmd.Parameters.AddWithValue("@BusinessDescription", notificatonDefintions[1]);
-                            childCmd.Parameters.AddWithValue("@Body", notificatonDefintions[14 + fieldOffset]);
-                            childCmd.Parameters.AddWithValue("@Subject", notificatonDefintions[13 + fieldOffset]);
-                            childCmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[2 + fieldOffset]);
-                            childCmd.Parameters.AddWithValue("@OverdueCC", notificatonDefintions[17 + fieldOffset]);
+                            childCmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                            childCmd.Parameters.AddWithValue("@BusinessDescription", notificationDefinitions[1]);
+                            childCmd.Parameters.AddWithValue("@Body", notificationDefinitions[14 + fieldOffset]);
+                            childCmd.Parameters.AddWithValue("@Subject", notificationDefinitions[13 + fieldOffset]);
+                            childCmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[2 + fieldOffset]);
+                            childCmd.Parameters.AddWithValue("@OverdueCC", notificationDefinitions[17 + fieldOffset]);
                             childCmd.Parameters.AddWithValue("@DueOn", due);
                             childCmd.Parameters.AddWithValue("@DueInDays", 0);
                             childCmd.Parameters.AddWithValue("@Category", (fieldOffset == 0) ? serviceConsts.EmailTemplateCategory.AckOverDue : serviceConsts.EmailTemplateCategory.SurveyOverDue);
@@ -895,7 +895,7 @@ namespace Zenvera.Service.TimerJobs
                     #endregion
 
                     #region Send Summary of recipients to Owner
-                    if (string.IsNullOrEmpty(notificatonDefintions[18]) == false)
+                    if (string.IsNullOrEmpty(notificationDefinitions[18]) == false)
                     {
                         // The owner summary falls due on the acknowledgement due date with
                         // @DueInDays 0, like the overdue row.
@@ -911,11 +911,11 @@ namespace Zenvera.Service.TimerJobs
                             childCmd.Parameters.AddWithValue("@CurrentVersionsId", targetItem.CurrentVersionsId);
                             childCmd.Parameters.AddWithValue("@Published", targetItem.Modified);
                             childCmd.Parameters.AddWithValue("@NotificationStatus", 1);
-                            childCmd.Parameters.AddWithValue("@Owner", notificatonDefintions[18]);
-                            childCmd.Parameters.AddWithValue("@BusinessDescription", notificatonDefintions[1]);
+                            childCmd.Parameters.AddWithValue("@Owner", notificationDefinitions[18]);
+                            childCmd.Parameters.AddWithValue("@BusinessDescription", notificationDefinitions[1]);
                             childCmd.Parameters.AddWithValue("@Body", string.Empty);
-                            childCmd.Parameters.AddWithValue("@Subject", notificatonDefintions[3 + fieldOffset]);
-                            childCmd.Parameters.AddWithValue("@Recipients", notificatonDefintions[18]);
+                            childCmd.Parameters.AddWithValue("@Subject", notificationDefinitions[3 + fieldOffset]);
+                            childCmd.Parameters.AddWithValue("@Recipients", notificationDefinitions[18]);
                             childCmd.Parameters.AddWithValue("@OverdueCC", string.Empty);
                             childCmd.Parameters.AddWithValue("@DueOn", due);
                             childCmd.Parameters.AddWithValue("@DueInDays", 0);
@@ -941,8 +941,8 @@ namespace Zenvera.Service.TimerJobs
                             // The owner summary is scheduled straight away for the accounts in
                             // column 18, separately from the recipient resolution below.
                             int ownerEmailTemplateId = acknowledgementId;
-                            string[] accounts = GetAccountsForSIDS(notificatonDefintions[18], readingCategoryItem.ParentList.ParentWeb.Site, ref rauLogger, traceDetails).Split(',');
-                            string[] sids = notificatonDefintions[18].Split(',');
+                            string[] accounts = GetAccountsForSIDS(notificationDefinitions[18], readingCategoryItem.ParentList.ParentWeb.Site, ref rauLogger, traceDetails).Split(',');
+                            string[] sids = notificationDefinitions[18].Split(',');
 
                             ScheduleNotifications(ownerEmailTemplateId, accounts, sids, location.SiteId, location.WebId);
                             #endregion
