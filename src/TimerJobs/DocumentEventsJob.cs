@@ -33,7 +33,7 @@ namespace Zenvera.Service.TimerJobs
         private SPFieldMultiColumnValue notificationDefinitions;
         private SPList shadowList;
         private SPList targetList;
-        private string shadowListocationId = string.Empty;
+        private string shadowListLocationId = string.Empty;
         private SPListItem readingCategoryItem;
         private Document targetItem;
         private string targetItemLocationId = string.Empty;
@@ -396,7 +396,7 @@ namespace Zenvera.Service.TimerJobs
 
                     #endregion
                     #region Set location IDs
-                    shadowListocationId = ZenveraForSharePointWCFService.GetLocationId(
+                    shadowListLocationId = ZenveraForSharePointWCFService.GetLocationId(
                         new Location(readingCategoryItem),
                         lfsWcfService.Database.DatabaseConnectionString,
                         ref rauLogger,
@@ -423,7 +423,7 @@ namespace Zenvera.Service.TimerJobs
                         {
                             SqlCommand cmd = new SqlCommand("[dbo].[procDocumentSELECT]");
                             cmd.CommandType = CommandType.StoredProcedure;
-                            cmd.Parameters.AddWithValue("@ShadowListLocationId", shadowListocationId);
+                            cmd.Parameters.AddWithValue("@ShadowListLocationId", shadowListLocationId);
                             cmd.Parameters.AddWithValue("@ShadowListItemUniqueId", readingCategoryItem.UniqueId.ToString());
                             cmd.Parameters.AddWithValue("@LocationId", targetItemLocationId);
                             cmd.Parameters.AddWithValue("@DocumentUniqueId", targetItem.UniqueId.ToString());
@@ -712,7 +712,7 @@ namespace Zenvera.Service.TimerJobs
             using (SqlCommand cmd = new SqlCommand("[dbo].[procDocumentAndTemplateINSERT]"))
             {
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.Parameters.AddWithValue("@ShadowListLocationId", shadowListocationId);
+                cmd.Parameters.AddWithValue("@ShadowListLocationId", shadowListLocationId);
                 cmd.Parameters.AddWithValue("@ShadowListItemUniqueId", readingCategoryItem.UniqueId.ToString());
                 cmd.Parameters.AddWithValue("@LocationId", targetItemLocationId);
                 cmd.Parameters.AddWithValue("@DocumentUniqueId", targetItem.UniqueId.ToString());
