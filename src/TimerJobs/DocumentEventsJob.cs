@@ -485,13 +485,13 @@ namespace Zenvera.Service.TimerJobs
                                 // Order matters on failure. An exception in one cycle, for example
                                 // bool.Parse on column 6 in this first call, skips the cycles
                                 // after it.
-                                AddTemplatesForNotificaitonCycle(20, conn); // current acknowledgement
+                                AddTemplatesForNotificationCycle(20, conn); // current acknowledgement
 
-                                AddTemplatesForNotificaitonCycle(2, conn); // new acknowledgement
+                                AddTemplatesForNotificationCycle(2, conn); // new acknowledgement
 
                                 if (targetItem.RauEnabledSurveyId > -1)
                                 {
-                                    AddTemplatesForNotificaitonCycle(24, conn); // survey
+                                    AddTemplatesForNotificationCycle(24, conn); // survey
                                 }
                             }
                             catch (Exception exception)
@@ -683,15 +683,15 @@ namespace Zenvera.Service.TimerJobs
         /// metadata, but supports notification BusinessDescription updated 
         /// out side a rau cycle.
         /// </summary>
-        /// <param name="addresseess">used to calculate the offset into notificationDefinitions of the notification cycle being processed</param>
+        /// <param name="addresseesColumn">used to calculate the offset into notificationDefinitions of the notification cycle being processed</param>
         /// <param name="sqlConnection">active database connection being reused through this process</param>
-        private void AddTemplatesForNotificaitonCycle(int addresseess, SqlConnection sqlConnection)
+        private void AddTemplatesForNotificationCycle(int addresseesColumn, SqlConnection sqlConnection)
         {
-            // addresseess is the index of the cycle's recipients column, so fieldOffset moves the
+            // addresseesColumn is the index of the cycle's recipients column, so fieldOffset moves the
             // new-acknowledgement layout onto the other blocks. 2 gives 0 (recipients 2, subject
             // 3, body 4), 20 gives 18 (20, 21, 22) and 24 gives 22 (24, 25, 26). The reminder
             // settings follow the same shift, so due-in-days is read from 7, 25 or 29.
-            int fieldOffset = addresseess - 2;
+            int fieldOffset = addresseesColumn - 2;
             int documentId = -1;
             // Every DueOn is counted from the local time at processing, not from the document's
             // modified time.
