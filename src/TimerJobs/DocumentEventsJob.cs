@@ -485,13 +485,13 @@ namespace Zenvera.Service.TimerJobs
                                 // Order matters on failure. An exception in one cycle, for example
                                 // bool.Parse on column 6 in this first call, skips the cycles
                                 // after it.
-                                AddTemplatesForNotificationCycle(20, conn); // current acknowledgement
+                                AddTemplatesForNotificationCycle((int)serviceConsts.ReadingCategoryFieldColumn.NotifyAddressees, conn); // current acknowledgement
 
-                                AddTemplatesForNotificationCycle(2, conn); // new acknowledgement
+                                AddTemplatesForNotificationCycle((int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementAddressees, conn); // new acknowledgement
 
                                 if (targetItem.RauEnabledSurveyId > -1)
                                 {
-                                    AddTemplatesForNotificationCycle(24, conn); // survey
+                                    AddTemplatesForNotificationCycle((int)serviceConsts.ReadingCategoryFieldColumn.SurveyAddressees, conn); // survey
                                 }
                             }
                             catch (Exception exception)
