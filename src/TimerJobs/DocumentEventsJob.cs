@@ -807,9 +807,9 @@ namespace Zenvera.Service.TimerJobs
                         // reminders fall at now+8, now+6 and now+4 days, with @DueInDays 2, 4 and
                         // 6. With reminderSteps of 1 or less, the single interval is the whole
                         // duration.
-                        double interValHours = (reminderSteps > 1) ? (totalHours / (double)reminderSteps) : totalHours;
+                        double intervalHours = (reminderSteps > 1) ? (totalHours / (double)reminderSteps) : totalHours;
                         DateTime dueDate = nextDueOn.AddDays(reminderDueInDays);
-                        DateTime due = nextDueOn.AddDays(reminderDueInDays - interValHours);
+                        DateTime due = nextDueOn.AddDays(reminderDueInDays - intervalHours);
 
                         for (int i = 0; i < reminderSteps; i++)
                         {
@@ -846,7 +846,7 @@ namespace Zenvera.Service.TimerJobs
                                 int acknowledgementId = (int)childCmd.Parameters["@Id"].Value;
                                 Diagnostics.TraceToDeveloper(" Id:" + acknowledgementId.ToString() + " added to EmailTemplates Category:" + serviceConsts.EmailTemplateCategory.AckReminder.ToString() + " On:" + due.ToString(), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
 
-                                due = due.AddHours(interValHours * 24 * -1);
+                                due = due.AddHours(intervalHours * 24 * -1);
                             }
                         }
                     }
