@@ -1133,14 +1133,14 @@ namespace Zenvera.Service.TimerJobs
                             continue;
                         }
                         string userOrGroupName = null;
-                        int recepientType = -1;
+                        int recipientType = -1;
 
                         // Normalize user name (convert claims to domain\user or sharepoint group name)  
-                        NormaliseRecipient(recipient, adClaimProvider, claimMgr, site, web, out userOrGroupName, out recepientType, ref rauLogger);
+                        NormaliseRecipient(recipient, adClaimProvider, claimMgr, site, web, out userOrGroupName, out recipientType, ref rauLogger);
 
                         string[] accounts = null;
 
-                        switch (recepientType)
+                        switch (recipientType)
                         {
                             case 0:  // single user is easy
                                 // EnsureUser can add the login to the web's user list. A user with
@@ -1185,7 +1185,7 @@ namespace Zenvera.Service.TimerJobs
                         }
 
                         // Types 1 to 3 expand to member accounts; types -1 and 0 stop here.
-                        if (recepientType > 0)
+                        if (recipientType > 0)
                         {
                             foreach (string account in accounts)
                             {
