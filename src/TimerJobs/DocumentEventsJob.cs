@@ -1101,7 +1101,7 @@ namespace Zenvera.Service.TimerJobs
         /// single SPUser members of groups added to recipients 
         /// send notifications to SNQ subsystem creating users as required.
         /// </summary>
-        internal void ScheduleNotifications(int emailTemplatedId, string[] recipients, string[] recipientSids, Guid siteId, Guid webId)
+        internal void ScheduleNotifications(int emailTemplateId, string[] recipients, string[] recipientSids, Guid siteId, Guid webId)
         {
             using (SPSite site = new SPSite(siteId))
             {
@@ -1153,7 +1153,7 @@ namespace Zenvera.Service.TimerJobs
                                 {
                                     processedRecipients.Add(userSID);
                                     UpdateOrAddUser(web, user, userSID, lfsWcfService.GetServiceApplicationDatabaseConnectionString(), ref rauLogger, traceDetails);
-                                    ScheduleNotification(emailTemplatedId, userSID);
+                                    ScheduleNotification(emailTemplateId, userSID);
                                     string msg1 = string.Format(" Notification scheduled To: {0} {1} {2}", user.Name, user.LoginName, user.Email);
                                     Diagnostics.TraceToDeveloper(msg1, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
                                 }
@@ -1199,7 +1199,7 @@ namespace Zenvera.Service.TimerJobs
                                 {
                                     processedRecipients.Add(userSID);
                                     UpdateOrAddUser(web, user, userSID, lfsWcfService.GetServiceApplicationDatabaseConnectionString(), ref rauLogger, traceDetails);
-                                    ScheduleNotification(emailTemplatedId, userSID);
+                                    ScheduleNotification(emailTemplateId, userSID);
                                     string msg1 = string.Format(" Notification scheduled To: {0} {1} {2}", user.Name, user.LoginName, user.Email);
                                     Diagnostics.TraceToDeveloper(msg1, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
                                 }
