@@ -377,16 +377,16 @@ namespace Zenvera.Service.TimerJobs
                     #region Merge inherited column values
                     for (int columnIndex = 0; columnIndex < Enum.GetNames(typeof(serviceConsts.ReadingCategoryFieldColumn)).Length; columnIndex++)
                     {
-                        bool changeable, hideable, inherited;
+                        bool inheritedValue, isLocked, isOwnData;
                         InheritanceResolution.GetColumnStates(
                             m_targetReadingCategoryColumnStates[columnIndex],
-                            out changeable,
-                            out hideable,
-                            out inherited);
+                            out inheritedValue,
+                            out isLocked,
+                            out isOwnData);
 
-                        if (inherited || changeable)
+                        if (isOwnData || inheritedValue)
                         {
-                            // For columns marked inherited or changeable, the reading category's
+                            // For columns marked own data or inherited, the reading category's
                             // own value replaces what resolution produced; other columns keep the
                             // resolved value. The merged array then supplies every template row.
                             m_targetInheritedColumnValues[columnIndex] = notificationDefinitions[columnIndex];
@@ -1246,8 +1246,8 @@ namespace Zenvera.Service.TimerJobs
 
         #region ClearInheritedValues()
         /// <summary>
-        /// This blanks the category's own values for columns that are neither inherited nor
-        /// hideable, and clears their state flags. Numbers become "0"; True, False and an empty div
+        /// This blanks the category's own values for columns that are neither own data nor
+        /// locked, and clears their state flags. Numbers become "0"; True, False and an empty div
         /// are kept; any other text becomes a single space.
         /// </summary>
         private void ClearInheritedValues(SPListItem target)
@@ -1272,17 +1272,17 @@ namespace Zenvera.Service.TimerJobs
             // enum.
             for (int index = 0; index < rowValues.Count; index++)
             {
-                bool isChangeable;
-                bool isHideable;
-                bool isInherited;
+                bool inheritedValue;
+                bool isLocked;
+                bool isOwnData;
 
                 InheritanceResolution.GetColumnStates(
                     m_targetReadingCategoryColumnStates[index],
-                    out isChangeable,
-                    out isHideable,
-                    out isInherited);
+                    out inheritedValue,
+                    out isLocked,
+                    out isOwnData);
 
-                if (isInherited == false && isHideable == false)
+                if (isOwnData == false && isLocked == false)
                 {
                     int ignore = 0;
                     if (int.TryParse(rowValues[index], out ignore))
