@@ -162,7 +162,7 @@ namespace Zenvera.Service.TimerJobs
         /// Opens the site, web, target list and shadow list for one queued event and dispatches on
         /// its type. Failures, and an event from another farm, are logged and not rethrown.
         /// </summary>
-        private void ProcessEvent(System.Guid locationID, short eventId, DateTime when, Document document)
+        private void ProcessEvent(Guid locationID, short eventId, DateTime when, Document document)
         {
             Diagnostics.TraceToDeveloper(String.Format("++ProcessEvent() {0} ItemId: {1} at {2} LocationId: {3}",
                 Enum.GetName(typeof(serviceConsts.RAUEvents), eventId),
@@ -176,7 +176,7 @@ namespace Zenvera.Service.TimerJobs
             Guid farmId = SPFarm.Local.Id;
             if (!farmId.Equals(location.FarmId))
             {
-                System.NotImplementedException notImplemented = new System.NotImplementedException("RAU ItemAdded document is not in the local farm and remote farms are not supported.");
+                NotImplementedException notImplemented = new NotImplementedException("RAU ItemAdded document is not in the local farm and remote farms are not supported.");
                 Diagnostics.LogToOperations(notImplemented, 3999, EventSeverity.Warning, ref rauLogger, traceDetails);
                 // The event is logged and skipped, so the rest of the dequeued batch is still
                 // processed.
@@ -621,13 +621,13 @@ namespace Zenvera.Service.TimerJobs
                         // The part before the backslash is tried first as a domain, then as a
                         // machine name, so local accounts can resolve too. If both fail, the type
                         // stays -1. Only the first two parts of the split are used.
-                        pContext = new PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, nameParts[0]);
+                        pContext = new PrincipalContext(ContextType.Domain, nameParts[0]);
                     }
                     catch (Exception exc)
                     {
                         try
                         {
-                            pContext = pContext = new PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, nameParts[0]);
+                            pContext = pContext = new PrincipalContext(ContextType.Machine, nameParts[0]);
                         }
                         catch (Exception exc2)
                         {
@@ -1054,7 +1054,7 @@ namespace Zenvera.Service.TimerJobs
             // used for the lookup by SID.
             string[] nameParts = UsersGroupsAndAudiencesJob.GetClaimFreeLoginName(user.LoginName).Split('\\');
 
-            using (PrincipalContext pContext = new PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, nameParts[0]))
+            using (PrincipalContext pContext = new PrincipalContext(ContextType.Domain, nameParts[0]))
             using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(pContext, IdentityType.Sid, sid))
             {
                 try
