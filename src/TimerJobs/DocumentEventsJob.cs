@@ -627,7 +627,7 @@ namespace Zenvera.Service.TimerJobs
                     {
                         try
                         {
-                            pContext = pContext = new PrincipalContext(ContextType.Machine, nameParts[0]);
+                            pContext = new PrincipalContext(ContextType.Machine, nameParts[0]);
                         }
                         catch (Exception exc2)
                         {
