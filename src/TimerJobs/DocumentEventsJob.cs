@@ -807,7 +807,7 @@ namespace Zenvera.Service.TimerJobs
                         // reminders fall at now+8, now+6 and now+4 days, with @DueInDays 2, 4 and
                         // 6. With reminderSteps of 1 or less, the single interval is the whole
                         // duration.
-                        double intervalHours = (reminderSteps > 1) ? (totalHours / (double)reminderSteps) : totalHours;
+                        double intervalHours = (reminderSteps > 1) ? (totalHours / reminderSteps) : totalHours;
                         DateTime dueDate = nextDueOn.AddDays(reminderDueInDays);
                         DateTime due = nextDueOn.AddDays(reminderDueInDays - intervalHours);
 
