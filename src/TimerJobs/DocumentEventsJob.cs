@@ -571,7 +571,7 @@ namespace Zenvera.Service.TimerJobs
                         {
                             case "http://schemas.microsoft.com/sharepoint/2009/08/claims/userlogonname":
                                 userOrGroupName = spClaim.Value;
-                                recipientType = 0;
+                                recipientType = (int)serviceConsts.RecipientType.User;
                                 break;
 
                             case "http://schemas.microsoft.com/ws/2008/06/identity/claims/groupsid":
@@ -587,10 +587,10 @@ namespace Zenvera.Service.TimerJobs
                                 switch (FoundEntity[0].EntityType)
                                 {
                                     case "DL":
-                                        recipientType = 2;
+                                        recipientType = (int)serviceConsts.RecipientType.DistList;
                                         break;
                                     case "SecGroup":
-                                        recipientType = 1;
+                                        recipientType = (int)serviceConsts.RecipientType.SecGroup;
                                         break;
                                     default:
                                         string errMsg = "Unsupported http://schemas.microsoft.com/ws/2008/06/identity/claims/groupsid type:" + FoundEntity[0].EntityType;
@@ -643,7 +643,7 @@ namespace Zenvera.Service.TimerJobs
                         UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(pContext, nameParts[1]);
                         if (userPrincipal != null)
                         {
-                            recipientType = 0;
+                            recipientType = (int)serviceConsts.RecipientType.User;
                             userPrincipal.Dispose();
                         }
                         else
@@ -654,11 +654,11 @@ namespace Zenvera.Service.TimerJobs
                                 // IsSecurityGroup is nullable; true gives 1 and false gives 2.
                                 if (groupPrincipal.IsSecurityGroup.Value)
                                 {
-                                    recipientType = 1;
+                                    recipientType = (int)serviceConsts.RecipientType.SecGroup;
                                 }
                                 else
                                 {
-                                    recipientType = 2;
+                                    recipientType = (int)serviceConsts.RecipientType.DistList;
                                 }
                                 groupPrincipal.Dispose();
                             }
@@ -670,7 +670,7 @@ namespace Zenvera.Service.TimerJobs
                 {
                     // Any name without a backslash is taken as a SharePoint group name, with no
                     // lookup.
-                    recipientType = 3;
+                    recipientType = (int)serviceConsts.RecipientType.SPGroup;
                 }
             }
         }
@@ -1142,7 +1142,7 @@ namespace Zenvera.Service.TimerJobs
 
                         switch (recipientType)
                         {
-                            case 0:  // single user is easy
+                            case (int)serviceConsts.RecipientType.User:  // single user is easy
                                 // EnsureUser can add the login to the web's user list. A user with
                                 // no Sid there gets one from GetSid, which throws for a login
                                 // without a domain part.
@@ -1158,7 +1158,7 @@ namespace Zenvera.Service.TimerJobs
                                     Diagnostics.TraceToDeveloper(msg1, 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
                                 }
                                 break;
-                            case 1: // group type security = same as people picker
+                            case (int)serviceConsts.RecipientType.SecGroup: // group type security = same as people picker
 
                                 accounts = DatabaseHelpers.GetSecurityGroupMembers(
                                     userOrGroupName,
@@ -1168,7 +1168,7 @@ namespace Zenvera.Service.TimerJobs
                                     ref rauLogger,
                                     traceDetails);
                                 break;
-                            case 2: // if its a distribution list
+                            case (int)serviceConsts.RecipientType.DistList: // if its a distribution list
                                 accounts = GetDistributionListMembers(
                                     recipient,
                                     recipientSids[index],
@@ -1176,7 +1176,7 @@ namespace Zenvera.Service.TimerJobs
                                     lfsWcfService,
                                     ref rauLogger);
                                 break;
-                            case 3: // sharepoint group
+                            case (int)serviceConsts.RecipientType.SPGroup: // sharepoint group
                                 accounts = GetSPGroupMembers(
                                     site,
                                     web,
