@@ -106,7 +106,7 @@ namespace Zenvera.Service.TimerJobs
                 // instance's queue and statistics.
                 lfsWcfService = new ZenveraForSharePointWCFService(app);
                 Dictionary<int, List<NotificationError>> notificationsErrors = null;
-                int notificaitonCount = 0;
+                int notificationCount = 0;
                 bool singleRun = false;
                 bool queueEmpty = false;
 
@@ -269,7 +269,7 @@ namespace Zenvera.Service.TimerJobs
                                             // other exceptions are logged here. In both cases the
                                             // finally below still sends the owner the error
                                             // summary.
-                                            ProcessNotifications(dt, sqlCommand, sqlConnection, ref notificaitonCount, ref notificationsErrors);
+                                            ProcessNotifications(dt, sqlCommand, sqlConnection, ref notificationCount, ref notificationsErrors);
                                         }
                                         catch (SmtpException)
                                         {
@@ -296,7 +296,7 @@ namespace Zenvera.Service.TimerJobs
 
                                                 try
                                                 {
-                                                    ProcessNotifications(dt, sqlCommand, sqlConnection, ref notificaitonCount, ref notificationsErrors, true);
+                                                    ProcessNotifications(dt, sqlCommand, sqlConnection, ref notificationCount, ref notificationsErrors, true);
                                                 }
                                                 catch (SmtpException)
                                                 {
@@ -410,7 +410,7 @@ namespace Zenvera.Service.TimerJobs
         /// summary. On the error pass it mails the owner the collected errors. A final round with
         /// no errors is then marked complete.
         /// </summary>
-        private void ProcessNotifications(DataTable dt, SqlCommand sqlCommand, SqlConnection sqlConnection, ref int notificaitonCount, ref Dictionary<int, List<NotificationError>> notificationsErrors, bool sendErrors = false)
+        private void ProcessNotifications(DataTable dt, SqlCommand sqlCommand, SqlConnection sqlConnection, ref int notificationCount, ref Dictionary<int, List<NotificationError>> notificationsErrors, bool sendErrors = false)
         {
             Diagnostics.TraceToDeveloper("++ProcessNotifications()", 0, TraceSeverity.Medium, ref rauLogger, traceDetails);
 
@@ -446,7 +446,7 @@ namespace Zenvera.Service.TimerJobs
                     {
                         // Only the first pass resets these, because the error pass must see what
                         // the first pass collected.
-                        notificaitonCount = dt.Rows.Count;
+                        notificationCount = dt.Rows.Count;
                         notificationsErrors = new Dictionary<int, List<NotificationError>>(dt.Rows.Count);
                     }
 
