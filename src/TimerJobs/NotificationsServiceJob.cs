@@ -1186,13 +1186,13 @@ namespace Zenvera.Service.TimerJobs
         /// <summary>
         /// Writes one error row, using the emailTemplateId field rather than a value from ne.
         /// </summary>
-        private void LogToNotificationErrorsTable(int notificaitonId, NotificationError ne, SqlConnection sqlConnection)
+        private void LogToNotificationErrorsTable(int notificationId, NotificationError ne, SqlConnection sqlConnection)
         {
             using (SqlCommand sqlCommand = new SqlCommand("[dbo].[procNotificationErrorsINSERT]"))
             {
                 sqlCommand.CommandType = CommandType.StoredProcedure;
                 sqlCommand.Connection = sqlConnection;
-                sqlCommand.Parameters.AddWithValue("@NotificationId", notificaitonId);
+                sqlCommand.Parameters.AddWithValue("@NotificationId", notificationId);
                 sqlCommand.Parameters.AddWithValue("@EmailTemplateId", emailTemplateId);
                 sqlCommand.Parameters.AddWithValue("@ErrorMessage", ne.ErrorMessage);
                 sqlCommand.Parameters.AddWithValue("@ExceptionMessage", ne.ExceptionMessage);
