@@ -1433,7 +1433,7 @@ namespace Zenvera.Service.TimerJobs
                         }
                     }
 
-                    SetSurveyListsPermisions(user, spOwner, targetList, final);
+                    SetSurveyListsPermissions(user, spOwner, targetList, final);
 
                     // ReadSecurity 2 lets users read only the items they created, where 1 would
                     // allow all items. It is assigned only when different, which avoids a needless
@@ -1445,7 +1445,7 @@ namespace Zenvera.Service.TimerJobs
                         targetList.Update();
                     }
 
-                    SetSurveyListsPermisions(user, spOwner, targetListDatastore, final);
+                    SetSurveyListsPermissions(user, spOwner, targetListDatastore, final);
                     if (targetListDatastore.ReadSecurity != 2)
                     {
                         targetListDatastore.ReadSecurity = 2;
@@ -1458,7 +1458,7 @@ namespace Zenvera.Service.TimerJobs
             return "";
         }
 
-        private void SetSurveyListsPermisions(SPUser user, SPUser spOwner, SPList targetList, bool final)
+        private void SetSurveyListsPermissions(SPUser user, SPUser spOwner, SPList targetList, bool final)
         {
             bool ownerFound = false;
 
