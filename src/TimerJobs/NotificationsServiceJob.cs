@@ -744,19 +744,19 @@ namespace Zenvera.Service.TimerJobs
                                                     {
                                                         if (string.IsNullOrEmpty(OverdueCC) == false)
                                                         {
-                                                            SPClaimProviderManager spClaim = SPClaimProviderManager.Local;
-                                                            SPActiveDirectoryClaimProvider SPADClaims = null;
-                                                            if (null != spClaim)
+                                                            SPClaimProviderManager claimMgr = SPClaimProviderManager.Local;
+                                                            SPActiveDirectoryClaimProvider adClaimProvider = null;
+                                                            if (null != claimMgr)
                                                             {
                                                                 // Without a local claim provider manager,
                                                                 // NormaliseRecipient gets a null provider.
-                                                                SPADClaims = new SPActiveDirectoryClaimProvider("rau");
+                                                                adClaimProvider = new SPActiveDirectoryClaimProvider("rau");
                                                             }
 
                                                             string oAccount;
                                                             int rtype;
 
-                                                            DocumentEventsJob.NormaliseRecipient(OverdueCC, SPADClaims, spClaim, site, web, out oAccount, out rtype, ref rauLogger);
+                                                            DocumentEventsJob.NormaliseRecipient(OverdueCC, adClaimProvider, claimMgr, site, web, out oAccount, out rtype, ref rauLogger);
 
                                                             // Only a single user can be copied. A group or any
                                                             // other type throws, which the catch below records
