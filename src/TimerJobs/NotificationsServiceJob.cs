@@ -274,7 +274,7 @@ namespace Zenvera.Service.TimerJobs
                                         catch (SmtpException)
                                         {
                                         }
-                                        catch (System.Exception ex)
+                                        catch (Exception ex)
                                         {
                                             traceInfo = string.Format("SNO unxpected error calling ProcessNotifications(): {0}", ex.Message);
                                             Diagnostics.LogToOperations(traceInfo, NotificationEventId, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
@@ -301,7 +301,7 @@ namespace Zenvera.Service.TimerJobs
                                                 catch (SmtpException)
                                                 {
                                                 }
-                                                catch (System.Exception ex)
+                                                catch (Exception ex)
                                                 {
                                                     traceInfo = string.Format("SNO unxpected error calling ProcessNotifications() for notificationsErrors: {0}", ex.Message);
                                                     Diagnostics.LogToOperations(traceInfo, NotificationEventId, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
@@ -333,7 +333,7 @@ namespace Zenvera.Service.TimerJobs
                         }
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     string tmp = string.Format(" SNO Unexpected error Exception: {0} {1}", ex.Message, ex.StackTrace);
 
@@ -427,11 +427,11 @@ namespace Zenvera.Service.TimerJobs
             Guid ListId = (Guid)sqlCommand.Parameters["@ListId"].Value;
             int Category = (int)sqlCommand.Parameters["@Category"].Value;
             bool Final = (bool)sqlCommand.Parameters["@Final"].Value;
-            string Owner = sqlCommand.Parameters["@Owner"].Value == System.DBNull.Value ? null : (string)sqlCommand.Parameters["@Owner"].Value;
-            string OverdueCC = sqlCommand.Parameters["@OverdueCC"].Value == System.DBNull.Value ? null : (string)sqlCommand.Parameters["@OverdueCC"].Value;
+            string Owner = sqlCommand.Parameters["@Owner"].Value == DBNull.Value ? null : (string)sqlCommand.Parameters["@Owner"].Value;
+            string OverdueCC = sqlCommand.Parameters["@OverdueCC"].Value == DBNull.Value ? null : (string)sqlCommand.Parameters["@OverdueCC"].Value;
             object rauEnabledSurveyIdObj = sqlCommand.Parameters["@rauEnabledSurveyId"].Value;
             // -1 marks a template with no survey.
-            int rauEnabledSurveyId = rauEnabledSurveyIdObj == System.DBNull.Value ? -1 : (int)rauEnabledSurveyIdObj;
+            int rauEnabledSurveyId = rauEnabledSurveyIdObj == DBNull.Value ? -1 : (int)rauEnabledSurveyIdObj;
 
             using (SPSite site = new SPSite(SiteId))
             {
@@ -700,7 +700,7 @@ namespace Zenvera.Service.TimerJobs
                                             MailMessage msg = new MailMessage();
 
                                             msg.IsBodyHtml = true;
-                                            msg.BodyEncoding = System.Text.Encoding.UTF8;
+                                            msg.BodyEncoding = Encoding.UTF8;
 
                                             // Passed to the body parser only. With template 42 and
                                             // row 7 this is ";#42;#7;#".
@@ -782,7 +782,7 @@ namespace Zenvera.Service.TimerJobs
                                             // After ParseForListColumn() else [Title] tokens will be replaced with SubjectPrefix
                                             msg.Subject = mailHelper.ParseForListColumn(Subject, documentItem, user, spOwner, sqlCommand, -1, null, variables);
 
-                                            msg.SubjectEncoding = System.Text.Encoding.UTF8;
+                                            msg.SubjectEncoding = Encoding.UTF8;
 
                                             SPOutboundMailServiceInstance outboundMail = webApplication.OutboundMailServiceInstance;
                                             SmtpClient smtpClient = new SmtpClient(outboundMail.Server.Address);
@@ -866,7 +866,7 @@ namespace Zenvera.Service.TimerJobs
                                     MailMessage msg = new MailMessage();
 
                                     msg.IsBodyHtml = true;
-                                    msg.BodyEncoding = System.Text.Encoding.UTF8;
+                                    msg.BodyEncoding = Encoding.UTF8;
 
                                     if (null == webApplication.OutboundMailSenderAddress)
                                     {
@@ -877,7 +877,7 @@ namespace Zenvera.Service.TimerJobs
 
                                     msg.To.Add(owner.Email);
 
-                                    msg.SubjectEncoding = System.Text.Encoding.UTF8;
+                                    msg.SubjectEncoding = Encoding.UTF8;
 
                                     ZenveraForSharePointServiceClient client = new ZenveraForSharePointServiceClient();
                                     String lsaConnString = client.GetServiceApplicationDatabaseConnectionString();
@@ -1105,7 +1105,7 @@ namespace Zenvera.Service.TimerJobs
                                 catch (SmtpException)
                                 {
                                 }
-                                catch (System.Exception ex)
+                                catch (Exception ex)
                                 {
                                     // Any non-SMTP failure while building or sending the summary,
                                     // including an owner who cannot be resolved, is reported as
@@ -1543,7 +1543,7 @@ namespace Zenvera.Service.TimerJobs
             notificationsErrors[id].Add(notificationError);
         }
 
-        private void LogSendMailException(System.Exception ex, int emailTemplateId, DataRow row, SPListItem documentItem, SPWeb web, SPUser user, ref Dictionary<int, List<NotificationError>> notificationsErrors, SqlConnection sqlConnection)
+        private void LogSendMailException(Exception ex, int emailTemplateId, DataRow row, SPListItem documentItem, SPWeb web, SPUser user, ref Dictionary<int, List<NotificationError>> notificationsErrors, SqlConnection sqlConnection)
         {
             NotificationErrorMsg ne = new NotificationErrorMsg(NotificationErrorMsg.ErrorNumber.ErrorSendMailTo, user, documentItem);
             string tmp = ne.GetMessageEncoding();
