@@ -203,7 +203,7 @@ namespace Zenvera.Service.TimerJobs
                                 // minute, with halves going to the even number: 90.4 gives 90, 2.5
                                 // gives 2 and 3.5 gives 4.
                                 sqlCommand.Parameters.AddWithValue("@offsetMinutes", Convert.ToInt32(offsetMinutes));
-                                sqlCommand.Parameters.AddWithValue("@targetEmailTemplateId", Convert.ToInt32(forEmailTemplateId));
+                                sqlCommand.Parameters.AddWithValue("@targetEmailTemplateId", forEmailTemplateId);
 
                                 using (SqlDataReader dr = sqlCommand.ExecuteReader())
                                 {
@@ -320,7 +320,7 @@ namespace Zenvera.Service.TimerJobs
                                 sqlCommand.Connection = sqlConnection;
                                 // This runs after every template, with or without recipients,
                                 // keyed by emailTemplateId.
-                                sqlCommand.Parameters.AddWithValue("@targetEmailTemplateId", Convert.ToInt32(emailTemplateId));
+                                sqlCommand.Parameters.AddWithValue("@targetEmailTemplateId", emailTemplateId);
                                 sqlCommand.ExecuteNonQuery();
                             }
 
