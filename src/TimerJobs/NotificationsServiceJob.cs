@@ -936,11 +936,7 @@ namespace Zenvera.Service.TimerJobs
                                                     // Without a stored template, the body is just the
                                                     // three placeholders in HTML-escaped form, so the
                                                     // replacements below find them.
-                                                    string contents = string.Empty;
-
-                                                    contents = "<br/>" + "&lt;ACKNOWLEDGMENTS&gt;" + "<br/>" + "&lt;OVERDUE&gt;" + "<br/>" + "&lt;ERRORS&gt;" + "<br/>";
-
-                                                    msg.Body = contents; 
+                                                    msg.Body = "<br/>" + "&lt;ACKNOWLEDGMENTS&gt;" + "<br/>" + "&lt;OVERDUE&gt;" + "<br/>" + "&lt;ERRORS&gt;" + "<br/>";
 
                                                     if (Category == AcknowledgementOwnerSummaryCategory)
                                                     {
