@@ -968,7 +968,7 @@ namespace Zenvera.Service.TimerJobs
                                             if (Category == AcknowledgementOwnerSummaryCategory ||
                                                 Category == SurveyOwnerSummaryCategory)
                                             {
-                                                string ack = string.Format("{0}", (string)row["UserName"]);
+                                                string ack = (string)row["UserName"];
 
 
                                                 // An unacknowledged row without an error message
