@@ -126,8 +126,7 @@ namespace Zenvera.Service.TimerJobs
             string errormsg = (int)_errorNumber < notificationErrorStrings.Length ? notificationErrorStrings[(int)_errorNumber] : StringExtensions.ToSentence(Enum.GetName(typeof(ErrorNumber), _errorNumber));
             // Every value except the code name is HTML-encoded, because the templates are HTML.
             // Templates simply ignore arguments they do not reference.
-            string msg = string.Format(errormsg, _errorNumber.ToString(), HttpUtility.HtmlEncode(_userName), HttpUtility.HtmlEncode(_userLoginName), HttpUtility.HtmlEncode(_documentName), HttpUtility.HtmlEncode(_libraryTitle), HttpUtility.HtmlEncode(_webTitle), HttpUtility.HtmlEncode(_serverRelativeUrlToLibrary), HttpUtility.HtmlEncode(_exceptionMessage));
-            return msg;
+            return string.Format(errormsg, _errorNumber.ToString(), HttpUtility.HtmlEncode(_userName), HttpUtility.HtmlEncode(_userLoginName), HttpUtility.HtmlEncode(_documentName), HttpUtility.HtmlEncode(_libraryTitle), HttpUtility.HtmlEncode(_webTitle), HttpUtility.HtmlEncode(_serverRelativeUrlToLibrary), HttpUtility.HtmlEncode(_exceptionMessage));
         }
 
         /// <summary>
