@@ -315,8 +315,8 @@ namespace Zenvera.Service
                                             // The Source value is the default-view URL built
                                             // above, URL-encoded. The list GUID is upper-cased
                                             // inside the braces.
-                                            string aproveejecturl = string.Format("{0}/_layouts/approve.aspx?List={{{1}}}&ID={2}&Source={3}", li.Web.Url, li.ParentList.ID.ToString().ToUpper(), li.ID.ToString(), SPEncode.UrlEncode(source));
-                                            replacementValue = string.Format("<a href='{0}'{1}>{2}</a>", aproveejecturl, imgstyle, tags[1]);
+                                            string approveRejectUrl = string.Format("{0}/_layouts/approve.aspx?List={{{1}}}&ID={2}&Source={3}", li.Web.Url, li.ParentList.ID.ToString().ToUpper(), li.ID.ToString(), SPEncode.UrlEncode(source));
+                                            replacementValue = string.Format("<a href='{0}'{1}>{2}</a>", approveRejectUrl, imgstyle, tags[1]);
                                             Diagnostics.TraceToDeveloper(String.Format("[a:displayname:<APPROVEREJECTURL?]: generated html: {0}", replacementValue), 0, TraceSeverity.Verbose, ref rauLogger, traceDetails);
                                                                                         
                                             break;
