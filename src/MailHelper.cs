@@ -69,7 +69,7 @@ namespace Zenvera.Service
             columnNameValue = columnNameValue.Replace("&gt;", ">");
 
             SPField sPField = null;
-            SPFieldUrlValue spField = null;
+            SPFieldUrlValue spFieldUrlValue = null;
             string replacementValue = null;
             try
             {
@@ -238,8 +238,8 @@ namespace Zenvera.Service
 
                                         if (sPField.Type == SPFieldType.URL)
                                         {
-                                            spField = new SPFieldUrlValue(li[tags[1]].ToString());
-                                            replacementValue = String.Format("<img src='{0}' {1} alt='{2}' />", SPHttpUtility.HtmlUrlAttributeEncode(spField.Url), imgstyle, SPHttpUtility.HtmlEncode(spField.Description));
+                                            spFieldUrlValue = new SPFieldUrlValue(li[tags[1]].ToString());
+                                            replacementValue = String.Format("<img src='{0}' {1} alt='{2}' />", SPHttpUtility.HtmlUrlAttributeEncode(spFieldUrlValue.Url), imgstyle, SPHttpUtility.HtmlEncode(spFieldUrlValue.Description));
                                         }
 
                                         break;
@@ -265,8 +265,8 @@ namespace Zenvera.Service
 
                                             if (li[tags[1]] != null)
                                             {
-                                                spField = new SPFieldUrlValue(li[tags[1]].ToString());
-                                                replacementValue = String.Format("<a href='{0}'{1}>{2}</a>", SPHttpUtility.HtmlUrlAttributeEncode(spField.Url), imgstyle, SPHttpUtility.HtmlEncode(spField.Description));
+                                                spFieldUrlValue = new SPFieldUrlValue(li[tags[1]].ToString());
+                                                replacementValue = String.Format("<a href='{0}'{1}>{2}</a>", SPHttpUtility.HtmlUrlAttributeEncode(spFieldUrlValue.Url), imgstyle, SPHttpUtility.HtmlEncode(spFieldUrlValue.Description));
                                             }
 
                                             break;
@@ -372,8 +372,8 @@ namespace Zenvera.Service
 
                                             if (li[tags[1]] != null)
                                             {
-                                                spField = new SPFieldUrlValue(li[tags[1]].ToString());
-                                                replacementValue = string.Format("<a href='{0}'{1}>{2}</a>", SPHttpUtility.HtmlUrlAttributeEncode(spField.Url), imgstyle, SPHttpUtility.HtmlEncode(GetColumnValue(li, tags[2])));
+                                                spFieldUrlValue = new SPFieldUrlValue(li[tags[1]].ToString());
+                                                replacementValue = string.Format("<a href='{0}'{1}>{2}</a>", SPHttpUtility.HtmlUrlAttributeEncode(spFieldUrlValue.Url), imgstyle, SPHttpUtility.HtmlEncode(GetColumnValue(li, tags[2])));
                                             }
                                         }
                                     }
