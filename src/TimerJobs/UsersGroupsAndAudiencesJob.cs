@@ -459,16 +459,16 @@ namespace Zenvera.Service.TimerJobs
                         {
                             dbConnection.Open();
 
-                            using (SqlCommand SqlCommand = new SqlCommand("[dbo].[procUpdateOrAddGroupUPDATE]"))
+                            using (SqlCommand sqlCommand = new SqlCommand("[dbo].[procUpdateOrAddGroupUPDATE]"))
                             {
-                                SqlCommand.CommandType = CommandType.StoredProcedure;
-                                SqlCommand.Parameters.AddWithValue("@Name", group.Name);
-                                SqlCommand.Parameters.AddWithValue("@SID", SID);
-                                SqlCommand.Parameters.AddWithValue("@Type", serviceConsts.RecipientType.SPGroup);
+                                sqlCommand.CommandType = CommandType.StoredProcedure;
+                                sqlCommand.Parameters.AddWithValue("@Name", group.Name);
+                                sqlCommand.Parameters.AddWithValue("@SID", SID);
+                                sqlCommand.Parameters.AddWithValue("@Type", serviceConsts.RecipientType.SPGroup);
 
-                                SqlCommand.Connection = dbConnection;
+                                sqlCommand.Connection = dbConnection;
 
-                                SqlCommand.ExecuteNonQuery();
+                                sqlCommand.ExecuteNonQuery();
 
                                 Diagnostics.TraceToDeveloper(String.Format("Change detected to Name: {0}, [dbo].[procUpdateOrAddGroupUPDATE] SID={1}",
                                     (group.Name + "*"),
