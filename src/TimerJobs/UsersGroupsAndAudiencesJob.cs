@@ -1567,11 +1567,11 @@ namespace Zenvera.Service.TimerJobs
                     {
                         // The member's display name must be DOMAIN\name. The two parts become the
                         // domain and group name for the directory setup.
-                        String[] LoginNAmeAndSamAccountName = member.Name.Split('\\');
+                        String[] loginNameAndSamAccountName = member.Name.Split('\\');
 
 
 
-                        SetupADSecurityGroupOrDistributionListAndMembers(LoginNAmeAndSamAccountName[0], LoginNAmeAndSamAccountName[1], verboseTracingEnabled, lfsWcfService, ref rauLogger, traceDetails);
+                        SetupADSecurityGroupOrDistributionListAndMembers(loginNameAndSamAccountName[0], loginNameAndSamAccountName[1], verboseTracingEnabled, lfsWcfService, ref rauLogger, traceDetails);
 
                     }
                 }
