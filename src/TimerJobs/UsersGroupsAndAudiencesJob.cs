@@ -607,7 +607,7 @@ namespace Zenvera.Service.TimerJobs
                                     sqlCommand.Parameters.AddWithValue("@AddToActiveNotifications", 1);
 
                                     //Send users added to the roup back because one of the recipients could have been a Domain group
-                                    SqlParameter sqlParameterUsers = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
+                                    SqlParameter sqlParameterUsers = new SqlParameter("@Users", SqlDbType.NVarChar);
                                     sqlParameterUsers.Direction = ParameterDirection.Output;
                                     // An output string needs an explicit size, or the returned
                                     // text is cut short. Int32.MaxValue lets the procedure's full
@@ -651,7 +651,7 @@ namespace Zenvera.Service.TimerJobs
                                 sqlCommand.Parameters.AddWithValue("@SID", SID);
                                 sqlCommand.Parameters.AddWithValue("@Type",  serviceConsts.RecipientType.SPGroup);
 
-                                SqlParameter logPar = new SqlParameter("@Log", System.Data.SqlDbType.NVarChar);
+                                SqlParameter logPar = new SqlParameter("@Log", SqlDbType.NVarChar);
                                 logPar.Direction = ParameterDirection.Output;
                                 logPar.Size = Int32.MaxValue;
                                 sqlCommand.Parameters.Add(logPar);
@@ -724,7 +724,7 @@ namespace Zenvera.Service.TimerJobs
                     Diagnostics.LogToOperations(ex, message, 7800, EventSeverity.ErrorCritical, ref rauLogger, traceDetails);
                 }
             }
-            catch (Microsoft.SharePoint.SPException spe)
+            catch (SPException spe)
             {
                 // Only an SPException whose message text is exactly "Group cannot be found." is
                 // treated as a deleted group. Any other SPException is rethrown past the sibling
@@ -754,7 +754,7 @@ namespace Zenvera.Service.TimerJobs
                                 sqlCommand.Parameters.AddWithValue("@SID", SID);
                                 sqlCommand.Parameters.AddWithValue("@RemoveUsersFromActiveNotifications", 1);
 
-                                SqlParameter logPar = new SqlParameter("@Log", System.Data.SqlDbType.NVarChar);
+                                SqlParameter logPar = new SqlParameter("@Log", SqlDbType.NVarChar);
                                 logPar.Direction = ParameterDirection.Output;
                                 logPar.Size = Int32.MaxValue;
                                 sqlCommand.Parameters.Add(logPar);
@@ -856,7 +856,7 @@ namespace Zenvera.Service.TimerJobs
                                         sqlCommand.Parameters.AddWithValue("@SID", SID);
                                         sqlCommand.Parameters.AddWithValue("@RemoveUsersFromActiveNotifications", 1);
 
-                                        SqlParameter logPar = new SqlParameter("@Log", System.Data.SqlDbType.NVarChar);
+                                        SqlParameter logPar = new SqlParameter("@Log", SqlDbType.NVarChar);
                                         logPar.Direction = ParameterDirection.Output;
                                         logPar.Size = Int32.MaxValue;
                                         sqlCommand.Parameters.Add(logPar);
@@ -1160,7 +1160,7 @@ namespace Zenvera.Service.TimerJobs
 
 
                                             //Send users added to the roup back because one of the recipients could have been a Domain group
-                                            SqlParameter sqlParameterUsers = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
+                                            SqlParameter sqlParameterUsers = new SqlParameter("@Users", SqlDbType.NVarChar);
                                             sqlParameterUsers.Direction = ParameterDirection.Output;
                                             sqlParameterUsers.Size = Int32.MaxValue;
                                             sqlCommand.Parameters.Add(sqlParameterUsers);
@@ -1203,7 +1203,7 @@ namespace Zenvera.Service.TimerJobs
                                         sqlCommand.Parameters.AddWithValue("@SID", SID);
                                         sqlCommand.Parameters.AddWithValue("@Type", groupType);
 
-                                        SqlParameter logPar = new SqlParameter("@Log", System.Data.SqlDbType.NVarChar);
+                                        SqlParameter logPar = new SqlParameter("@Log", SqlDbType.NVarChar);
                                         logPar.Direction = ParameterDirection.Output;
                                         logPar.Size = Int32.MaxValue;
                                         sqlCommand.Parameters.Add(logPar);
@@ -1289,7 +1289,7 @@ namespace Zenvera.Service.TimerJobs
 
         private void AddOutputNVarCharParameter(SqlCommand sqlCommand, string parameterName)
         {
-            SqlParameter affectedUsersPar = new SqlParameter(parameterName, System.Data.SqlDbType.NVarChar);
+            SqlParameter affectedUsersPar = new SqlParameter(parameterName, SqlDbType.NVarChar);
             affectedUsersPar.Direction = ParameterDirection.Output;
             affectedUsersPar.Size = Int32.MaxValue;
             sqlCommand.Parameters.Add(affectedUsersPar);
@@ -1438,7 +1438,7 @@ namespace Zenvera.Service.TimerJobs
                                     sqlCommand.Parameters.AddWithValue("@AddToActiveNotifications", 0);
 
                                     //Send users added to the roup back because one of the recipients could have been a Domain group
-                                    SqlParameter affectedUsersPar = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
+                                    SqlParameter affectedUsersPar = new SqlParameter("@Users", SqlDbType.NVarChar);
                                     affectedUsersPar.Direction = ParameterDirection.Output;
                                     affectedUsersPar.Size = Int32.MaxValue;
                                     sqlCommand.Parameters.Add(affectedUsersPar);
@@ -1609,7 +1609,7 @@ namespace Zenvera.Service.TimerJobs
                         }
 
                         //Send users added to the roup back because one of the recipients could have been a Domain group
-                        SqlParameter sqlParameterUsers = new SqlParameter("@Users", System.Data.SqlDbType.NVarChar);
+                        SqlParameter sqlParameterUsers = new SqlParameter("@Users", SqlDbType.NVarChar);
                         sqlParameterUsers.Direction = ParameterDirection.Output;
                         sqlParameterUsers.Size = Int32.MaxValue;
                         sqlCommand.Parameters.Add(sqlParameterUsers);
