@@ -1334,7 +1334,7 @@ namespace Zenvera.Service.TimerJobs
                                     sqlCommand.Connection = dbConnection;
 
                                     //Name SID and type for the distribution list
-                                    sqlCommand.Parameters.AddWithValue("@Name", String.Format("{0}", String.Format("{0}\\{1}", domainName, group.Name.ToLower())));
+                                    sqlCommand.Parameters.AddWithValue("@Name", String.Format("{0}\\{1}", domainName, group.Name.ToLower()));
                                     sqlCommand.Parameters.AddWithValue("@SID", group.Sid.ToString());
                                     // IsSecurityGroup must have a value, because .Value throws on
                                     // null. Security groups are stored with type 1, others with
