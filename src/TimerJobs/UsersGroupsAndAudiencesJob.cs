@@ -442,7 +442,7 @@ namespace Zenvera.Service.TimerJobs
                 site = new SPSite(loc.SiteId);
                 // An empty WebId means the location is the site itself, so the root web is used
                 // instead of opening a sub-web.
-                web = loc.WebId == new Guid("00000000-0000-0000-0000-000000000000") ? site.RootWeb : site.OpenWeb(loc.WebId); 
+                web = loc.WebId == Guid.Empty ? site.RootWeb : site.OpenWeb(loc.WebId); 
 
                 SPGroup group = null; 
 
