@@ -60,45 +60,45 @@ namespace Zenvera.Service
                     {
                       case "INIT":
                         // Initial off documents
-                        sourceReadingCategory[5] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[4] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[3] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementSubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "REMI":
                         // Reminder emails
-                        sourceReadingCategory[12] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[11] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[10] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementReminderBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementReminderBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementReminderSubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "OVER":
                         // Overdue Documents
-                        sourceReadingCategory[15] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[14] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[13] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementOverdueBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementOverdueBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.AcknowledgementOverdueSubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "SURI":
                         // New Survey emails
-                        sourceReadingCategory[27] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[26] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[25] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveySubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "SURR":
                         // Reminder Survey emails
-                        sourceReadingCategory[34] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[33] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[32] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyReminderBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyReminderBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyReminderSubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "SURO":
                         // Overdue Surveys
-                        sourceReadingCategory[37] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[36] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[35] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyOverdueBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyOverdueBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.SurveyOverdueSubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       case "NOTI":
                         // Reading Notification email
-                        sourceReadingCategory[23] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
-                        sourceReadingCategory[22] = (string)sdr[sdr.GetOrdinal("Body")];
-                        sourceReadingCategory[21] = (string)sdr[sdr.GetOrdinal("Subject")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.NotifyBodyIsRichText] = ((bool)sdr[sdr.GetOrdinal("IsRichText")]).ToString();
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.NotifyBody] = (string)sdr[sdr.GetOrdinal("Body")];
+                        sourceReadingCategory[(int)serviceConsts.ReadingCategoryFieldColumn.NotifySubject] = (string)sdr[sdr.GetOrdinal("Subject")];
                         break;
                       default:
                         break;
